@@ -1,0 +1,11 @@
+using System;
+
+namespace CyvoTro.Freedom.NavigationParameters
+{
+    public enum EditPrimitiveType
+    {
+        Integer,
+        Decimal,
+        String
+    }
+}

@@ -1,0 +1,7 @@
+namespace CyvoTro.Freedom.Services
+{
+    public interface IAnalyzerBackgroundService
+    {
+        void ConnectToDevice(string serial);
+    }
+}

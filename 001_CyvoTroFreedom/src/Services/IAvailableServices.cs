@@ -1,0 +1,7 @@
+namespace CyvoTro.Freedom.Services
+{
+    public interface IAvailableServices
+    {
+        bool IsMapsAvailable();
+    }
+}

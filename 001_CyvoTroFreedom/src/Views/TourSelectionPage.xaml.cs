@@ -1,0 +1,17 @@
+using CyvoTro.Freedom.ViewModels;
+using Xamarin.Forms;
+
+namespace CyvoTro.Freedom.Views
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class TourSelectionPage : ContentPage
+	{
+		/// <summary>
+		/// No BindingContext is set here; Prism's AutowireViewModel in the XAML supplies it.
+		/// </summary>
+		public TourSelectionPage()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace CyvoTro.Freedom.Data.DataAccessors
+{
+    /// <summary>
+    /// Flags values are powers of two so they combine with bitwise OR; None means no scope.
+    /// </summary>
+    [Flags]
+    public enum SearchScopes
+    {
+        None = 0,
+        Properties = 1,
+        AllSuggestions = 2,
+        LastSuggestion = 4,
+    }
+}

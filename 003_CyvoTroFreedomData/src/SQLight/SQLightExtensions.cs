@@ -1,0 +1,78 @@
+using System;
+using SQLite;
+
+namespace CyvoTro.Freedom.Data.SQLight
+{
+    public static class SQLightExtensions
+    {
+        /// <summary>
+        /// Maps SQLite storage classes to CLR types. Integer maps to int even though SQLite
+        /// integers are 64-bit, so larger values do not fit the reported type.
+        /// </summary>
+        public static Type AsType(this SQLite3.ColType typeEnum)
+        {
+            switch (typeEnum)
+            {
+                case SQLite3.ColType.Integer:
+                    return typeof(int);
+                case SQLite3.ColType.Float:
+                    return typeof(float);
+                case SQLite3.ColType.Text:
+                    return typeof(string);
+                case SQLite3.ColType.Blob:
+                    return typeof(byte[]);
+                case SQLite3.ColType.Null:
+                    return typeof(DBNull);
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(typeEnum), typeEnum, null);
+            }
+        }
+
+        public static string ToSqlFormatString(this Int32 value)
+        {
+            return value.ToString();
+        }
+
+        public static string ToSqlFormatString(this Guid value)
+        {
+            return $"'{value}'";
+        }
+        public static string ToSqlFormatString(this Guid? value)
+        {
+            return value.HasValue ? $"'{value}'" : "NULL";
+        }
+
+        public static string ToSqlFormatString(this bool value)
+        {
+            return value ? "1" : "0";
+        }
+        public static string ToSqlFormatString(this bool? value)
+        {
+            return value.HasValue ? value.Value ? "1" : "0" : "NULL";
+        }
+        public static string ToSqlFormatString(this double? value)
+        {
+            // ToString uses the current culture, so a comma decimal separator would produce SQL
+            // such as 1,5.
+            return value.HasValue ? value.Value.ToString() : "NULL";
+        }
+
+        public static string ToSqlFormatString(this float? value)
+        {
+            return value.HasValue ? value.Value.ToString() : "NULL";
+        }
+
+        public static string ToSqlFormatString(this string value)
+        {
+            // Single quotes are doubled, so O'Brien becomes 'O''Brien'. Null gives the NULL
+            // keyword, not an empty string.
+            return value == null ? "NULL" : $"'{value.Replace("'", "''")}'";
+        }
+
+        public static string ToSqlFormatString(this DateTime? value)
+        {
+            // The date text follows the current culture's format, not an ISO form.
+            return value.HasValue ? $"'{value}'" : "NULL";
+        }
+    }
+}

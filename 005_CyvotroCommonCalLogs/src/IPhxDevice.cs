@@ -1,0 +1,8 @@
+namespace Cyvotro.Common.CalLogs
+{
+    public interface IPhxDevice
+    {
+        int? PhxDeviceId { get; set; }
+        string PhxDeviceName { get; set; }
+    }
+}
