@@ -10,6 +10,8 @@ namespace Cyvotro.Common.CalLogs
         Cal,
         PreCal,
         Drift,
-        Diagnostic
+        Diagnostic,
+        CalibrationAttempt = Cal,
+        DriftTest = Drift
     }
 }

@@ -1,0 +1,23 @@
+using System;
+
+namespace Cyvotro.Common.Extensions.Object
+{
+    public static class ObjectExtensions
+    {
+        /// <summary>
+        /// Gives <see cref="DBNull.Value"/> for null, else the value itself.
+        /// </summary>
+        public static object AsDbNull(this object value)
+        {
+            return value ?? DBNull.Value;
+        }
+
+        /// <summary>
+        /// Gives what <c>default(T)</c> gives for the type: null for reference types.
+        /// </summary>
+        public static object GetDefaultValue(this Type type)
+        {
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
+        }
+    }
+}

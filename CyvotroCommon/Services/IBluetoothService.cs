@@ -1,0 +1,9 @@
+namespace Cyvotro.Common.Services
+{
+    /// <summary>
+    /// The platform's Bluetooth radio, used to reach analyzers.
+    /// </summary>
+    public interface IBluetoothService
+    {
+    }
+}
