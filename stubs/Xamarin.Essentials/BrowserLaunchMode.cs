@@ -1,0 +1,8 @@
+// Stands in for Xamarin.Essentials' BrowserLaunchMode.
+namespace Xamarin.Essentials
+{
+    public enum BrowserLaunchMode
+    {
+        SystemPreferred,
+    }
+}
