@@ -3,7 +3,6 @@
 namespace Freedom.Droid {
 	
 	
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.99")]
 	public partial class Resource {
 		
 		static Resource() {

@@ -1,0 +1,17 @@
+// Stands in for Android.App.Application (Mono.Android): the app's process-wide context.
+using Android.Content;
+
+namespace Android.App
+{
+    public class Application : Context
+    {
+        internal static readonly Application Instance = new Application();
+
+        internal Application()
+        {
+        }
+
+        /// <summary>The application context.</summary>
+        public static Context Context => Instance;
+    }
+}

@@ -1,0 +1,9 @@
+// Stands in for Android.Hardware.SensorType (Mono.Android).
+namespace Android.Hardware
+{
+    public enum SensorType
+    {
+        Accelerometer = 1,
+        MagneticField = 2
+    }
+}

@@ -1,0 +1,10 @@
+// Stands in for Android.Runtime.GeneratedEnumAttribute (Mono.Android): marks parameters bound from Java int constants.
+using System;
+
+namespace Android.Runtime
+{
+    [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
+    public sealed class GeneratedEnumAttribute : Attribute
+    {
+    }
+}
