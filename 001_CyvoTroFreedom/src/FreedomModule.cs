@@ -5,6 +5,7 @@ using CyvoTro.Freedom.Controllers.BeforeNavigateToTour;
 using CyvoTro.Freedom.Controllers.Interval;
 using CyvoTro.Freedom.Controllers.PostInspection;
 using CyvoTro.Freedom.Controllers.PreInspection;
+using CyvoTro.Freedom.Controllers.Moc;
 using CyvoTro.Freedom.Data;
 using CyvoTro.Freedom.Services;
 using CyvoTro.Freedom.Util;
@@ -68,6 +69,7 @@ namespace CyvoTro.Freedom
             // The services module is registered before the container is used directly further
             // down, so types it contributes exist before IFileManager is resolved.
             containerRegistry.RegisterModule<ServicesModule>();
+            containerRegistry.RegisterModule<DataModule>();
             // One aggregator for the whole app, so publishers and subscribers in different pages
             // and controllers share the same event channels.
             containerRegistry.Register<IEventAggregator, EventAggregator>(Reuse.Singleton);

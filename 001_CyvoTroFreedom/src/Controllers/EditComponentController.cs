@@ -359,7 +359,7 @@ namespace CyvoTro.Freedom.Controllers
 					CreatePropertySuggestion(component, propertyDef.Name, DateTime.UtcNow, parameter.NewValue, _freedomContext.CurrentTech.IsApprover, parameter.SelectedChangeReason.Id);
 				}
 
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 				return new EditComponentPropertyResult(true, parameter.CarryEdit);
 			}
 	
@@ -417,7 +417,7 @@ namespace CyvoTro.Freedom.Controllers
 					CreatePropertySuggestion(component, propertyDef.Name, DateTime.UtcNow, parameter.LocationDescription, _freedomContext.CurrentTech.IsApprover, parameter.SelectedChangeReason.Id);
 				}
 
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 				return new EditComponentPropertyResult(true, parameter.CarryEdit);
 			}
 			catch (Exception e)
@@ -462,7 +462,7 @@ namespace CyvoTro.Freedom.Controllers
 			component.Latitude = (decimal)location.Latitude;
 			component.Longitude = (decimal)location.Longitude;
 
-			await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+			await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 			return new EditComponentPropertyResult(true, false);
 		}
 
@@ -598,7 +598,7 @@ namespace CyvoTro.Freedom.Controllers
 					_freedomContext.LastChangeReasonId = parameter.SelectedChangeReason.Id;
 					CreatePropertySuggestion(component, propertyDef.Name, DateTime.UtcNow, parameter.NewValue.Id.ToString(), _freedomContext.CurrentTech.IsApprover, parameter.SelectedChangeReason.Id);
 				}
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 				return new EditComponentPropertyResult(true, parameter.CarryEdit);
 			}
 			catch (Exception e)
@@ -765,7 +765,7 @@ namespace CyvoTro.Freedom.Controllers
 					}
 				}
 
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 				return new EditComponentPropertyResult(true, parameters.CarryEdit);
 			}
 			catch (Exception e)
@@ -895,7 +895,7 @@ namespace CyvoTro.Freedom.Controllers
 
 				#endregion
 
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 				return new EditComponentPropertyResult(true, parameter.CarryEdit);
 			}
 			catch (Exception e)
@@ -1025,7 +1025,7 @@ namespace CyvoTro.Freedom.Controllers
 					CreatePropertySuggestion(component, propertyDef.Name, DateTime.UtcNow, parameters.NewValue.Code, _freedomContext.CurrentTech.IsApprover, parameters.SelectedChangeReason.Id);
 				}
 
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
 
 				return new EditComponentPropertyResult(true, parameters.CarryEdit);
 			}

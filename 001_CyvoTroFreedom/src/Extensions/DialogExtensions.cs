@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using CyvoTro.Freedom.Constants;
 using CyvoTro.Freedom.NavigationParameters;
 using CyvoTro.Freedom.Resources;
 using Cyvotro.Common.Services;

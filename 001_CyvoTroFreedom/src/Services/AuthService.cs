@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CyvoTro.Freedom.Commons;
 using CyvoTro.Freedom.Models;
 using CyvoTro.Freedom.Services.Interfaces;
 using Cyvotro.Common.Services;

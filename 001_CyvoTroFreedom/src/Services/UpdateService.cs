@@ -12,8 +12,9 @@ namespace CyvoTro.Freedom.Services
     class UpdateService
     {
         readonly IDialogService _dialogService;
-        public UpdateService()
+        public UpdateService(IDialogService dialogService = null)
         {
+            _dialogService = dialogService;
         }
 
         /// <summary>

@@ -21,7 +21,6 @@ using Cyvotro.Common.Services;
 using Cyvotro.Common.Util;
 using CyvoTro.Freedom.Data;
 using CyvoTro.Freedom.Extensions;
-using CyvoTro.Freedom.Helpers;
 using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.ViewModels.Core;
 using ProtoBuf;

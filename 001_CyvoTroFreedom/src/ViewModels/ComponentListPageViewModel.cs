@@ -9,7 +9,7 @@ using CyvoTro.Freedom.Data.DataAccessors;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;
-using CyvoTro.Freedom.Pages;
+using CyvoTro.Freedom.Views.Dialog;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Interfaces;
 using Prism.Commands;
@@ -215,7 +215,7 @@ namespace CyvoTro.Freedom.ViewModels
                 IsBusy = true;
                 RaisePropertyChanged(nameof(SelectedComponent));
 
-                var navParams = new NavigationParameters();
+                var navParams = new Prism.Navigation.NavigationParameters();
                 var package = new ComponentTourPackage
                 {
                     CurrentComponentId = value.Component.Id,
@@ -455,7 +455,7 @@ namespace CyvoTro.Freedom.ViewModels
 
                             await _databaseProvider.GetMobileDatabase().InspectionWhys.AddNewInspectionWhyAsync(component.ComponentId, newComponentTour.Id);
 
-                            var navParams = new NavigationParameters();
+                            var navParams = new Prism.Navigation.NavigationParameters();
 
                             // The new component and the tour holding new components are appended
                             // so the details page can page through the existing list plus the new

@@ -103,6 +103,12 @@ namespace CyvoTro.Freedom.ViewModels
             set => SetProperty(ref _subType, value);
         }
 
+        public string? SubSubType
+        {
+            get => _subSubType;
+            set => SetProperty(ref _subSubType, value);
+        }
+
         public string? ComponentSize
         {
             get => _componentSize;
@@ -184,6 +190,7 @@ namespace CyvoTro.Freedom.ViewModels
 
         private string? _type;
         private string? _subType;
+        private string? _subSubType;
         private string? _componentSize;
         private string? _referenceEquipmentNumber;
         private string? _locationDescription;

@@ -133,7 +133,7 @@ namespace CyvoTro.Freedom.ViewModels
         private async void ExecuteClearCarriedCommand()
         {
             var result = await _dialogService.ShowYesNoAsync("Confirm Clearing Carried Edits", "Are you sure you want to clear the carried edits?");
-            if (result != DialogButtons.Yes)
+            if (result != DialogResult.Yes)
                 return;
 
             CarriedEdits.Clear();
@@ -253,7 +253,7 @@ namespace CyvoTro.Freedom.ViewModels
 
             // Edits are applied in memory first and persisted in a single write. ReRenderRow then
             // swaps in a fresh row view model so the grid shows every changed column.
-            await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(row.Component);
+            await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)row.Component);
             ReRenderRow(row);
         }
 

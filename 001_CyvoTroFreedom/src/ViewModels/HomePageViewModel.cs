@@ -76,7 +76,7 @@ namespace CyvoTro.Freedom.ViewModels
             Version = await _versionService.GetVersionAsync();
             // A new UpdateService is created on every visit and is also used later for the
             // major/minor check.
-            _updateService = new UpdateService();
+            _updateService = new UpdateService(_dialogService);
             // The flag is static, so the alert shows at most once per app run across page
             // instances. It is only set once an update is found, so every visit checks again until
             // then.
@@ -126,7 +126,7 @@ namespace CyvoTro.Freedom.ViewModels
             }).DontWait();
             // Stored in a static field, so the value is shared by every instance and reflects the
             // latest visit.
-            HasMajorMinorUpdateAvailable = await _updateService.CheckForUpdate(majorMinorOnly: true);
+            HasMajorMinorUpdateAvailable = await _updateService.CheckForUpdate(onlyMajorMinor: true);
         }
 
         /// <summary>

@@ -203,14 +203,14 @@ namespace CyvoTro.Freedom.ViewModels
             // if there is no GPS signal, confirm that the user wants to continue anyway
             if (mostAccurate == null)
             {
-                if (await _dialogService.ShowYesNoAsync(AppResources.NoGPSSignal, AppResources.NoGPSSignal) != YesNoResult.Yes)
+                if (await _dialogService.ShowYesNoAsync(AppResources.NoGPSSignal, AppResources.NoGPSSignal) != DialogResult.Yes)
                 {
                     return false;
                 }
             }
             else if (mostAccurate.Accuracy * 3.2808399 > 50) // meters to feet
             {
-                if (await _dialogService.ShowYesNoAsync(AppResources.PoorLocationAccuracy, string.Format(AppResources.PoorLocationAccuracy, mostAccurate.Accuracy * 3.2808399)) != YesNoResult.Yes)
+                if (await _dialogService.ShowYesNoAsync(AppResources.PoorLocationAccuracy, string.Format(AppResources.PoorLocationAccuracy, mostAccurate.Accuracy * 3.2808399)) != DialogResult.Yes)
                 {
                     return false;
                 }

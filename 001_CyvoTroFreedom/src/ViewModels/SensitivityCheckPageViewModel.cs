@@ -13,6 +13,7 @@ using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.Util;
 using CyvoTro.Freedom.ViewModels.Core;
+using CyvoTro.Freedom.Views.Dialog;
 using Cyvotro.Common.Services;
 using Prism.Commands;
 using Prism.Navigation;

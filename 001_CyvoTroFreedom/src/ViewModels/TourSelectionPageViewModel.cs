@@ -218,7 +218,7 @@ namespace CyvoTro.Freedom.ViewModels
                 // Navigation is marshalled to the UI thread.
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    await Navigate("FixTagPage", new NavigationParameters{{"Tours",tours }});
+                    await Navigate("FixTagPage", new Prism.Navigation.NavigationParameters{{"Tours",tours }});
                 }); 
             }
         }
@@ -315,7 +315,7 @@ namespace CyvoTro.Freedom.ViewModels
 
                         // The selection is read again here, not taken from selectedTours, so a
                         // change made during the await above is what gets passed on.
-                        var parameters = new NavigationParameters { { "tours", GetSelectedTours() } };
+                        var parameters = new Prism.Navigation.NavigationParameters { { "tours", GetSelectedTours() } };
  
 
                         swn.Start();

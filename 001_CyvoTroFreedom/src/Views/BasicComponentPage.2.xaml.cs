@@ -5,7 +5,6 @@ using CyvoTro.Freedom.ViewModels;
 
 namespace CyvoTro.Freedom.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class BasicComponentPage : ContentPage
     {
         /// <summary>

@@ -372,7 +372,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
             else
             {
                 _currentStep = Step.PerformM21Conf;
-                dialog.SetForMessage(Resources.AppResources.UnableToPerformAnM21Confirmation, _positiveCommand, Resources.AppResources.Ok, text: Resources.AppResources.YoureNotConnectedToAnAnalyzer);
+                dialog.SetForMessage(Resources.AppResources.UnableToPerformAnM21Confirmation, _positiveCommand, Resources.AppResources.Ok, messageBottom: Resources.AppResources.YoureNotConnectedToAnAnalyzer);
             }
         }
 
@@ -481,7 +481,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                 Task.Run(() =>
                 {
                     _databaseProvider.GetMobileDatabase().MocAvoNotTaggeds.Insert(mocAvoNotTagged);
-                    dialog.SetForMessage(Resources.AppResources.AllDataHasBeenSaved, new DelegateCommand(dialog.Close), Resources.AppResources.Ok, text: Resources.AppResources.Thanks);
+                    dialog.SetForMessage(Resources.AppResources.AllDataHasBeenSaved, new DelegateCommand(dialog.Close), Resources.AppResources.Ok, messageBottom: Resources.AppResources.Thanks);
                     dialog.IsCancelButtonVisible = false;
                 });
             }, (name, signature) =>
@@ -492,7 +492,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                 Task.Run(() =>
                 {
                     _databaseProvider.GetMobileDatabase().MocAvoNotTaggeds.Insert(mocAvoNotTagged);
-                    dialog.SetForMessage(Resources.AppResources.AllDataHasBeenSaved, new DelegateCommand(dialog.Close), Resources.AppResources.Ok, text: Resources.AppResources.Thanks);
+                    dialog.SetForMessage(Resources.AppResources.AllDataHasBeenSaved, new DelegateCommand(dialog.Close), Resources.AppResources.Ok, messageBottom: Resources.AppResources.Thanks);
                     dialog.IsCancelButtonVisible = false;
                 });
             }, _dialogService, PrepareSummary(mocAvoNotTagged));

@@ -10,6 +10,7 @@ using CyvoTro.Freedom.Controllers.PostInspection;
 using CyvoTro.Freedom.Data;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Data.Models.Moc;
+using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services;
@@ -129,7 +130,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                         avo.ReportedTo = name;
                         avo.ReportedToSignature = signature;
                         await _databaseProvider.GetMobileDatabase().MocAvos.InsertOrUpdateAsync(avo);
-                        dialog.SetForMessage(AppResources.AllDataHasBeenSaved, new DelegateCommand(dialog.Close), AppResources.Ok, thankYou:AppResources.Thanks);
+                        dialog.SetForMessage(AppResources.AllDataHasBeenSaved, new DelegateCommand(dialog.Close), AppResources.Ok, messageBottom:AppResources.Thanks);
                     });
                 }, _dialogService,
                 await PrepareSummary(avo));

@@ -202,7 +202,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                 string.Format(
                     AppResources.PleaseDescribeWhereThisTagIsInReference,
                     referenceTag),
-                positiveCommand,  AppResources.Ok, negativeCommand, AppResources.SkipReferenceDescription, enablePositiveWhileTextEntryEmpty: false);
+                positiveCommand,  AppResources.Ok, negativeCommand, AppResources.SkipReferenceDescription, positiveEnabled: false);
         }
 
         public static void NewCompLocationDescription(UpdatableDialogPackage dialog, DelegateCommand positiveCommand)

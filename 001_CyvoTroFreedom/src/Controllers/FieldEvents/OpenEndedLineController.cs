@@ -6,7 +6,6 @@ using Cyvotro.Common.Services;
 using CyvoTro.Freedom.Data;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Data.Models.Moc;
-using CyvoTro.Freedom.DialogContents;
 using CyvoTro.Freedom.Events;
 using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;

@@ -87,7 +87,7 @@ namespace CyvoTro.Freedom.Controllers.PostInspection
         /// attempt dialog is cancelled; only a completed dialog lets processing continue, with its
         /// retest choice.
         /// </summary>
-        public async Task<(bool StopProcessing, bool PerformRetest)> PerformAttempt(Data.Models.IComponent component, ComponentInspection m21Inspection, AVOInspection avoInspection)
+        public async Task<(bool Fail, bool Retest)> PerformAttempt(Data.Models.IComponent component, ComponentInspection m21Inspection = null, AVOInspection avoInspection = null)
         {
             var result = await _dialogService.ShowYesNoAsync(AppResources.AttemptRepair,AppResources.WouldYouLikeToAttemptRepair);
             if (result == DialogResult.Yes)

@@ -12,7 +12,7 @@ namespace CyvoTro.Freedom.Controllers.PostInspection
         /// Runs every controller in ascending Priority order, passing along one shared state.
         /// Returns (true, false) only when no controllers are supplied.
         /// </summary>
-        public static async Task<(bool StopProcessing, bool PerformRetest)> StartPostInspectionFlow(ILoggingService loggingService, IEnumerable<IPostInspectionController> controllers, ComponentInspection m21Inspection, AVOInspection avoInspection, IComponent component)
+        public static async Task<(bool Fail, bool Retest)> StartPostInspectionFlow(ILoggingService loggingService, IEnumerable<IPostInspectionController> controllers, ComponentInspection m21Inspection, AVOInspection avoInspection, IComponent component)
         {
             if (controllers == null)
             {

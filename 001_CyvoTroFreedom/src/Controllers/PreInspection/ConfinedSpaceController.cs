@@ -4,7 +4,6 @@ using Cyvotro.Common.Services;
 using CyvoTro.Freedom.Data;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.NavigationParameters;
-using CyvoTro.Freedom.ViewModels.Dialogs;
 using Prism.Services.Dialogs;
 
 namespace CyvoTro.Freedom.Controllers.PreInspection

@@ -12,7 +12,7 @@ namespace CyvoTro.Freedom.Controllers.PreInspection
     /// </summary>
     public static class PreInspectionHelper
     {
-        public static async Task<bool> StartPreInspectionFlow(ILoggingService loggingService, IEnumerable<IPreInspectionController> controllers, IComponent component, ComponentInspection m21Inspection, AVOInspection avoInspection)
+        public static async Task<bool> StartPreInspectionFlow(ILoggingService loggingService, IEnumerable<IPreInspectionController> controllers, IComponent component, ComponentInspection m21Inspection, AVOInspection avoInspection = null)
         {
             // A null or empty controller list allows the inspection; Any is evaluated before the
             // ordering, so the sequence is enumerated more than once.

@@ -1,6 +1,5 @@
 using Cyvotro.Common.Services;
 using CyvoTro.Freedom.Data;
-using CyvoTro.Freedom.Constants;
 using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Interfaces;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Cyvotro.Common.Devices.Services;
 using Cyvotro.Common.Services;
-using CyvoTro.Freedom.Constants;
+using MenuItem = CyvoTro.Freedom.Models.MenuItem;
 using CyvoTro.Freedom.Controllers;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Events;

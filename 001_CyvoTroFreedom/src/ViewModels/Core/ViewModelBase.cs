@@ -68,7 +68,7 @@ namespace CyvoTro.Freedom.ViewModels.Core
             Log.Debug($"Destroyed ViewModel '{TypeName}'");
         }
 
-        public virtual async Task NavigateBack(NavigationParameters parameters = null)
+        public virtual async Task NavigateBack(Prism.Navigation.NavigationParameters parameters = null)
         {
             if (MainThread.IsMainThread)
             {
@@ -105,7 +105,7 @@ namespace CyvoTro.Freedom.ViewModels.Core
             }
         }
 
-        public async Task Navigate(string path, NavigationParameters parameters = null)
+        public async Task Navigate(string path, Prism.Navigation.NavigationParameters parameters = null)
         {
             // The suffix is optional: "Home" becomes "HomePage", and "HomePage" stays as it is. A
             // null path throws here, outside the try, so it is not logged.

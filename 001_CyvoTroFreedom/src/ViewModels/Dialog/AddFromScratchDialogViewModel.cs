@@ -7,6 +7,7 @@ using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Interfaces;
+using CyvoTro.Freedom.Views.Dialog;
 using Cyvotro.Common.Extensions.Task;
 using Prism.Commands;
 using Prism.Mvvm;
@@ -463,7 +464,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
 
 				var changeWhys = await _databaseProvider.GetMobileDatabase().Lookups.GetAllAsync<ILookupItem>(KnownPicklist.ChangeWhy);
 
-				var results = await _dialogService.ShowDialogAsync(nameof(Dialog.LocationDescriptionEditorDialog), new EditLocationDescriptionPropertyPackage {
+				var results = await _dialogService.ShowDialogAsync(nameof(LocationDescriptionEditorDialog), new EditLocationDescriptionPropertyPackage {
 					CanCarryEdit = false
 					, LocationDescription = viewModel.Value?.ToString()
 					, ChangeReasons = changeWhys

@@ -11,10 +11,8 @@ using Cyvotro.Common.Services;
 using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.Models;
 using CyvoTro.Freedom.NavigationParameters;
-using CyvoTro.Freedom.Repositories;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Interfaces;
-using CyvoTro.Freedom.ViewModels.Dialog.Interfaces;
 using Prism.Commands;
 using Prism.Services.Dialogs;
 

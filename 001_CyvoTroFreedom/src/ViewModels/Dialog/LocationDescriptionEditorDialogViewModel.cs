@@ -635,6 +635,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
         public bool RenSeToggled => IsRenRelational(Relation.SE, Relation.SESD);
         public bool RenAboveToggled => IsRenRelational(Relation.Above);
         public bool RenBelowToggled => IsRenRelational(Relation.Below);
+        public bool RenSideToggled => IsRenRelational(Relation.NWSD, Relation.NSD, Relation.NESD, Relation.WSD, Relation.ESD, Relation.SWSD, Relation.SSD, Relation.SESD);
 
         /// <summary>
         /// Labels follow the side mode, not the stored relation, so they show what pressing a
@@ -950,6 +951,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
         public bool SubRenSeToggled => IsSubRenRelational(Relation.SE, Relation.SESD);
         public bool SubRenAboveToggled => IsSubRenRelational(Relation.Above);
         public bool SubRenBelowToggled => IsSubRenRelational(Relation.Below);
+        public bool SubRenSideToggled => IsSubRenRelational(Relation.NWSD, Relation.NSD, Relation.NESD, Relation.WSD, Relation.ESD, Relation.SWSD, Relation.SSD, Relation.SESD);
 
         public string SubRenNwLabel => SubRenSideToggled ? "NWSD" : "NW";
         public string SubRenNLabel => SubRenSideToggled ? "NSD" : "N";

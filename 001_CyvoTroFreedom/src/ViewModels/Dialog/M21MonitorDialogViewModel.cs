@@ -12,8 +12,6 @@ using Xamarin.Forms;
 using Cyvotro.Common.Devices;
 using Cyvotro.Common.Services;
 using Cyvotro.Common.Util;
-using Freedom.Data.Extensions;
-using CyvoTro.Freedom.Data.Models.Helpers;
 using Prism.Commands;
 using Prism.Services.Dialogs;
 using CyvoTro.Freedom.Extensions;

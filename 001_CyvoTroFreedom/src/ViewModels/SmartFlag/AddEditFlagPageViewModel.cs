@@ -12,7 +12,6 @@ using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Interfaces;
-using CyvoTro.Freedom.Services.Threading;
 using CyvoTro.Freedom.ViewModels.Core;
 using Cyvotro.Common.Extensions;
 using Cyvotro.Common.Services;

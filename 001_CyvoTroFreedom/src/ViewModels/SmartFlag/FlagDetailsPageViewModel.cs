@@ -116,7 +116,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
             _freedomContext = freedomContext;
 
             EditCommand = new DelegateCommand(async () => {
-                NavigationParameters p = new NavigationParameters();
+                Prism.Navigation.NavigationParameters p = new Prism.Navigation.NavigationParameters();
                 p.Add("Flag", _flag);
                 await Navigate("AddEditFlagPage", p);
             });
@@ -192,7 +192,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
 
         private void NavToCreateTags()
         {
-            NavigationParameters p = new NavigationParameters();
+            Prism.Navigation.NavigationParameters p = new Prism.Navigation.NavigationParameters();
             p.Add("Flag", _flag);
             Navigate("DocumentTagsPage", p).DontWait();
         }
@@ -227,7 +227,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                         seq.TagSequence.TaggerId = _freedomContext.CurrentTech.Id;
                         seq.TechName = _freedomContext.CurrentTech.Name;
                         await _databaseProvider.GetMobileDatabase().Flags.InsertOrUpdateAsync(seq.TagSequence);
-                        var p = new NavigationParameters();
+                        var p = new Prism.Navigation.NavigationParameters();
                         p.Add("FlagId", _flag.Id);
                         // Runs the page load again with this flag's id, so the list and statuses
                         // reflect what was just saved.
@@ -259,7 +259,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                             // not removed.
                             seq.TagSequence.IsDeleted = true;
                             _databaseProvider.GetMobileDatabase().Flags.InsertOrUpdate(seq.TagSequence);
-                            var p = new NavigationParameters();
+                            var p = new Prism.Navigation.NavigationParameters();
                             p.Add("FlagId", _flag.Id);
                             OnNavigatedTo(p);
                         }
@@ -298,7 +298,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                             TaggerId = _freedomContext.CurrentTech.Id
                         };
                         await _databaseProvider.GetMobileDatabase().Flags.InsertOrUpdateAsync(ts);
-                        var p = new NavigationParameters();
+                        var p = new Prism.Navigation.NavigationParameters();
                         p.Add("FlagId", _flag.Id);
                         OnNavigatedTo(p);
                     }

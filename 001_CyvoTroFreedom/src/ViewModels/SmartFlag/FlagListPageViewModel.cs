@@ -50,7 +50,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                 {
                     // Selecting a row navigates to its details, then resets the selection so
                     // tapping the same row again fires the setter once more.
-                    var navParams = new NavigationParameters {{"FlagId", _selectedFlag.Flag.Id}};
+                    var navParams = new Prism.Navigation.NavigationParameters {{"FlagId", _selectedFlag.Flag.Id}};
                     Navigate("FlagDetailsPage", navParams).DontWait();
                     // The recursive call passes null, so it skips navigation and only raises the
                     // change; the outer call then raises it again.
@@ -112,7 +112,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
             // not yet loaded list navigates with no parameters.
             if (Flags != null && Flags.Any())
             {
-                var navParams = new NavigationParameters {{"LastFlag", Flags.OrderBy(f => f.Flag.DateCreated).Last().Flag}};
+                var navParams = new Prism.Navigation.NavigationParameters {{"LastFlag", Flags.OrderBy(f => f.Flag.DateCreated).Last().Flag}};
                 await Navigate("AddEditFlagPage", navParams);
             }
             else

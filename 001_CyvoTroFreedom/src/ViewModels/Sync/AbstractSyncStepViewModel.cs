@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Prism.Mvvm;
-using CyvoTro.Freedom.Enums;
 using CyvoTro.Freedom.Resources;
 
 #endregion

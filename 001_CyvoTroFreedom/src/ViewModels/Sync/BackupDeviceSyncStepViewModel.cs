@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.Resources;
-using CyvoTro.Freedom.Enums;
 using Prism.Commands;
 
 #endregion

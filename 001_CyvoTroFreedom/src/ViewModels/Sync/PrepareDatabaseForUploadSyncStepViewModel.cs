@@ -7,7 +7,6 @@ using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.Resources;
 using Prism.Commands;
 using CyvoTro.Freedom.Data;
-using CyvoTro.Freedom.Enums;
 using Cyvotro.Common.Services;
 
 #endregion

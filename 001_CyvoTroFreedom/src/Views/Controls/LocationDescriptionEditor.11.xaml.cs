@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace CyvoTro.Freedom.Views.Controls
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LocationDescriptionEditor : ContentView
     {
         private sealed partial class UniquifierTemplate

@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace CyvoTro.Freedom.Views.Controls
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class LocationDescriptionEditor : ContentView
 	{
 		private DataTemplate CreateItemTemplate()

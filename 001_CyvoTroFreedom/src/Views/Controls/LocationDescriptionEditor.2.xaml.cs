@@ -14,17 +14,9 @@ using CyvoTro.Freedom.Models;
 
 namespace CyvoTro.Freedom.Views.Controls
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LocationDescriptionEditor : ContentView
 	{
         private StackLayout RootView;
-
-        public LocationDescriptionEditor()
-        {
-            ViewModelLocator.SetAutowireViewModel(this, true);
-
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Builds the view in code. The editor and the Save parameter both bind
@@ -93,16 +85,16 @@ namespace CyvoTro.Freedom.Views.Controls
 
             var descriptionTemplates = new List<ControlTemplate>
             {
-                new ControlTemplate(new bs { root = this }.LoadDataTemplate),
-                new ControlTemplate(new bt { root = this }.LoadDataTemplate),
-                new ControlTemplate(new bu { root = this }.LoadDataTemplate),
-                new ControlTemplate(new bv { root = this }.LoadDataTemplate),
-                new ControlTemplate(new bw { root = this }.LoadDataTemplate),
-                new ControlTemplate(new bx { root = this }.LoadDataTemplate),
-                new ControlTemplate(new bz { root = this }.LoadDataTemplate)
+                new ControlTemplate(CreateLevelView),
+                new ControlTemplate(CreateFeetFromBootsTemplate),
+                new ControlTemplate(CreateRenRelationalView),
+                new ControlTemplate(LoadRenTemplate),
+                new ControlTemplate(typeof(SubRenRelationalView)),
+                new ControlTemplate(new bx().LoadDataTemplate),
+                new ControlTemplate(new UniquifierTemplate().LoadDataTemplate)
             };
             descriptionList.ItemsSource = descriptionTemplates;
-            descriptionList.ItemTemplate = new DataTemplate(new ca { root = this }.LoadDataTemplate);
+            descriptionList.ItemTemplate = CreateItemTemplate();
             descriptionList.LayoutDefinition = new OnIdiom<ListViewLayoutBase>
             {
                 Phone = new ListViewLinearLayout { VerticalItemSpacing = 1d },
@@ -144,19 +136,6 @@ namespace CyvoTro.Freedom.Views.Controls
             RootView.Children.Add(buttonGrid);
 
             Content = RootView;
-        }
-
-        void Entry_OnFocused(object sender, FocusEventArgs e)
-        {
-            var entry = (sender as Xamarin.Forms.Editor);
-            // Clears only when the editor does not report focus at the time this event is raised.
-            if (!entry.IsFocused)
-            {
-                entry.Text = string.Empty;
-
-                // Also clears the property so it matches the emptied editor.
-                LocationDescriptionString = string.Empty;
-            }
         }
     }
 }

@@ -12,18 +12,6 @@ namespace CyvoTro.Freedom.Views.Controls
 {
     public partial class LocationDescriptionEditor : ContentView
     {
-        /// <summary>
-        /// Every list and command property is one-way from the context into the control; only
-        /// LocationDescriptionString is two-way, so edits flow back to the bound source.
-        /// </summary>
-        public static readonly BindableProperty RensSourceProperty = BindableProperty.Create("RensSource", typeof(IEnumerable<object>), typeof(LocationDescriptionEditor), null, BindingMode.OneWay, propertyChanged: RenSourceChanged);
-        public static readonly BindableProperty SubRensSourceProperty = BindableProperty.Create("SubRensSource", typeof(IEnumerable<object>), typeof(LocationDescriptionEditor), null, BindingMode.OneWay, propertyChanged: SubRenSourceChanged);
-        public static readonly BindableProperty NewRenCommandProperty = BindableProperty.Create("NewRenCommand", typeof(ICommand), typeof(LocationDescriptionEditor), null, BindingMode.OneWay, propertyChanged: NewRenCommandChanged);
-        public static readonly BindableProperty NewSubRenCommandProperty = BindableProperty.Create("NewSubRenCommand", typeof(ICommand), typeof(LocationDescriptionEditor), null, BindingMode.OneWay, propertyChanged: NewSubRenCommandChanged);
-        public static readonly BindableProperty DoneCommandProperty = BindableProperty.Create("DoneCommand", typeof(ICommand), typeof(LocationDescriptionEditor), null, BindingMode.OneWay, propertyChanged: DoneCommandChanged);
-        public static readonly BindableProperty CancelCommandProperty = BindableProperty.Create("CancelCommand", typeof(ICommand), typeof(LocationDescriptionEditor), null, BindingMode.OneWay, propertyChanged: CancelCommandChanged);
-        public static readonly BindableProperty LocationDescriptionStringProperty = BindableProperty.Create("LocationDescriptionString", typeof(string), typeof(LocationDescriptionEditor), null, BindingMode.TwoWay, propertyChanged: LocationDescriptionStringChanged);
-
         private static View CreateLevelView()
         {
             var levelGrid = new Grid();

@@ -5,14 +5,8 @@ using Xamarin.Forms.Xaml;
 
 namespace CyvoTro.Freedom.Views.Controls
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LocationDescriptionEditor : ContentView
     {
-        public LocationDescriptionEditor()
-        {
-            InitializeComponent();
-        }
-
         internal static View CreateFeetFromBootsTemplate()
         {
             var grid = new Grid

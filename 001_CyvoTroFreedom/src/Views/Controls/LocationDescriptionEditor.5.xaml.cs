@@ -4,14 +4,8 @@ using Xamarin.Forms.Xaml;
 
 namespace CyvoTro.Freedom.Views.Controls
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LocationDescriptionEditor : ContentView
     {
-        public LocationDescriptionEditor()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the REN Relational panel in code. Row 0 holds the title, row 1 the feet stepper
         /// and row 2 the direction grid.

@@ -1,4 +1,3 @@
-using Freedom.Services;
 using CyvoTro.Freedom.Models;
 using CyvoTro.Freedom.ViewModels.Core;
 using CyvoTro.Freedom.Views.Converters;

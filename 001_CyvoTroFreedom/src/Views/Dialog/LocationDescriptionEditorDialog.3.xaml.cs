@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace CyvoTro.Freedom.Views.Dialog
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     /// <summary>
     /// Creates and controls the form that handles creating new rens
     /// </summary>

@@ -9,14 +9,8 @@ using CyvoTro.Freedom.ViewModels.Dialog;
 
 namespace CyvoTro.Freedom.Views.Dialog
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class LocationDescriptionEditorDialog : Frame
 	{
-		public LocationDescriptionEditorDialog ()
-		{
-			InitializeComponent ();
-		}
-
 		/// <summary>
 		/// Builds the whole editor in code and binds every control by path against the inherited
 		/// BindingContext, so each nameof must match a view model property; nameof catches renames
@@ -25,27 +19,27 @@ namespace CyvoTro.Freedom.Views.Dialog
 		private View CreateSubRenLayout ()
 		{
 			var relationalRow = new StackLayout { Orientation = StackOrientation.Horizontal };
-			relationalRow.Children.Add (CreateToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenWLabel), null,
+			relationalRow.Children.Add (CreateBoundToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenWLabel), null,
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "W",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenWToggled)));
-			relationalRow.Children.Add (CreateToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenELabel), null,
+			relationalRow.Children.Add (CreateBoundToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenELabel), null,
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "E",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenEToggled)));
-			relationalRow.Children.Add (CreateToggleButton (null, "Below",
+			relationalRow.Children.Add (CreateBoundToggleButton (null, "Below",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "Below",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenBelowToggled)));
 
 			var lowerRelationalRow = new StackLayout { Orientation = StackOrientation.Horizontal };
-			lowerRelationalRow.Children.Add (CreateToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenSwLabel), null,
+			lowerRelationalRow.Children.Add (CreateBoundToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenSwLabel), null,
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "SW",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenSwToggled)));
-			lowerRelationalRow.Children.Add (CreateToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenSLabel), null,
+			lowerRelationalRow.Children.Add (CreateBoundToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenSLabel), null,
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "S",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenSToggled)));
-			lowerRelationalRow.Children.Add (CreateToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenSeLabel), null,
+			lowerRelationalRow.Children.Add (CreateBoundToggleButton (nameof (LocationDescriptionEditorDialogViewModel.SubRenSeLabel), null,
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "SE",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenSeToggled)));
-			lowerRelationalRow.Children.Add (CreateToggleButton (null, "Side",
+			lowerRelationalRow.Children.Add (CreateBoundToggleButton (null, "Side",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenRelationalCommand), "Side",
 				nameof (LocationDescriptionEditorDialogViewModel.SubRenSideToggled)));
 
@@ -84,14 +78,14 @@ namespace CyvoTro.Freedom.Views.Dialog
 
 			var uniquifierRow = new StackLayout { Orientation = StackOrientation.Horizontal };
 			uniquifierRow.Children.Add (decrementButton);
-			uniquifierRow.Children.Add (CreateToggleButton (nameof (LocationDescriptionEditorDialogViewModel.UniquifierFromButtonText), null,
+			uniquifierRow.Children.Add (CreateBoundToggleButton (nameof (LocationDescriptionEditorDialogViewModel.UniquifierFromButtonText), null,
 				nameof (LocationDescriptionEditorDialogViewModel.UniquifierCommand), "From",
 				nameof (LocationDescriptionEditorDialogViewModel.UniquifierFromToggled)));
 			uniquifierRow.Children.Add (incrementButton);
-			uniquifierRow.Children.Add (CreateToggleButton (null, "L",
+			uniquifierRow.Children.Add (CreateBoundToggleButton (null, "L",
 				nameof (LocationDescriptionEditorDialogViewModel.UniquifierCommand), "L",
 				nameof (LocationDescriptionEditorDialogViewModel.UniquifierLToggled)));
-			uniquifierRow.Children.Add (CreateToggleButton (null, "N",
+			uniquifierRow.Children.Add (CreateBoundToggleButton (null, "N",
 				nameof (LocationDescriptionEditorDialogViewModel.UniquifierCommand), "N",
 				nameof (LocationDescriptionEditorDialogViewModel.UniquifierNToggled)));
 
@@ -110,7 +104,7 @@ namespace CyvoTro.Freedom.Views.Dialog
 		/// Creates a button whose label is bound or fixed, which runs commandPath with
 		/// commandParameter and turns to the accent color while toggledPath is true.
 		/// </summary>
-		private static Button CreateToggleButton (string textPath, string text, string commandPath, string commandParameter, string toggledPath)
+		private static Button CreateBoundToggleButton (string textPath, string text, string commandPath, string commandParameter, string toggledPath)
 		{
 			var button = new Button { CommandParameter = commandParameter };
 			// A bound label wins over the fixed text; pass null for textPath to use a fixed

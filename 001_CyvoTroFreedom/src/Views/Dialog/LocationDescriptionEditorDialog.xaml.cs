@@ -1,5 +1,4 @@
 using CyvoTro.Freedom.ViewModels.Dialog;
-using CyvoTro.Freedom.Views.Odata;
 using Prism.Ioc;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -12,6 +11,11 @@ namespace CyvoTro.Freedom.Views.Dialog
         public LocationDescriptionEditorDialog()
         {
             InitializeComponent();
+            // The sections built in code (the other parts of this class) go below the XAML's controls.
+            var root = (StackLayout)Content;
+            root.Children.Add(CreateLocationDescriptionSection());
+            root.Children.Add(CreateRenEditorLayout());
+            root.Children.Add(CreateSubRenLayout());
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ using Xamarin.Forms.Xaml;
 using Telerik.XamarinForms.DataGrid;
 using CyvoTro.Freedom.ViewModels;
 using CyvoTro.Freedom.ViewModels.SmartFlag;
-using CyvoTro.Freedom.Util.ExpandoTable;
+using CyvoTro.Freedom.Util;
 using Prism.Commands;
 using CyvoTro.Freedom.Resources;
 
