@@ -3,7 +3,6 @@ using DryIoc.Modules;
 using CyvoTro.Freedom.Data.Repositories;
 using CyvoTro.Freedom.Data.Repositories.Moc;
 using CyvoTro.Freedom.Data.Repositories.Safety;
-using Cyvotro.Freedom.Data.Repositories;
 
 namespace CyvoTro.Freedom.Data
 {
@@ -17,6 +16,7 @@ namespace CyvoTro.Freedom.Data
             // Every repository below is registered as a singleton, so one instance is shared by
             // all consumers for the life of the container.
             container.Register<ComponentFactory>(Reuse.Singleton);
+            container.Register<DatabaseSettings>(Reuse.Singleton);
             container.Register<CommonInspectionElementsRepository>(Reuse.Singleton);
             container.Register<SampleMonitoringTimesRepository>(Reuse.Singleton);
             container.Register<TrackingDataRepository>(Reuse.Singleton);

@@ -1,6 +1,6 @@
 // Stands in for DryIoc's Container: registrations by service type, singleton/transient reuse,
-// constructor injection (the longest constructor it can satisfy), IEnumerable<T> of every
-// registration in order, and unregistered concrete classes built as transients.
+// constructor injection (the longest constructor it can satisfy), IEnumerable<T> (and List<T>) of every
+// registration in order, Func<T> that resolves T when called, and unregistered concrete classes built as transients.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,6 +76,10 @@ namespace DryIoc
             {
                 return Create(serviceType, args);
             }
+            if (IsFunc(serviceType, out var resultType))
+            {
+                return GetType().GetMethod(nameof(ResolveLater), BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(resultType).Invoke(this, null);
+            }
             throw new ContainerException($"Unable to resolve {serviceType}: it is not registered.");
         }
 
@@ -124,6 +128,17 @@ namespace DryIoc
             return itemType != null;
         }
 
+        private static bool IsFunc(Type type, out Type resultType)
+        {
+            resultType = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Func<>) ? type.GetGenericArguments()[0] : null;
+            return resultType != null;
+        }
+
+        private Func<T> ResolveLater<T>()
+        {
+            return () => (T)Resolve(typeof(T));
+        }
+
         private static bool IsConcrete(Type type)
         {
             return type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && type != typeof(string)
@@ -140,7 +155,8 @@ namespace DryIoc
 
         private bool CanResolve(Type type)
         {
-            if (IsRegistered(type) || IsEnumerable(type, out _))
+            if (IsRegistered(type) || IsEnumerable(type, out _) || IsFunc(type, out _)
+                || type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 return true;
             }

@@ -12,5 +12,9 @@ namespace DryIoc
 
         /// <summary>Registers an existing instance under <paramref name="serviceType"/>.</summary>
         void RegisterInstance(Type serviceType, object instance);
+
+        /// <summary>Registers an existing instance under its static type; reachable without the DryIoc
+        /// namespace's extensions (002's AndroidInitializer imports only DryIoc.Modules).</summary>
+        void RegisterInstance<TService>(TService instance) => RegisterInstance(typeof(TService), instance);
     }
 }

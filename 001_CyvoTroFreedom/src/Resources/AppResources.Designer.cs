@@ -757,5 +757,21 @@ namespace CyvoTro.Freedom.Resources
         public static string YourAnalyzerMustbeIgnitedToPerformM21 => Get();
         public static string YoureNotConnectedToAnAnalyzer => Get();
         public static string YouWillNowRequiredToPerformAnM21InspectionWithAnInspection => Get();
+        public static string North => Get();
+        public static string NorthNortheast => Get();
+        public static string Northeast => Get();
+        public static string EastNortheast => Get();
+        public static string East => Get();
+        public static string EastSoutheast => Get();
+        public static string Southeast => Get();
+        public static string SouthSoutheast => Get();
+        public static string South => Get();
+        public static string SouthSouthwest => Get();
+        public static string Southwest => Get();
+        public static string WestSouthwest => Get();
+        public static string West => Get();
+        public static string WestNorthwest => Get();
+        public static string Northwest => Get();
+        public static string NorthNorthwest => Get();
     }
 }

@@ -13,7 +13,6 @@ using Cyvotro.Common;
 using Cyvotro.Common.CalLogs;
 using Cyvotro.Common.Devices;
 using Cyvotro.Common.Devices.Services;
-using Cyvotro.Common.Exceptions;
 using Cyvotro.Common.Extensions;
 using Cyvotro.Common.Extensions.Enumerable;
 using Cyvotro.Common.Extensions.Task;
@@ -26,6 +25,8 @@ using CyvoTro.Freedom.ViewModels.Core;
 using ProtoBuf;
 using Xamarin.Forms;
 using AppResources = CyvoTro.Freedom.Resources.AppResources;
+using ILoggingService = Cyvotro.Common.Services.ILoggingService;
+using Activity = Cyvotro.Common.CalLogs.Activity;
 
 namespace CyvoTro.Freedom.ViewModels
 {
@@ -494,7 +495,7 @@ namespace CyvoTro.Freedom.ViewModels
                 // This warning does not stop the step; span calibration continues either way.
                 if (!IsConnectedAnalyzerCalibrated)
                 {
-                    _dialogService.ShowOk(AppResources.AnalyzerNotHaveCalibration);
+                    _dialogService.ShowOk(AppResources.UncalibratedAnalyzer, string.Format(AppResources.AnalyzerNotHaveCalibration, phx42.SerialNumber));
                 }
 
                 // Deletes entries in the range 1 to float.MaxValue. The 0 entry managed by
@@ -534,7 +535,7 @@ namespace CyvoTro.Freedom.ViewModels
                 // As with spans, the step goes ahead after the warning.
                 if (!IsConnectedAnalyzerCalibrated)
                 {
-                    _dialogService.ShowOk(AppResources.AnalyzerNotHaveCalibration);
+                    _dialogService.ShowOk(AppResources.UncalibratedAnalyzer, string.Format(AppResources.AnalyzerNotHaveCalibration, phx42.SerialNumber));
                 }
 
                 // Only the 0 to 0 entry is removed, and TargetPPM is forced to 0. A following

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using CG.Commons.Extensions;
 using Cyvotro.Common;
 using Cyvotro.Common.Devices.Services;
 using Cyvotro.Common.Extensions.DateTime;

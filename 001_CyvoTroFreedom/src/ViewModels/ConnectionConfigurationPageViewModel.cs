@@ -8,7 +8,6 @@ using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.Models;
 using CyvoTro.Freedom.Resources;
-using CyvoTro.Freedom.Services.Implementation;
 using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.ViewModels.Core;
 using Cyvotro.Common.Services;
@@ -213,7 +212,7 @@ namespace CyvoTro.Freedom.ViewModels
             // The name is unique among connections (the table replaces a row of the same name).
             if (_connectionManager.GetConnectionSettings().Any(c => c.Id != connection.Id && string.Equals(c.Name, connection.Name, StringComparison.OrdinalIgnoreCase)))
             {
-                Message = string.Format(AppResources.NameIsARequiredField, AppResources.ConnectionName);
+                Message = AppResources.Error + ": " + AppResources.ConnectionName;
                 return;
             }
 

@@ -215,7 +215,7 @@ namespace CyvoTro.Freedom.ViewModels
                     var result = await _dialogService.ShowYesNoAsync(AppResources.PoorLocationAccuracy, string.Format(AppResources.LocationAccuracyIsNotRecommended, feet));
                     // A "yes" means the user chose not to save; only an explicit false lets the
                     // poor fix through, so a null result also cancels.
-                    if (result != false)
+                    if (result != DialogResult.No)
                         return;
                 }
 

@@ -1,5 +1,6 @@
 using CyvoTro.Freedom.ViewModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace CyvoTro.Freedom.Views
 {

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CyvoTro.Freedom.Resources;
+using AppResourcesAccess = CyvoTro.Freedom.Resources.AppResources;
 
 namespace Freedom.Droid.Services
 {

@@ -3,6 +3,7 @@ using CyvoTro.Freedom.Data.Core;
 using CyvoTro.Freedom.Data.Extensions;
 using CyvoTro.Freedom.Data.Models;
 using Cyvotro.Common.Extensions.Object;
+using Cyvotro.Common.Extensions.Data;
 
 namespace CyvoTro.Freedom.Data.DataAccessors
 {

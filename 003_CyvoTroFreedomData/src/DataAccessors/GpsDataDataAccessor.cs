@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
+using Cyvotro.Common.Extensions.Data;
 
 namespace CyvoTro.Freedom.Data.DataAccessors
 {

@@ -1,3 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using CyvoTro.Freedom.Data.Core;
+using CyvoTro.Freedom.Data.Models;
+using Microsoft.Data.Sqlite;
+using Cyvotro.Common.Extensions.Data;
+
 namespace CyvoTro.Freedom.Data.DataAccessors;
 
 public class InspectionWhyDataAccessor : ICreateTables

@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using CyvoTro.Freedom.Data.Core;
+using CyvoTro.Freedom.Data.Models;
+using Microsoft.Data.Sqlite;
 using System.Data.Common;
 
 using Cyvotro.Common.Extensions.Data;

@@ -9,5 +9,9 @@ namespace CyvoTro.Freedom.Data.DataAccessors
         Contains,
         StartsWith,
         EndsWith,
+        // Other names the app uses for an exact match.
+        Equals = Exact,
+        EqualTo = Exact,
+        FullString = Exact,
     }
 }

@@ -5,6 +5,7 @@ using CyvoTro.Freedom.Data.Core;
 using CyvoTro.Freedom.Data.Extensions;
 using CyvoTro.Freedom.Data.Models;
 using Microsoft.Data.Sqlite;
+using Cyvotro.Common.Extensions.Data;
 
 namespace CyvoTro.Freedom.Data.DataAccessors
 {

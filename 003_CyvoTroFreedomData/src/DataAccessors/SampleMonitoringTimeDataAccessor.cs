@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CyvoTro.Freedom.Data.Extensions;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Data.Repositories;
+using Cyvotro.Common.Extensions.Data;
 
 namespace CyvoTro.Freedom.Data.DataAccessors
 {

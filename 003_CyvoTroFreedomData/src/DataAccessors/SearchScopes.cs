@@ -12,5 +12,13 @@ namespace CyvoTro.Freedom.Data.DataAccessors
         Properties = 1,
         AllSuggestions = 2,
         LastSuggestion = 4,
+        // Names the app searches by: component property values, All adds every suggestion.
+        Component = Properties,
+        Components = Properties,
+        AllComponents = Properties,
+        AllToursMobile = Properties,
+        LUnit = Properties,
+        TagAndNotDeleted = Properties,
+        All = Properties | AllSuggestions,
     }
 }

@@ -8,5 +8,12 @@ namespace CyvoTro.Freedom.Data.Models
         Valid,
         Invalid,
         Unauthorized,
+        ConnectionTimeout,
+        // Other names the app uses for the same outcomes.
+        Successful = Valid,
+        Success = Valid,
+        InvalidCredentials = Unauthorized,
+        BadUserNamePassword = Unauthorized,
+        InvalidUrl = Invalid,
     }
 }

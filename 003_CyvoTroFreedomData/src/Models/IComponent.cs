@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cyvotro.Common.RestApi.Models;
 
 namespace CyvoTro.Freedom.Data.Models
 {

@@ -9,5 +9,6 @@ namespace CyvoTro.Freedom.Data.Models
         M21Inspection,
         AVOInspection,
         OGIInspection,
+        Normal,
     }
 }

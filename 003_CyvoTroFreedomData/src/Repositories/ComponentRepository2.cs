@@ -3,6 +3,7 @@ namespace CyvoTro.Freedom.Data.Repositories
     using Cyvotro.Common.Extensions.Enumerable;
     using Cyvotro.Common.Services;
     using Cyvotro.Common.Util.Comparers;
+    using CyvoTro.Freedom.Data.DataAccessors;
     using CyvoTro.Freedom.Data.Models;
     using System;
     using System.Collections.Generic;
@@ -885,11 +886,11 @@ where tag.[Name] = 'Tag'";
         /// criteria for different properties therefore match no single row, and the search returns
         /// nothing.
         /// </summary>
-        public Task<List<Component>> SearchAsync(SearchScope scope, params SearchCriteria[] criteria) {
+        public Task<List<Component>> SearchAsync(SearchScopes scope, params SearchCriteria[] criteria) {
             return Task.Run(() => {
                 using (var connection = CreateConnection()) {
                     var cids = new HashSet<Guid>();
-                    if (scope.HasFlag(SearchScope.Properties)) {
+                    if (scope.HasFlag(SearchScopes.Properties)) {
                         var sqlBldr = new StringBuilder();
                         sqlBldr.Append("select * from ComponentProperty where 1 = 1");
                         foreach (var c in criteria) {
@@ -902,7 +903,7 @@ where tag.[Name] = 'Tag'";
                     }
                     // AllSuggestions takes precedence over LastSuggestion; when both flags are
                     // set, only the all-suggestions query runs.
-                    if (scope.HasFlag(SearchScope.AllSuggestions)) {
+                    if (scope.HasFlag(SearchScopes.AllSuggestions)) {
                         var sqlBldr = new StringBuilder();
                         sqlBldr.Append("select * from ComponentPropertySuggestion where 1 = 1");
                         foreach (var c in criteria) {
@@ -913,7 +914,7 @@ where tag.[Name] = 'Tag'";
                         var suggestResult = connection.Query<ComponentPropertySuggestion>(sqlBldr.ToString());
                         cids.AddRange(suggestResult.Select(s => s.ComponentId));
                     }
-                    else if (scope.HasFlag(SearchScope.LastSuggestion)) {
+                    else if (scope.HasFlag(SearchScopes.LastSuggestion)) {
                         var sqlBldr = new StringBuilder();
                         sqlBldr.Append(LastSuggestionSql);
                         foreach (var c in criteria) {

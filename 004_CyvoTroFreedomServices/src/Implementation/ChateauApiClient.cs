@@ -4,6 +4,7 @@ using CyvoTro.Freedom.Services.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Stream = System.IO.Stream;
 using System.IO.Compression;
 using System.Text;
 using System.Threading.Tasks;
@@ -16,8 +17,8 @@ using System.Net.Http.Json;
 namespace CyvoTro.Freedom.Services.Implementation
 {
     /// <summary>
-    /// Client for the office server. Sign-in calls store the returned token, while the sync calls
-    /// send auth: false.
+    /// Client for the office server. Sign-in calls are anonymous and store the returned token, which
+    /// the other calls send.
     /// </summary>
     public class ChateauApiClient : IChateauWebApiClient
     {
@@ -43,17 +44,17 @@ namespace CyvoTro.Freedom.Services.Implementation
 
         public async Task<List<DatabaseInfo>> GetDatabaseListAsync(string msalAccessToken)
         {
-            return await Client.PostAsJsonAsync<string, List<DatabaseInfo>>("v1/login/ListDatabases/msal", msalAccessToken);
+            return await Client.PostAsJsonAsync<string, List<DatabaseInfo>>("v1/login/ListDatabases/msal", msalAccessToken, anonymous: true);
         }
 
         public async Task<List<DatabaseInfo>> GetDatabaseListAsync(Credentials credentials)
         {
-            return await Client.PostAsJsonAsync<Credentials, List<DatabaseInfo>>("v1/login/ListDatabases", credentials);
+            return await Client.PostAsJsonAsync<Credentials, List<DatabaseInfo>>("v1/login/ListDatabases", credentials, anonymous: true);
         }
 
         public async Task<LoginResult> SignInAsync(MsalJwtCredentials credentials)
         {
-            var loginResult = await Client.PostAsJsonAsync<MsalJwtCredentials, LoginResult>("v1/login/msal", credentials);
+            var loginResult = await Client.PostAsJsonAsync<MsalJwtCredentials, LoginResult>("v1/login/msal", credentials, anonymous: true);
             // The token is stored before the result returns, so calls made after sign-in can use
             // it.
             _authenticationStateProvider.SetToken(loginResult);
@@ -62,31 +63,31 @@ namespace CyvoTro.Freedom.Services.Implementation
 
         public async Task<LoginResult> SignInAsync(FullCredentials credentials)
         {
-            var loginResult = await Client.PostAsJsonAsync<FullCredentials, LoginResult>("v1/login", credentials);
+            var loginResult = await Client.PostAsJsonAsync<FullCredentials, LoginResult>("v1/login", credentials, anonymous: true);
             _authenticationStateProvider.SetToken(loginResult);
             return loginResult;
         }
 
         public async Task<LoginResult> RefreshTokenAsync(RefreshRequest refreshRequest)
         {
-            var response = await Client.PostAsJsonAsync<RefreshRequest, LoginResult>("v1/login/RefreshToken", refreshRequest);
+            var response = await Client.PostAsJsonAsync<RefreshRequest, LoginResult>("v1/login/RefreshToken", refreshRequest, anonymous: true);
             _authenticationStateProvider.SetToken(response);
             return response;
         }
 
         public async Task<MobileDatabaseStatus> GetDatabaseStatusAsync(Guid mobileDatabaseId)
         {
-            return await Client.GetAsync<MobileDatabaseStatus>($"sync/DatabaseStatus/{mobileDatabaseId}", auth: false);
+            return await Client.GetAsync<MobileDatabaseStatus>($"sync/DatabaseStatus/{mobileDatabaseId}");
         }
 
         public async Task<MobileDatabaseStatus> RequestDatabaseForTechAsync(Guid techId)
         {
-            return await Client.PostAsJsonAsync<Guid, MobileDatabaseStatus>("sync/RequestDatabaseForTech", techId, auth: false);
+            return await Client.PostAsJsonAsync<Guid, MobileDatabaseStatus>("sync/RequestDatabaseForTech", techId);
         }
 
         public async Task<MobileDatabaseStatus> CheckoutDatabase(Guid mobileDatabaseId)
         {
-            return await Client.PostAsJsonAsync<Guid, MobileDatabaseStatus>("sync/CheckoutDatabaseById", mobileDatabaseId, auth: false);
+            return await Client.PostAsJsonAsync<Guid, MobileDatabaseStatus>("sync/CheckoutDatabaseById", mobileDatabaseId);
         }
 
         public async Task<bool> DownloadDatabaseAsync(Guid mobileDatabaseId)
@@ -95,7 +96,7 @@ namespace CyvoTro.Freedom.Services.Implementation
             {
                 // The response is opened before the local connection is closed, so a failed
                 // request leaves the database in use.
-                await using Stream responseStream = await Client.GetStreamAsync($"sync/DownloadDatabase/{mobileDatabaseId}", auth: false);
+                await using Stream responseStream = await Client.GetStreamAsync($"sync/DownloadDatabase/{mobileDatabaseId}");
 
                 var sdfPath = _connectionManager.CurrentConnectionSetting.SelectedDatabase.Path;
 
@@ -137,7 +138,7 @@ namespace CyvoTro.Freedom.Services.Implementation
                 await using var fileStream = _fileManager.OpenRead(physicalFile);
                 await fileStream.CopyToAsync(compressionStream, cancellationToken);
                 _connectionManager.Reconnect();
-            }, auth: false);
+            });
         }
 
         public async Task UploadLog(string databaseName, string filePath)
@@ -169,17 +170,17 @@ namespace CyvoTro.Freedom.Services.Implementation
                 await using var compressionStream = new GZipStream(requestStream, CompressionMode.Compress);
                 await using var filestream = _fileManager.OpenRead(filePath);
                 await filestream.CopyToAsync(compressionStream, cancellationToken);
-            }, auth: false);
+            });
         }
 
         public async Task<List<ChateauUser>> GetUsersAsync()
         {
-            return await Client.GetAsync<List<ChateauUser>>("api/User/Technicians", auth: false);
+            return await Client.GetAsync<List<ChateauUser>>("api/User/Technicians");
         }
 
         public async Task<Version> GetServiceVersion()
         {
-            var content = await Client.GetAsync<Dictionary<string, SoftwareVersion>>("v1/Meta/Version", auth: false);
+            var content = await Client.GetAsync<Dictionary<string, SoftwareVersion>>("v1/Meta/Version");
             // Throws KeyNotFoundException when the response has no "Service" entry.
             return content["Service"].ToVersion();
         }

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Prism.Events;
 using System;
 using System.IO;
+using Stream = System.IO.Stream;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -136,7 +137,8 @@ namespace CyvoTro.Freedom.Services.Implementation
                     request.Headers["HashIncluded"] = null;
                 }
 
-                await using (var stream = await request.GetRequestStreamAsync())
+                // The writer ends the body by disposing the stream; a second dispose here throws.
+                var stream = await request.GetRequestStreamAsync();
                 {
                     await writeToStream(stream, cancellationToken);
                 }
@@ -196,14 +198,14 @@ namespace CyvoTro.Freedom.Services.Implementation
                     // A short 401 body containing "maxed" marks a concurrent-session refusal.
                     if (!string.IsNullOrWhiteSpace(errorContent) && errorContent.Length < 8 && errorContent.Contains("maxed", StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new ChateauUnauthorizedException(concurrent: true);
+                        throw new ChateauUnauthorizedException(locked: false);
                     }
 
-                    // A 401 body that is a whole number is taken as the minutes until the account
-                    // unlocks, for example "15" gives 15.
+                    // A 401 body that is a whole number (the minutes until the account unlocks)
+                    // marks a locked account.
                     if (int.TryParse(errorContent, out var minutes))
                     {
-                        throw new ChateauUnauthorizedException(concurrent: false, timeUntilUnlockInMinutes: minutes);
+                        throw new ChateauUnauthorizedException(locked: true);
                     }
                     throw new ChateauUnauthorizedException();
                 }

@@ -1,4 +1,3 @@
-using CG.Commons.Extensions;
 using CyvoTro.Freedom.Data;
 using Cyvotro.Common.Services;
 using Prism.Services.Dialogs;

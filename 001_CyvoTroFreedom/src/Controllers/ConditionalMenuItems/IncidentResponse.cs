@@ -1,7 +1,6 @@
 using CyvoTro.Freedom.Controllers.ConditionalMenuItems;
 using CyvoTro.Freedom.Data;
 using Prism.Services.Dialogs;
-using CG.Commons.Extensions;
 using Cyvotro.Common.Services;
 using CyvoTro.Freedom.Extensions;
 using System.Threading.Tasks;

@@ -10,7 +10,6 @@ using Cyvotro.Common.Devices.Services;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Data.Models.Moc;
 using CyvoTro.Freedom.Services.Interfaces;
-using Cyvotro.Common.Services.Interfaces;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -20,7 +19,6 @@ using Prism.Services.Dialogs;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Text;
-using CG.Commons.Exceptions;
 using CyvoTro.Freedom.Controllers.FieldEvents;
 
 namespace CyvoTro.Freedom.Controllers.FieldEvents

@@ -26,6 +26,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using ComponentDefinitionProperty = CyvoTro.Freedom.Data.Models.ComponentDefinitionProperty;
 using IComponent = CyvoTro.Freedom.Data.Models.IComponent;
+using Component = CyvoTro.Freedom.Data.Models.Component;
 using Cyvotro.Common.IO;
 using Cyvotro.Common.Services;
 

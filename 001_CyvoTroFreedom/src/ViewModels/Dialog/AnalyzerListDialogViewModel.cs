@@ -24,6 +24,7 @@ using System.Windows.Input;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using resx =CyvoTro.Freedom.Resources;
+using ILoggingService = Cyvotro.Common.Services.ILoggingService;
 
 
 namespace CyvoTro.Freedom.ViewModels.Dialog

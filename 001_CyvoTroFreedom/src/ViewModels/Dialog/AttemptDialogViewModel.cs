@@ -176,9 +176,8 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
         {
             try
             {
-                // The method is inserted only when the dialog returns ButtonResult.None; any other
-                // result cancels.
-                if (await _dialogService.ShowYesNoAsync(AppResources.AddAttemptHow, AppResources.AddingAnAttemptIsThisWhatYouWant) != ButtonResult.None)
+                // The method is inserted only when the user answers Yes; any other result cancels.
+                if (await _dialogService.ShowYesNoAsync(AppResources.AddAttemptHow, AppResources.AddingAnAttemptIsThisWhatYouWant) != DialogResult.Yes)
                 {
                     return;
                 }

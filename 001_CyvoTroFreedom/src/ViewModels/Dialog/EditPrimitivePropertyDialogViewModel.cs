@@ -1,4 +1,5 @@
 using Cyvotro.Common.Ldar.LocationDescription;
+using Cyvotro.Common.Extensions.Enumerable;
 using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;
 using Prism.Commands;

@@ -25,7 +25,6 @@ using System.Collections.ObjectModel;
 using System.Dynamic;
 using System.Linq;
 using System.Threading.Tasks;
-using Cyvotro.Common.DataStructures;
 using Cyvotro.Common.Extensions;
 using Cyvotro.Common.Util;
 using Xamarin.Forms;

@@ -1,4 +1,3 @@
-using CG.Commons.Extensions;
 using CyvoTro.Freedom.Data;
 using CyvoTro.Freedom.Data.Models.Flag;
 using CyvoTro.Freedom.Events;
@@ -135,7 +134,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                 {
                     // A non-blank saved state means documenting was already begun on this flag, so
                     // the crew is asked whether to resume it or discard it.
-                    string gardenState = _databaseProvider.GetMobileDatabase().Flags.GetFlagState(_flag.Id).gardenState;
+                    string gardenState = _databaseProvider.GetMobileDatabase().Flags.GetFlagState(_flag.Id).gridState;
                     if (!string.IsNullOrWhiteSpace(gardenState))
                     {
                         _dialogService.ShowPositiveNegative(AppResources.ContinueQ, AppResources.ItLooksLikeDocumentingDone, AppResources.Continue, AppResources.StartOver, 

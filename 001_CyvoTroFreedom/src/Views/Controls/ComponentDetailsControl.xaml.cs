@@ -138,7 +138,7 @@ namespace CyvoTro.Freedom.Views.Controls
                         {
                             Type = PinType.Place,
                             Label = _viewModel.Tag,
-                            Position = new Position(_viewModel.Latitude.Value, _viewModel.Longitude.Value),
+                            Position = new Position((double)_viewModel.Latitude, (double)_viewModel.Longitude),
                             Tag = _viewModel.ComponentId,
                             IsVisible = true
                         };

@@ -3,8 +3,6 @@ using CyvoTro.Freedom.ViewModels.Core;
 using CyvoTro.Freedom.Views.Converters;
 using CyvoTro.Freedom.Views.Styles;
 using Cyvotro.Common;
-using Cyvotro.Common.Data;
-using Cyvotro.Common.Database;
 using Prism.Ioc;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,0 +1,9 @@
+namespace CyvoTro.Freedom.Data.Models.Flag
+{
+    /// <summary>
+    /// Row of table FlagDecimalProperty.
+    /// </summary>
+    public class FlagDecimalProperty : AbstractFlagProperty<decimal>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace CyvoTro.Freedom.Data.Models.Flag
+{
+    /// <summary>
+    /// Row of table FlagIntegerProperty.
+    /// </summary>
+    public class FlagIntegerProperty : AbstractFlagProperty<int>
+    {
+    }
+}

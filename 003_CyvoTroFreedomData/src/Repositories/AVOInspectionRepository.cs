@@ -1,0 +1,9 @@
+namespace CyvoTro.Freedom.Data.Repositories
+{
+    /// <summary>
+    /// Registered by DataModule; nothing resolves it yet.
+    /// </summary>
+    public class AVOInspectionRepository
+    {
+    }
+}
