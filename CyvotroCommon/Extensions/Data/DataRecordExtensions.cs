@@ -30,7 +30,7 @@ namespace Cyvotro.Common.Extensions.Data
 
         public static bool GetBooleanOrDefault(this IDataRecord record, int ordinal)
         {
-            return !record.IsDBNull(ordinal) && record.GetBoolean(ordinal);
+            return !record.IsDBNull(ordinal) && ReadBoolean(record, ordinal);
         }
 
         public static int GetInt32OrDefault(this IDataRecord record, int ordinal)
@@ -60,7 +60,7 @@ namespace Cyvotro.Common.Extensions.Data
 
         public static bool? GetNullableBoolean(this IDataRecord record, int ordinal)
         {
-            return record.IsDBNull(ordinal) ? null : record.GetBoolean(ordinal);
+            return record.IsDBNull(ordinal) ? null : ReadBoolean(record, ordinal);
         }
 
         public static System.DateTime? GetNullableDateTime(this IDataRecord record, int ordinal)
@@ -91,6 +91,16 @@ namespace Cyvotro.Common.Extensions.Data
         public static int? GetNullableInt32(this IDataRecord record, int ordinal)
         {
             return record.IsDBNull(ordinal) ? null : record.GetInt32(ordinal);
+        }
+
+        /// <summary>
+        /// Reads a boolean stored as a number or as text ("True"/"False", "1"/"0"), as SQL that
+        /// computes a flag with CASE may give it.
+        /// </summary>
+        private static bool ReadBoolean(IDataRecord record, int ordinal)
+        {
+            var value = record.GetValue(ordinal);
+            return value is string text ? (bool.TryParse(text, out var flag) ? flag : text.Trim() == "1") : Convert.ToBoolean(value);
         }
     }
 }

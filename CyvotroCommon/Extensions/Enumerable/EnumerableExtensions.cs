@@ -53,5 +53,13 @@ namespace Cyvotro.Common.Extensions.Enumerable
                 yield return list[((startIndex + i) % count + count) % count];
             }
         }
+
+        /// <summary>
+        /// The first item of each key, in order.
+        /// </summary>
+        public static IEnumerable<T> Distinct<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector)
+        {
+            return System.Linq.Enumerable.DistinctBy(source, keySelector);
+        }
     }
 }
