@@ -174,6 +174,13 @@ namespace AndroidHost
             }
             else if (page is IPageContainer<Page> container)
             {
+                // The navigation bar shows the page's title view (the app's title bar) above the page.
+                var titleView = NavigationPage.GetTitleView(container.CurrentPage);
+                if (titleView != null && titleView.IsVisible)
+                {
+                    Walk(titleView, lines, popups, null, "");
+                }
+
                 WalkPage(container.CurrentPage, lines, popups);
             }
             else
