@@ -225,7 +225,7 @@ namespace CyvoTro.Freedom.Controllers
                 var tourMaps = await _databaseProvider.GetMobileDatabase().Tours.GetByComponentIdAsync(sourceComponent.ComponentId);
                 // The source's tours are collected by id. The new-component tour is then added
                 // only if it is not already present, so no tour is mapped twice.
-                var tourIds = tourMaps.Select(t => t.Id).ToList();
+                var tourIds = tourMaps.Select(t => t.TourId).ToList();
 
                 // New Component Tour
                 var newTour = await _databaseProvider.GetMobileDatabase().Tours.GetNewComponentTourAsync();

@@ -1237,9 +1237,9 @@ namespace CyvoTro.Freedom.ViewModels
         }
 
         /// <summary>
-        /// Multiplies by 0.3048 (feet to metres) and rounds to one decimal, so 100 gives 30.5.
+        /// Distance is already in metres (Location.DistanceTo); rounded to one decimal, so 30.48 gives 30.5.
         /// </summary>
-        public string DistanceString => string.Format(AppResources.BearingInX, Math.Round(Distance * 0.3048, 1),
+        public string DistanceString => string.Format(AppResources.BearingInX, Math.Round(Distance, 1),
             BearingFromNorth);
 
         public bool HasCoordinates

@@ -914,7 +914,7 @@ namespace CyvoTro.Freedom.ViewModels {
         private async void DeleteNewComponent() {
             try {
                 Log.Info("DeleteNewComponent selected from the context menu");
-                if (await _dialogService.ShowYesNoAsync(AppResources.AreYouReallySureQ, $"{AppResources.DeletingAComponentCannotBeUndone}\n{AppResources.AreYouReallySureYouWantToDoThisQ}") == DialogResult.Negative)
+                if (await _dialogService.ShowYesNoAsync(AppResources.AreYouReallySureQ, $"{AppResources.DeletingAComponentCannotBeUndone}\n{AppResources.AreYouReallySureYouWantToDoThisQ}") == DialogResult.No)
                     return;
 
                 // Delete any inspection data for this component, since it's a new component there's no instruments or external inspections

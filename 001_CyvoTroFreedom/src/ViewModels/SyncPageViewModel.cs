@@ -269,6 +269,7 @@ namespace CyvoTro.Freedom.ViewModels
 
                 Databases = _connectionManager.CurrentConnectionSetting.LocalDatabases;
                 SelectedDatabase = setting.SelectedDatabase;
+                RaisePropertyChanged(nameof(SelectedDatabase));
 
                 _toastService.Toast(AppResources.DatabaseListRefreshed);
             }

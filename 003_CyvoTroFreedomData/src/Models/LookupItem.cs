@@ -28,6 +28,9 @@ namespace CyvoTro.Freedom.Data.Models
             set => _displayValue = value;
         }
 
+        /// <summary>Pickers without a display binding show this text.</summary>
+        public override string ToString() => DisplayValue ?? string.Empty;
+
         public ILookupItem Clone() => (ILookupItem)MemberwiseClone();
 
         object ICloneable.Clone() => Clone();

@@ -148,6 +148,7 @@ namespace CyvoTro.Freedom.Services.Implementation
                 existing.SelectedDatabase = connectionSetting.SelectedDatabase;
                 existing.LocalDatabases = connectionSetting.LocalDatabases;
                 existing.IsDefault = connectionSetting.IsDefault;
+                existing.Credentials = connectionSetting.Credentials;
                 _connectionDatabase.Connections.InsertOrUpdate(existing);
             }
             else

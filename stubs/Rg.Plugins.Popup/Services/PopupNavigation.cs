@@ -1,5 +1,7 @@
 // Stands in for Rg.Plugins.Popup's PopupNavigation: the stack of open popups (the last is on top).
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Forms;
@@ -9,6 +11,7 @@ namespace Rg.Plugins.Popup.Services
     /// <summary>The open popups, last on top; a host shows the top one over the current page.</summary>
     public class PopupNavigation
     {
+        private static readonly PropertyInfo IsPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         private readonly List<PopupPage> _stack = new List<PopupPage>();
 
         public static PopupNavigation Instance { get; } = new PopupNavigation();
@@ -31,6 +34,13 @@ namespace Rg.Plugins.Popup.Services
             {
                 _stack.Add(page);
             }
+            // The platform's popup renderer gives the page and its views a platform and lays
+            // them out over the whole screen.
+            foreach (var element in page.Descendants().Prepend(page).OfType<VisualElement>())
+            {
+                IsPlatformEnabled.SetValue(element, true);
+            }
+            page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
             return Task.CompletedTask;
         }
 

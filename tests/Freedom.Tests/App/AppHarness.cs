@@ -370,6 +370,8 @@ namespace Freedom.Tests.App
             }
             finally
             {
+                // Popups still open go with the app (the popup stack outlives it here).
+                MainLoop.Invoke(() => { _ = PopupNavigation.Instance.PopAllAsync(false); });
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(_gate, Page.AlertSignalName);
                 MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(_gate, Page.ActionSheetSignalName);
                 AndroidDevice.DialogShown -= OnDialogShown;

@@ -8,6 +8,7 @@ using Android.Host;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.Services.Implementation;
+using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.ViewModels;
 using CyvoTro.Freedom.ViewModels.Core;
 using CyvoTro.Freedom.Views;
@@ -95,13 +96,72 @@ namespace Freedom.Tests.App
             return string.Concat(Directory.GetFiles(_data, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
         }
 
-        [Fact]
-        public void WithoutConnection_ShowsConnectionConfigurationPage()
+        /// <summary>
+        /// Taps the app's icon (SplashScreen), allows what it asks for, answers its dialogs and
+        /// the folder picker (with <paramref name="folder"/>), and waits until the app shows a page.
+        /// </summary>
+        private static Page Launch(string folder = null)
         {
-            var page = Start();
+            var before = MainLoop.Invoke(() => Xamarin.Forms.Application.Current);
+            AndroidDevice.Launch(typeof(SplashScreen).Assembly);
+            for (var i = 0; i < 200; i++)
+            {
+                MainLoop.WaitIdle(TimeSpan.FromSeconds(5));
+                if (AndroidDevice.RequestedPermissions != null)
+                    AndroidDevice.AnswerPermissions(true);
+                else if (AndroidDevice.Dialogs.LastOrDefault() is Android.App.AlertDialog dialog)
+                    dialog.Click(dialog.Buttons.First());
+                else if (AndroidDevice.RequestedAction != null)
+                    AndroidDevice.DeliverActivityResult(Android.App.Result.Ok, new Uri(folder).AbsoluteUri);
+                var page = MainLoop.Invoke(() => Xamarin.Forms.Application.Current != before ? Xamarin.Forms.Application.Current?.MainPage : null);
+                if (page != null)
+                    return page;
+                Thread.Sleep(50);
+            }
+            return null;
+        }
+
+        /// <summary>Issue 13: from the launcher, through SplashScreen's permission prompts and MainActivity, a clean install shows ConnectionConfigurationPage.</summary>
+        [Fact]
+        public void WithoutConnection_LauncherShowsConnectionConfigurationPage()
+        {
+            var page = Launch();
 
             Assert.IsType<ConnectionConfigurationPage>(page);
             Assert.IsType<ConnectionConfigurationPageViewModel>(MainLoop.Invoke(() => page.BindingContext));
+        }
+
+        /// <summary>
+        /// Job 1: a legacy install (MasterDatabase.sqlite and its database under Documents/CyvoTro/Database)
+        /// is migrated through the folder picker into internal storage, and the app opens the copy on HomePage.
+        /// </summary>
+        [Fact]
+        public void LegacyData_IsMigratedThroughTheFolderPickerAndOpened()
+        {
+            var files = new AndroidFileManager();
+            var legacy = Path.Combine(files.InternalBackupDirectory, "Database");
+            Directory.CreateDirectory(Path.Combine(legacy, "Plant"));
+            var manager = new ConnectionManager(files, new EventAggregator());
+            var connection = new Connection { Id = Guid.NewGuid(), Name = "Plant", FreedomUrl = "http://127.0.0.1:5999/" };
+            connection.Credentials = new ConnectionCredentials { Id = Guid.NewGuid(), ConnectionId = connection.Id, UserName = "ann", Password = "pw" };
+            var database = new LocalDatabase { Id = Guid.NewGuid(), ConnectionId = connection.Id, Name = "Main", Path = Path.Combine(legacy, "Plant", "Main") };
+            connection.LocalDatabases = new List<LocalDatabase> { database };
+            connection.SelectedDatabase = database;
+            manager.SaveConnectionSetting(connection);
+            manager.SetCurrentConnection(connection).Wait();
+            manager.TerminateConnection();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            File.Move(files.MasterLocalDatabasePath, Path.Combine(legacy, "MasterDatabase.sqlite"));
+
+            var menu = Assert.IsType<MenuPage>(Launch(files.InternalBackupDirectory));
+
+            var detail = (NavigationPage)MainLoop.Invoke(() => menu.Detail);
+            Assert.IsType<HomePage>(WaitFor(() => detail.CurrentPage as HomePage));
+            Assert.True(File.Exists(files.MasterLocalDatabasePath));
+            var opened = MainLoop.Invoke(() => ((Prism.PrismApplicationBase)Xamarin.Forms.Application.Current).Container.Resolve(typeof(IConnectionManager)) as IConnectionManager)
+                .CurrentConnectionSetting.SelectedDatabase.Path;
+            Assert.Equal(Path.Combine(files.InternalDatabaseDirectory, "Plant", "Main"), opened);
+            Assert.True(File.Exists(opened));
         }
 
         [Fact]

@@ -368,19 +368,19 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                 {
                     switch (choice)
                     {
-                        case "CapMissingLabel":
+                        case string label when label == FieldEventSharedSteps.CapMissingLabel:
                             openEndedLine.CapMissing = true;
                             break;
-                        case "PlugMissingLabel":
+                        case string label when label == FieldEventSharedSteps.PlugMissingLabel:
                             openEndedLine.PlugMissing = true;
                             break;
                         // A replaced cap is also recorded as missing, so the record shows both
                         // that a cap was absent and that one was fitted.
-                        case "ReplacedCapLabel":
+                        case string label when label == FieldEventSharedSteps.ReplacedCapLabel:
                             openEndedLine.CapMissing = true;
                             openEndedLine.CapInstalled = true;
                             break;
-                        case "ReplacedPlugLabel":
+                        case string label when label == FieldEventSharedSteps.ReplacedPlugLabel:
                             openEndedLine.PlugMissing = true;
                             openEndedLine.PlugInstalled = true;
                             break;

@@ -421,22 +421,22 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
             }
             else if (_currentStep == Step.PromptForCapOrPlug)
             {
-                // The choice values are fixed keys, not display text. A replaced cap or plug also
+                // The choice values are the shared steps' cap and plug labels. A replaced cap or plug also
                 // sets the matching missing flag, so the record shows both that it was missing and
                 // that it was fixed. Any other value sets no flag.
                 switch (choice)
                 {
-                    case "CapMissingLabel":
+                    case string label when label == FieldEventSharedSteps.CapMissingLabel:
                         openEndedLine.CapMissing = true;
                         break;
-                    case "PlugMissingLabel":
+                    case string label when label == FieldEventSharedSteps.PlugMissingLabel:
                         openEndedLine.PlugMissing = true;
                         break;
-                    case "ReplacedCapLabel":
+                    case string label when label == FieldEventSharedSteps.ReplacedCapLabel:
                         openEndedLine.CapMissing = true;
                         openEndedLine.CapInstalled = true;
                         break;
-                    case "ReplacedPlugLabel":
+                    case string label when label == FieldEventSharedSteps.ReplacedPlugLabel:
                         openEndedLine.PlugMissing = true;
                         openEndedLine.PlugInstalled = true;
                         break;

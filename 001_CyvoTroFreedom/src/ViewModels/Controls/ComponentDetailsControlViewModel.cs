@@ -1396,10 +1396,10 @@ namespace CyvoTro.Freedom.ViewModels.Controls
         }
 
         /// <summary>
-        /// Distance is multiplied by 0.3048, a feet-to-metres factor, and rounded to one decimal.
-        /// Example: 100 becomes 30.5.
+        /// Distance is already in metres (Location.DistanceTo); rounded to one decimal.
+        /// Example: 30.48 becomes 30.5.
         /// </summary>
-        public string DistanceString => string.Format(AppResources.BearingInX, Math.Round(Distance * 0.3048, 1), BearingFromNorth);
+        public string DistanceString => string.Format(AppResources.BearingInX, Math.Round(Distance, 1), BearingFromNorth);
 
         public bool HasCoordinates
         {

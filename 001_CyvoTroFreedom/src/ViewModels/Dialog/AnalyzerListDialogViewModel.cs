@@ -194,6 +194,8 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
             _deviceManagerService.DevicesFound -= DeviceManagerServiceOnDevicesFound;
             _deviceManagerService.DevicesFoundComplete -= DeviceManagerServiceDevicesFoundComplete;
             _deviceManagerService.DeviceDisconnected -= DeviceManagerServiceOnDeviceDisconnected;
+            if (_selectedAnalyzer != null)
+                _selectedAnalyzer.DeviceService.Connected -= AnalyzerServiceOnConnected;
             // If a device is still connected when the picker closes, the details dialog opens
             // next. It is posted to the main thread because this dialog is still closing.
             if (_deviceManagerService.ConnectedDevices != null && _deviceManagerService.ConnectedDevices.Any())
