@@ -26,6 +26,13 @@ namespace Prism.Plugin.Popups
 
         public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback)
         {
+            // Popups are built and shown on the main thread, also when a background task asks for one.
+            if (Device.IsInvokeRequired)
+            {
+                Device.BeginInvokeOnMainThread(() => ShowDialog(name, parameters, callback));
+                return;
+            }
+
             try
             {
                 var view = _container.Resolve(typeof(object), name) as View
