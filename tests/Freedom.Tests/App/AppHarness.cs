@@ -11,6 +11,7 @@ using Android.App;
 using Android.Content;
 using Android.Host;
 using CyvoTro.Freedom.Data.Models;
+using CyvoTro.Freedom.NavigationParameters;
 using CyvoTro.Freedom.Services.Implementation;
 using CyvoTro.Freedom.Services.Interfaces;
 using CyvoTro.Freedom.ViewModels;
@@ -179,6 +180,22 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>Navigates from the current page's view model, as its NavigateCommand does ("Sync" or "SyncPage").</summary>
+        /// <summary>BasicComponentPage on a seeded component, as ComponentListPage's tap opens it.</summary>
+        internal BasicComponentPageViewModel OpenComponent(int index)
+        {
+            var from = (ViewModelBase)Invoke(() => CurrentPage.BindingContext);
+            var package = new ComponentTourPackage
+            {
+                CurrentComponentId = SeedDatabase.ComponentIds[index],
+                ComponentIds = SeedDatabase.ComponentIds.ToList(),
+                TourIds = new List<Guid> { SeedDatabase.TourId }
+            };
+            Invoke(() => { _ = from.Navigate("BasicComponentPage", new Prism.Navigation.NavigationParameters { { ComponentTourPackage.Key, package } }); });
+            var page = WaitFor(() => CurrentPage?.BindingContext is BasicComponentPageViewModel m && !m.IsLoading && m.Component?.ComponentId == package.CurrentComponentId ? m : null, 20);
+            Xunit.Assert.NotNull(page);
+            return page;
+        }
+
         public void Navigate(string uri)
         {
             var model = (ViewModelBase)MainLoop.Invoke(() => CurrentPage.BindingContext);

@@ -26,22 +26,6 @@ namespace Freedom.Tests.App
     {
         private readonly HashSet<object> _answered = new HashSet<object>();
 
-        /// <summary>BasicComponentPage on a seeded component, as ComponentListPage's tap opens it.</summary>
-        private static BasicComponentPageViewModel Open(AppHarness app, int index)
-        {
-            var from = (ViewModelBase)app.Invoke(() => app.CurrentPage.BindingContext);
-            var package = new ComponentTourPackage
-            {
-                CurrentComponentId = SeedDatabase.ComponentIds[index],
-                ComponentIds = SeedDatabase.ComponentIds.ToList(),
-                TourIds = new List<Guid> { SeedDatabase.TourId }
-            };
-            app.Invoke(() => { _ = from.Navigate("BasicComponentPage", new Prism.Navigation.NavigationParameters { { ComponentTourPackage.Key, package } }); });
-            var page = app.WaitFor(() => app.CurrentPage?.BindingContext is BasicComponentPageViewModel m && !m.IsLoading && m.Component?.ComponentId == package.CurrentComponentId ? m : null, 20);
-            Assert.NotNull(page);
-            return page;
-        }
-
         /// <summary>
         /// Runs the title bar's context menu item with this title on the main loop (a tap runs it
         /// on a pool thread, where a page reload such as Copy to add's races the headless layout).
@@ -111,7 +95,7 @@ namespace Freedom.Tests.App
         public void RecordDeviation_WritesTheDeviation()
         {
             using var app = AppHarness.StartCheckedOut();
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.RecordDeviation);
             var entry = Next<TextEntryDialogViewModel>(app);
@@ -135,7 +119,7 @@ namespace Freedom.Tests.App
                 db.Execute("UPDATE Component SET LeakWorkOrder = 'WO-17', OGITourPathDocumentId = $d WHERE Id = $c",
                     ("$d", document.ToString()), ("$c", SeedDatabase.ComponentIds[0].ToString()));
             });
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.LeakDetails);
             Assert.Equal($"Leak Details | {AppResources.WorkOrder}: WO-17", Press(app, AppResources.Ok));
@@ -155,13 +139,13 @@ namespace Freedom.Tests.App
         public void SearchUntouredTags_OpensSearchUnlessThePolicyIsNone()
         {
             using var app = AppHarness.StartCheckedOut();
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.SearchUnTouredTags);
             Assert.NotNull(app.WaitFor(() => app.CurrentPage?.BindingContext as SearchPageViewModel));
 
             app.Database.AddSetting("Freedom", "DatabaseGenerationPolicy", "None");
-            Open(app, 1);
+            app.OpenComponent(1);
             var bar = app.Resolve<TitleBarViewModel>();
             Assert.Contains(AppResources.RecordDeviation, app.Invoke(() => bar.ContextMenuItems.Select(i => i.Title).ToList()));
             Assert.DoesNotContain(AppResources.SearchUnTouredTags, app.Invoke(() => bar.ContextMenuItems.Select(i => i.Title).ToList()));
@@ -172,7 +156,7 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut(db => db.AddSetting("Safety - Safety Moment", "Enabled", "True", "bool"));
             AndroidDevice.SetLocation(29.7602, -95.3602, 3);
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.ReportSafetyIssue);
             var entry = Next<TextEntryDialogViewModel>(app);
@@ -196,7 +180,7 @@ namespace Freedom.Tests.App
                 db.AddSetting("MOC - Did Not Monitor", "Enabled", "True", "bool");
                 db.AddSetting("MOC - Missing Tags", "Enabled", "False", "bool");
             });
-            Open(app, 0);
+            app.OpenComponent(0);
             Assert.DoesNotContain(AppResources.MissingTag, app.Invoke(() => app.Resolve<TitleBarViewModel>().ContextMenuItems.Select(i => i.Title).ToList()));
 
             TapMenu(app, AppResources.DidNotMonitor);
@@ -208,7 +192,7 @@ namespace Freedom.Tests.App
             Assert.Equal(app.Database.Lookup("UnmonitoredReasons", "Inaccessible"), Guid.Parse((string)reason));
 
             app.Database.Execute("UPDATE SimpleSetting SET Value = 'True' WHERE PrimaryName = 'MOC - Missing Tags'");
-            Open(app, 1);
+            app.OpenComponent(1);
             TapMenu(app, AppResources.MissingTag);
             Press(app, AppResources.Ok);
             Assert.Equal(SeedDatabase.ComponentIds[1].ToString(), app.WaitFor(() => (string)app.Database.Scalar("SELECT ComponentId FROM MissingTag")), StringComparer.OrdinalIgnoreCase);
@@ -226,7 +210,7 @@ namespace Freedom.Tests.App
                 db.AddSetting("MOC - Suspect Tags", "Enabled", "True", "bool");
                 db.AddSetting("MOC - Unknown Component", "Enabled", "True", "bool");
             });
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.SuspectNonn + " VOC");
             Press(app, AppResources.Ok);
@@ -249,7 +233,7 @@ namespace Freedom.Tests.App
         /// <summary>ComponentDetailsPage from BasicComponentPage's Full, its property control's view model.</summary>
         private static (ComponentDetailsPageViewModel Page, ComponentDetailsControlViewModel Control) OpenDetails(AppHarness app, int index)
         {
-            var basic = Open(app, index);
+            var basic = app.OpenComponent(index);
             app.Invoke(() => basic.FullCommand.Execute());
             var page = app.WaitFor(() => app.CurrentPage?.BindingContext is ComponentDetailsPageViewModel m && m.Component?.ComponentId == SeedDatabase.ComponentIds[index] ? m : null, 20);
             Assert.NotNull(page);
@@ -399,7 +383,7 @@ namespace Freedom.Tests.App
                 db.AddLookup("ChangeWhy", "Other");
                 db.AddLookup("REN", "P-101");
             });
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, app.Resolve<CyvoTro.Freedom.Controllers.FieldEvents.BadRouteController>().MenuLabel);
             Press(app, AppResources.Ok);
@@ -438,7 +422,7 @@ namespace Freedom.Tests.App
                 db.AddSetting("MOC - Open Ended Line", "ReportTo", "Unit Contact");
                 db.AddSetting("MOC - Open Ended Line", "RequireSignature", "False", "bool");
             });
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, app.Resolve<CyvoTro.Freedom.Controllers.FieldEvents.OpenEndedLineController>().MenuLabel);
             Button(app, AppResources.LooksGood);
@@ -463,7 +447,7 @@ namespace Freedom.Tests.App
                 db.AddSetting("MOC - AVO", "Enabled", "True", "bool");
                 db.AddSetting("MOC - AVO", "ReportTo", "");
             });
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.AVONotTagged);
             Pick(app, "Audible");
@@ -495,7 +479,7 @@ namespace Freedom.Tests.App
                 }
                 db.AddSetting("MOC - Open Ended Line", "ReportTo", "");
             });
-            Open(app, 0);
+            app.OpenComponent(0);
 
             TapMenu(app, AppResources.OpenEndedLineNotTagged);
             Button(app, AppResources.Yes);

@@ -33,22 +33,6 @@ namespace Freedom.Tests.App
         private const int Pump = 2;
         private readonly HashSet<object> _answered = new HashSet<object>();
 
-        /// <summary>BasicComponentPage on the seeded component, as ComponentListPage's tap opens it.</summary>
-        private static BasicComponentPageViewModel Open(AppHarness app, int index)
-        {
-            var from = (ViewModelBase)app.Invoke(() => app.CurrentPage.BindingContext);
-            var package = new ComponentTourPackage
-            {
-                CurrentComponentId = SeedDatabase.ComponentIds[index],
-                ComponentIds = SeedDatabase.ComponentIds.ToList(),
-                TourIds = new List<Guid> { SeedDatabase.TourId }
-            };
-            app.Invoke(() => { _ = from.Navigate("BasicComponentPage", new Prism.Navigation.NavigationParameters { { ComponentTourPackage.Key, package } }); });
-            var page = app.WaitFor(() => app.CurrentPage?.BindingContext is BasicComponentPageViewModel m && !m.IsLoading && m.Component?.ComponentId == package.CurrentComponentId ? m : null, 20);
-            Assert.NotNull(page);
-            return page;
-        }
-
         /// <summary>The next dialog of type T not answered yet.</summary>
         private T Next<T>(AppHarness app, int seconds = 10) where T : class
         {
@@ -193,7 +177,7 @@ namespace Freedom.Tests.App
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
             var device = ConnectAndIgnite(app);
-            var page = Open(app, 0);
+            var page = app.OpenComponent(0);
             simulator.Send("ppm 2");
             app.Invoke(() => page.BackgroundCommand.Execute());
             Assert.True(app.WaitFor(() => app.Invoke(() => page.BackgroundLabel).StartsWith("BG (")), app.Invoke(() => page.BackgroundLabel));
@@ -222,7 +206,7 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut();
             AndroidDevice.SetLocation(29.7602, -95.3602, 3);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
             Assert.True(app.Invoke(() => page.ShowAvo));
 
             app.Invoke(() => page.PassCommand.Execute());
@@ -280,7 +264,7 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut(ManualSeed);
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, 0);
+            var page = app.OpenComponent(0);
 
             ManualM21(app, page, "30");
 
@@ -297,7 +281,7 @@ namespace Freedom.Tests.App
             using var app = AppHarness.StartCheckedOut(db => db.Execute("UPDATE Component SET ComponentProfile_Val = $p WHERE Id = $c",
                 ("$p", db.Lookup("Profile", "DeA").ToString()), ("$c", SeedDatabase.ComponentIds[Pump].ToString())));
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
 
             app.Invoke(() => page.PassCommand.Execute());
 
@@ -319,7 +303,7 @@ namespace Freedom.Tests.App
                 db.Execute("UPDATE Component SET ConfinedSpace_Val = $s, ConfinedSpace_OVal = $o WHERE Id = $c", ("$s", spaceId.ToString()), ("$o", spaceId.ToString()), ("$c", SeedDatabase.ComponentIds[Pump].ToString()));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
 
             app.Invoke(() => page.PassCommand.Execute());
             var permit = Next<ConfinedSpaceDialogViewModel>(app);
@@ -348,7 +332,7 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut();
             AndroidDevice.SetLocation(29.7605, -95.3605, 20);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
 
             app.Invoke(() => page.PassCommand.Execute());
             Choose(app, answer);
@@ -373,7 +357,7 @@ namespace Freedom.Tests.App
                 db.AddSetting("MOC - AVO", "ReportTo", "None");
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
 
             FailAvo(app, page);
             Press(app, AppResources.TakePhoto);
@@ -395,7 +379,7 @@ namespace Freedom.Tests.App
                 db.Run(d => d.ComponentQuickRepairThresholds.InsertAllAsync(new List<ComponentQuickRepairThreshold> { new ComponentQuickRepairThreshold { ComponentId = SeedDatabase.ComponentIds[0], PPMThreshold = 50 } }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, 0);
+            var page = app.OpenComponent(0);
 
             ManualM21(app, page, "120");
 
@@ -409,7 +393,7 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut(ManualSeed);
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, 0);
+            var page = app.OpenComponent(0);
 
             ManualM21(app, page, "300");
             Press(app, AppResources.Yes);
@@ -436,7 +420,7 @@ namespace Freedom.Tests.App
                 }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, 0);
+            var page = app.OpenComponent(0);
 
             ManualM21(app, page, "300");
             Press(app, AppResources.No);
@@ -459,7 +443,7 @@ namespace Freedom.Tests.App
                 db.Run(d => d.AttemptMethods.InsertAllAsync(new List<AttemptMethod> { new AttemptMethod { Id = method, Name = "Tightened packing", Rank = 1, AttemptTypeId = Guid.NewGuid() } }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
 
             FailAvo(app, page);
             Press(app, AppResources.Yes);
@@ -489,7 +473,7 @@ namespace Freedom.Tests.App
                 db.Run(d => d.SimpleMaintenanceChecklists.InsertAllAsync(new List<SimpleMaintenanceChecklist> { new SimpleMaintenanceChecklist { Id = Guid.NewGuid(), Enabled = true, Order = 1, CorrectAnswer = true, Question = "Area barricaded?" } }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = Open(app, Pump);
+            var page = app.OpenComponent(Pump);
 
             FailAvo(app, page);
             Press(app, AppResources.Yes);
