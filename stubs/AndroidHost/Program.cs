@@ -167,6 +167,9 @@ namespace AndroidHost
                     _ = AndroidDevice.RequestedPermissions ?? throw new UsageException("No permission request is waiting.");
                     AndroidDevice.AnswerPermissions(words[0] == "allow");
                     break;
+                case "gps" when words.Length == 2 && (words[1] == "on" || words[1] == "off"):
+                    AndroidDevice.SetGpsEnabled(words[1] == "on");
+                    break;
                 case "gps":
                     AndroidDevice.SetLocation(Arg(1), Arg(2), words.Length > 3 ? (float)Arg(3) : 5);
                     break;
@@ -188,7 +191,7 @@ namespace AndroidHost
                     break;
                 default:
                     throw new UsageException("Commands: show, tap N [COLUMN], type N TEXT, pick N OPTION, check N on|off, back, menu, alert BUTTON, "
-                                             + "allow, deny, gps LAT LON [ACC], heading DEG, scan TEXT, camera FILE, sign, folder PATH, wait SECONDS, quit");
+                                             + "allow, deny, gps LAT LON [ACC], gps on|off, heading DEG, scan TEXT, camera FILE, sign, folder PATH, wait SECONDS, quit");
             }
         }
 

@@ -216,13 +216,14 @@ namespace AndroidHost
             }
 
             var off = element is VisualElement v && !v.IsEnabled ? " (disabled)" : "";
+            var turned = element is VisualElement t && t.Rotation % 360 != 0 ? $" (rotated {t.Rotation:0}°)" : "";
             var tap = element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()
                 ? new Action<string>(_ => view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(g => g.SendTapped(view)))
                 : null;
             switch (element)
             {
                 case Label label:
-                    var text = label.FormattedText?.ToString() ?? label.Text;
+                    var text = (label.FormattedText?.ToString() ?? label.Text) + turned;
                     if (tap != null)
                     {
                         Add(lines, "[tap] " + text, label, indent, tap);
@@ -236,6 +237,9 @@ namespace AndroidHost
                         Add(lines, text, label, indent);
                     }
 
+                    return;
+                case Image image when tap == null && turned.Length > 0:
+                    Add(lines, Name(null, image.AutomationId, image.Source) + turned, image, indent);
                     return;
                 case Entry entry:
                     Add(lines, $"[entry {entry.Placeholder}] {(entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text)}{off}", entry, indent);
