@@ -146,6 +146,28 @@ namespace Freedom.Tests.App
             }
         }
 
+        /// <summary>Taps the button with this text that the page shows (it and its layouts visible), as the host's tap does.</summary>
+        private static void TapButton(AppHarness app, string text)
+        {
+            app.Invoke(() =>
+            {
+                var button = Shown(app.CurrentPage, text);
+                Assert.True(button != null && button.IsEnabled, $"no {text} button on {app.CurrentPage?.GetType().Name}");
+                ((IButtonController)button).SendClicked();
+            });
+            app.WaitIdle();
+        }
+
+        private static Button Shown(Element element, string text)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+            {
+                return null;
+            }
+            return element is Button button && button.Text == text ? button
+                : ((IElementController)element).LogicalChildren.Select(child => Shown(child, text)).FirstOrDefault(b => b != null);
+        }
+
         /// <summary>Connects the simulated phx42 through AnalyzerListDialog and ignites it through AnalyzerDetailsDialog.</summary>
         private IPhxDeviceService ConnectAndIgnite(AppHarness app)
         {
@@ -179,11 +201,11 @@ namespace Freedom.Tests.App
             var device = ConnectAndIgnite(app);
             var page = app.OpenComponent(0);
             simulator.Send("ppm 2");
-            app.Invoke(() => page.BackgroundCommand.Execute());
+            TapButton(app, AppResources.SetBackground);
             Assert.True(app.WaitFor(() => app.Invoke(() => page.BackgroundLabel).StartsWith("BG (")), app.Invoke(() => page.BackgroundLabel));
             simulator.Send("ppm 40");
 
-            app.Invoke(() => page.MonitorCommand.Execute());
+            TapButton(app, AppResources.StartInspection);
 
             var monitor = Next<M21MonitorDialogViewModel>(app);
             Assert.True(app.WaitFor(() => monitor.CanSave, 20), app.Log());
@@ -200,7 +222,7 @@ namespace Freedom.Tests.App
             app.WaitIdle();
         }
 
-        /// <summary>Job 30: Pass on the pump (an AVO is due) records a passed AVO for ann with the fix.</summary>
+        /// <summary>Job 30: Pass on the pump (an AVO is due) records a passed AVO for ann with the fix and moves on to the next unmonitored component.</summary>
         [Fact]
         public void AvoPass_RecordsThePassedInspection()
         {
@@ -209,7 +231,7 @@ namespace Freedom.Tests.App
             var page = app.OpenComponent(Pump);
             Assert.True(app.Invoke(() => page.ShowAvo));
 
-            app.Invoke(() => page.PassCommand.Execute());
+            TapButton(app, AppResources.Pass);
 
             Assert.True(app.WaitFor(() => app.Toasts.Contains(AppResources.Passed + " " + AppResources.AVORecorded)), string.Join("; ", app.Toasts) + app.Log());
             var rows = app.Database.Query("SELECT Pass, TechId, WhyId, Latitude FROM AVOInspection WHERE ComponentId = $c",
@@ -219,6 +241,7 @@ namespace Freedom.Tests.App
             Assert.Equal(SeedDatabase.AnnId, Guid.Parse(row.Tech));
             Assert.Equal(app.Database.Lookup("AvoWhy", "Routine"), Guid.Parse(row.Why));
             Assert.Equal(29.7602, row.Lat, 4);
+            Assert.True(app.WaitFor(() => page.Tag == SeedDatabase.Tags[0]), "did not move on to the next unmonitored component");
         }
 
         /// <summary>A manual analyzer, the "None" variance and no background check: what a manual M21 needs.</summary>
@@ -230,9 +253,9 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>Monitor on the open valve with no analyzer connected: the manual analyzer and a typed PPM.</summary>
-        private void ManualM21(AppHarness app, BasicComponentPageViewModel page, string ppm)
+        private void ManualM21(AppHarness app, string ppm)
         {
-            app.Invoke(() => page.MonitorCommand.Execute());
+            TapButton(app, AppResources.StartInspection);
             var entry = Next<ManualPpmDialogViewModel>(app);
             app.Invoke(() =>
             {
@@ -252,9 +275,9 @@ namespace Freedom.Tests.App
                 r => (r.GetInt64(0) == 1, r.GetString(1), r.GetDouble(2), r.GetDouble(3)), ("$c", SeedDatabase.ComponentIds[Pump].ToString()));
 
         /// <summary>Fail on the pump, choosing the Visual AVO type.</summary>
-        private void FailAvo(AppHarness app, BasicComponentPageViewModel page)
+        private void FailAvo(AppHarness app)
         {
-            app.Invoke(() => page.FailCommand.Execute());
+            TapButton(app, AppResources.Fail);
             Choose(app, "Visual");
         }
 
@@ -264,9 +287,9 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut(ManualSeed);
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(0);
+            app.OpenComponent(0);
 
-            ManualM21(app, page, "30");
+            ManualM21(app, "30");
 
             Assert.True(app.WaitFor(() => app.Toasts.Contains(string.Format(AppResources.ManualM21Saved2, AppResources.Pass, SeedDatabase.Tags[0]))), string.Join("; ", app.Toasts) + app.Log());
             var row = Assert.Single(M21Rows(app, 0));
@@ -281,9 +304,9 @@ namespace Freedom.Tests.App
             using var app = AppHarness.StartCheckedOut(db => db.Execute("UPDATE Component SET ComponentProfile_Val = $p WHERE Id = $c",
                 ("$p", db.Lookup("Profile", "DeA").ToString()), ("$c", SeedDatabase.ComponentIds[Pump].ToString())));
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(Pump);
+            app.OpenComponent(Pump);
 
-            app.Invoke(() => page.PassCommand.Execute());
+            TapButton(app, AppResources.Pass);
 
             Assert.StartsWith("Cannot monitor DeActivated component", Press(app, "Ok"));
             Assert.Empty(AvoRows(app));
@@ -303,9 +326,9 @@ namespace Freedom.Tests.App
                 db.Execute("UPDATE Component SET ConfinedSpace_Val = $s, ConfinedSpace_OVal = $o WHERE Id = $c", ("$s", spaceId.ToString()), ("$o", spaceId.ToString()), ("$c", SeedDatabase.ComponentIds[Pump].ToString()));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(Pump);
+            app.OpenComponent(Pump);
 
-            app.Invoke(() => page.PassCommand.Execute());
+            TapButton(app, AppResources.Pass);
             var permit = Next<ConfinedSpaceDialogViewModel>(app);
             Assert.Equal("Tank 1", app.Invoke(() => permit.Title));
             app.Invoke(() =>
@@ -334,7 +357,7 @@ namespace Freedom.Tests.App
             AndroidDevice.SetLocation(29.7605, -95.3605, 20);
             var page = app.OpenComponent(Pump);
 
-            app.Invoke(() => page.PassCommand.Execute());
+            TapButton(app, AppResources.Pass);
             Choose(app, answer);
 
             app.WaitFor(() => AvoRows(app).Count == rows && app.Invoke(() => !page.ShowAvo || rows == 0), 5);
@@ -357,9 +380,9 @@ namespace Freedom.Tests.App
                 db.AddSetting("MOC - AVO", "ReportTo", "None");
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(Pump);
+            app.OpenComponent(Pump);
 
-            FailAvo(app, page);
+            FailAvo(app);
             Press(app, AppResources.TakePhoto);
 
             var inspection = app.WaitFor(() => AvoRows(app).Count == 1 ? app.Database.Scalar("SELECT Id FROM AVOInspection") : null);
@@ -379,9 +402,9 @@ namespace Freedom.Tests.App
                 db.Run(d => d.ComponentQuickRepairThresholds.InsertAllAsync(new List<ComponentQuickRepairThreshold> { new ComponentQuickRepairThreshold { ComponentId = SeedDatabase.ComponentIds[0], PPMThreshold = 50 } }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(0);
+            app.OpenComponent(0);
 
-            ManualM21(app, page, "120");
+            ManualM21(app, "120");
 
             Assert.Equal(AppResources.AttemptRepair + " | " + AppResources.WouldYouLikeToAttemptRepair, Press(app, AppResources.No));
             Assert.False(Assert.Single(M21Rows(app, 0)).Leak);
@@ -393,9 +416,9 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut(ManualSeed);
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(0);
+            app.OpenComponent(0);
 
-            ManualM21(app, page, "300");
+            ManualM21(app, "300");
             Press(app, AppResources.Yes);
             Press(app, AppResources.Yes);
             Press(app, AppResources.No);
@@ -420,9 +443,9 @@ namespace Freedom.Tests.App
                 }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(0);
+            app.OpenComponent(0);
 
-            ManualM21(app, page, "300");
+            ManualM21(app, "300");
             Press(app, AppResources.No);
             var picker = Next<EmissionPointDialogViewModel>(app);
             app.Invoke(() => picker.SelectedEmissionPoint = picker.EmissionPoints.Single(e => e.Description == "Packing"));
@@ -445,7 +468,7 @@ namespace Freedom.Tests.App
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
             var page = app.OpenComponent(Pump);
 
-            FailAvo(app, page);
+            FailAvo(app);
             Press(app, AppResources.Yes);
             var attempt = Next<AttemptDialogViewModel>(app);
             app.Invoke(() =>
@@ -454,7 +477,7 @@ namespace Freedom.Tests.App
                 attempt.SaveRetestNowCommand.Execute();
             });
             Assert.True(app.WaitFor(() => app.Invoke(() => page.ShowAvo)), app.Log());
-            app.Invoke(() => page.PassCommand.Execute());
+            TapButton(app, AppResources.Pass);
 
             Assert.True(app.WaitFor(() => AvoRows(app).Count == 2), app.Log());
             Assert.Equal(app.Database.Lookup("AvoWhy", "AvoRetest"), Guid.Parse(AvoRows(app)[1].Why));
@@ -473,9 +496,9 @@ namespace Freedom.Tests.App
                 db.Run(d => d.SimpleMaintenanceChecklists.InsertAllAsync(new List<SimpleMaintenanceChecklist> { new SimpleMaintenanceChecklist { Id = Guid.NewGuid(), Enabled = true, Order = 1, CorrectAnswer = true, Question = "Area barricaded?" } }));
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
-            var page = app.OpenComponent(Pump);
+            app.OpenComponent(Pump);
 
-            FailAvo(app, page);
+            FailAvo(app);
             Press(app, AppResources.Yes);
             var checklist = Next<AttemptChecklistDialogViewModel>(app);
             Assert.Equal("Area barricaded?", app.Invoke(() => checklist.Items.Single().Question));
