@@ -1,4 +1,5 @@
-// Stands in for the analyzers: serves a simulated phx21 and phx42 on a loopback TCP port.
+// Stands in for the analyzers: serves a simulated phx21, phx42, TVA 1000B and TVA 2020 on a loopback
+// TCP port.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -30,7 +31,7 @@ namespace AnalyzerSimulator
         public static int Main(string[] args)
         {
             var port = 5521;
-            string phx21 = "phx21-0001", phx42 = "phx42-0001";
+            string phx21 = "phx21-0001", phx42 = "phx42-0001", tva1000b = "tva1000b-0001", tva2020 = "tva2020-0001";
             for (var i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -38,15 +39,19 @@ namespace AnalyzerSimulator
                     case "--port": port = int.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
                     case "--phx21": phx21 = args[i + 1]; break;
                     case "--phx42": phx42 = args[i + 1]; break;
+                    case "--tva1000b": tva1000b = args[i + 1]; break;
+                    case "--tva2020": tva2020 = args[i + 1]; break;
                     default: Console.Error.WriteLine($"unknown option {args[i]}"); return 2;
                 }
             }
             Analyzers.Add(new SimulatedAnalyzer("phx21", phx21));
             Analyzers.Add(new SimulatedAnalyzer("phx42", phx42));
+            Analyzers.Add(new SimulatedAnalyzer("tva1000b", tva1000b));
+            Analyzers.Add(new SimulatedAnalyzer("tva2020", tva2020));
 
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            Console.WriteLine($"Analyzer simulator on 127.0.0.1:{port}: phx21 {phx21}, phx42 {phx42}. Type e.g. 'ppm 12.5', 'quit'.");
+            Console.WriteLine($"Analyzer simulator on 127.0.0.1:{port}: phx21 {phx21}, phx42 {phx42}, tva1000b {tva1000b}, tva2020 {tva2020}. Type e.g. 'ppm 12.5', 'quit'.");
             Task.Run(() => Accept(listener));
 
             string line;

@@ -1,4 +1,5 @@
-// Stands in for an analyzer (phx21 or phx42): its reading, flame, clock, calibrations and memory.
+// Stands in for an analyzer (phx21, phx42, TVA 1000B or TVA 2020): its reading, flame, clock, calibrations,
+// memory and, on a TVA, the menu its remote buttons walk.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,11 +13,15 @@ namespace AnalyzerSimulator
     public class SimulatedAnalyzer
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        /// <summary>A TVA's menu: Next highlights the next item, Select opens it and, on its screen, goes back.</summary>
+        private static readonly string[] TvaMenu = { "Run", "Setup", "Info" };
         private readonly List<Calibration> _calibrations = new List<Calibration>();
         private readonly byte[] _memory = new byte[65536];
         private TimeSpan _clockOffset;
         private bool _running;
         private string _failSafe = "none";
+        private int _tvaItem;
+        private bool _tvaScreenOpen;
 
         public SimulatedAnalyzer(string type, string serial)
         {
@@ -24,12 +29,14 @@ namespace AnalyzerSimulator
             Serial = serial;
         }
 
-        /// <summary>"phx21" or "phx42".</summary>
+        /// <summary>"phx21", "phx42", "tva1000b" or "tva2020".</summary>
         public string Type { get; }
 
         public string Serial { get; }
 
         public double Ppm { get; set; }
+
+        private bool IsTva => Type.StartsWith("tva", StringComparison.Ordinal);
 
         private DateTime Now => DateTime.Now + _clockOffset;
 
@@ -46,6 +53,14 @@ namespace AnalyzerSimulator
                 case "poll":
                     return string.Format(Inv, "{0:R} {1} {2}", Ppm, _running ? 1 : 0, Properties());
                 case "ignite":
+                    if (IsTva && (!_tvaScreenOpen || _tvaItem != 0))
+                    {
+                        throw new ArgumentException("Select Run on the TVA before igniting");
+                    }
+                    if (IsTva && _running)
+                    {
+                        throw new ArgumentException("The TVA's flame is already lit");
+                    }
                     _running = true;
                     return "";
                 case "stop":
@@ -84,6 +99,9 @@ namespace AnalyzerSimulator
                         _failSafe = words[1] == "true" || words[1] == "false" ? words[1] : "none";
                     }
                     return _failSafe;
+                case "tva" when IsTva:
+                    PressTvaButton(words[1]);
+                    return "";
                 default:
                     throw new ArgumentException($"{Type} does not know '{words[0]}'");
             }
@@ -96,9 +114,33 @@ namespace AnalyzerSimulator
         private string Properties()
         {
             var status = _running ? "Running" : "Idle";
+            if (IsTva)
+            {
+                return "Status=" + (_tvaScreenOpen ? TvaMenu[_tvaItem] : "Menu: " + TvaMenu[_tvaItem]) + (_running ? " (flame lit)" : "");
+            }
             return Type == "phx21"
                 ? $"BatteryVoltage=8.4;Tank pressure=1450;Status={status}"
                 : $"SamplePressure=-2.1;CombustionPressure=-1.4;BatteryStatus=Discharging;BatteryCharge=87;HPH2=1620;Altitude=120;Status={status}";
+        }
+
+        private void PressTvaButton(string button)
+        {
+            if (button == "select")
+            {
+                _tvaScreenOpen = !_tvaScreenOpen;
+            }
+            else if (button == "next" && !_tvaScreenOpen)
+            {
+                _tvaItem = (_tvaItem + 1) % TvaMenu.Length;
+            }
+            else if (button == "next")
+            {
+                throw new ArgumentException($"Next does nothing on the TVA's {TvaMenu[_tvaItem]} screen; Select goes back to the menu");
+            }
+            else
+            {
+                throw new ArgumentException($"The TVA has no '{button}' button");
+            }
         }
 
         /// <summary>

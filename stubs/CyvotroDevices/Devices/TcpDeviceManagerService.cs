@@ -53,6 +53,14 @@ namespace Cyvotro.Common.Devices
                 {
                     found.Add(new Phx42DeviceService(_host, _port, words[1]));
                 }
+                else if (words[0] == "tva1000b")
+                {
+                    found.Add(new TvaDeviceService<Tva>(_host, _port, words[1]));
+                }
+                else if (words[0] == "tva2020")
+                {
+                    found.Add(new TvaDeviceService<Tva2020>(_host, _port, words[1]));
+                }
             }
             return found;
         }
