@@ -243,6 +243,44 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
+        /// Job 15: a TVA's serial is asked twice; a mismatch is refused and the TVA can be picked
+        /// again, matching serials connect it as a 1000B Analyzer row under the typed serial; the
+        /// details dialog's Select and Ignite reach the simulated TVA and the title bar follows it.
+        /// </summary>
+        [Fact]
+        public void Connect_Tva_AsksTheSerialTwiceAndSavesA1000B()
+        {
+            var bar = TitleBar;
+            _app.Invoke(() => bar.AnalyzerCommand.Execute());
+            var list = _app.WaitFor(() => _app.TopDialog as AnalyzerListDialogViewModel);
+            var tva = _app.WaitFor(() => list.Analyzers.FirstOrDefault(a => a.Name == "tva1000b-0001"));
+            foreach (var again in new[] { "TVA-2", "TVA-1" })
+            {
+                _app.Invoke(() => list.SelectedAnalyzer = tva);
+                foreach (var (title, text) in new[] { (AppResources.EnterSerialNumber, "TVA-1"), (AppResources.EnterSerialNumberAgain, again) })
+                {
+                    var entry = _app.WaitFor(() => _app.TopDialog is TextEntryDialogViewModel d && d.Title == title ? d : null);
+                    _app.Invoke(() => { entry.Text = text; entry.OkCommand.Execute(); });
+                }
+                if (again == "TVA-2")
+                {
+                    Assert.Equal(AppResources.SerialNumbersDoNotMatch, _app.WaitFor(() => (_app.TopDialog as SimpleDialogViewModel)?.Title));
+                    _app.TapDialogButton("Ok");
+                    Assert.Same(list, _app.WaitFor(() => _app.TopDialog as AnalyzerListDialogViewModel));
+                }
+            }
+
+            var details = _app.WaitFor(() => _app.TopDialog as AnalyzerDetailsDialogViewModel);
+            Assert.NotNull(details);
+            Assert.Equal(("1000B", 10000L), _app.Database.Query("SELECT Model, PegFactor FROM Analyzer WHERE SerialNumber = $s",
+                r => (r.GetString(0), r.GetInt64(1)), ("$s", "TVA-1")).Single());
+            Sim("ppm 4.5");
+            Assert.True(_app.TapDialogButton(AppResources.Select) && _app.WaitFor(() => details.TvaStatus == "Run") && _app.TapDialogButton("Ignite"));
+            Assert.True(_app.WaitFor(() => bar.Ppm == 4.5.FormatPpm()));
+            Assert.StartsWith("OK 4.5 1 Status=Run", _fixture.Sim("tva1000b-0001 poll"));
+        }
+
+        /// <summary>
         /// Job 15, "Freedom"/M21FailSafe on: a phx42 needs a calibration today and a passed
         /// fail-safe flag, a phx21 a passing CalibrationAttempt today in its memory log; else a
         /// dialog and the analyzer is disconnected.

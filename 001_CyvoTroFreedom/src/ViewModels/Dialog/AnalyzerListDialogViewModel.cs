@@ -68,11 +68,12 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
             get => _selectedAnalyzer;
             set
             {
-                // A change is refused while another one is being applied or while a connect check
-                // is still running, so only one connect can be in flight at a time.
+                // A change is refused while another one is being applied, a new selection also
+                // while a connect check is still running, so only one connect can be in flight at
+                // a time; the check itself may drop its selection.
                 lock (_connectingLock)
                 {
-                    if (_isSetting || _isConnecting)
+                    if (_isSetting || (_isConnecting && value != null))
                     {
                         return;
                     }
