@@ -136,10 +136,9 @@ namespace CyvoTro.Freedom.Data.Models
         public string GetPropertyType(string name) => ComponentProperties[name].Type;
 
         /// <summary>
-        /// True when the component has the property and it holds a value.
+        /// True when the component has the property, whether or not it holds a value.
         /// </summary>
-        public bool IsPropertyValid(string name) =>
-            ComponentProperties.TryGetValue(name, out var p) && !string.IsNullOrWhiteSpace(p.Value);
+        public bool IsPropertyValid(string name) => ComponentProperties.ContainsKey(name);
 
         public Guid GetGuidProperty(string name) =>
             Guid.TryParse(GetPropertyValue(name), out var id) ? id : Guid.Empty;
