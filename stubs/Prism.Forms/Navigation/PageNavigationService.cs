@@ -54,7 +54,8 @@ namespace Prism.Navigation
                     var removed = App.MainPage == null ? new List<Page>() : ModalStack.Reverse().Concat(new[] { App.MainPage }).SelectMany(Tree).ToList();
                     if (App.MainPage != null)
                     {
-                        Invoke<INavigationAware>(Leaf(Top), a => a.OnNavigatedFrom(parameters));
+                        // As Prism: only the navigating page (the app's: MainPage) is told, not the pages it holds.
+                        Invoke<INavigationAware>(current, a => a.OnNavigatedFrom(parameters));
                         while (ModalStack.Count > 0)
                         {
                             await App.MainPage.Navigation.PopModalAsync(false);
