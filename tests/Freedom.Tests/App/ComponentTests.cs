@@ -237,10 +237,36 @@ namespace Freedom.Tests.App
             app.Invoke(() => basic.FullCommand.Execute());
             var page = app.WaitFor(() => app.CurrentPage?.BindingContext is ComponentDetailsPageViewModel m && m.Component?.ComponentId == SeedDatabase.ComponentIds[index] ? m : null, 20);
             Assert.NotNull(page);
+            return (page, Control(app));
+        }
+
+        /// <summary>The property control's view model of the details page on screen.</summary>
+        private static ComponentDetailsControlViewModel Control(AppHarness app)
+        {
             var control = app.WaitFor(() => app.CurrentPage.LogicalChildren.Count > 0
                 ? Descendants(app.CurrentPage).OfType<ComponentDetailsControl>().FirstOrDefault()?.BindingContext as ComponentDetailsControlViewModel : null);
             Assert.NotNull(control);
-            return (page, control);
+            return control;
+        }
+
+        /// <summary>The row of that property on the control's tabs, with its tab (read on the main loop).</summary>
+        private static (ComponentDetailsPropertyTabViewModel Tab, ComponentDetailsPropertyViewModel Row) Row(ComponentDetailsControlViewModel control, string name) =>
+            control.ComponentPropertyTabs.SelectMany(t => t.Properties.Select(p => (t, p))).FirstOrDefault(x => x.p.Name == name);
+
+        /// <summary>Taps the property's row (edit mode, the last edit done) and returns the editor it opens.</summary>
+        private T Edit<T>(AppHarness app, ComponentDetailsControlViewModel control, string name) where T : class
+        {
+            var (tab, row) = app.WaitFor(() => !control.IsBusy ? Row(control, name) : default);
+            Assert.True(row != null, $"no row {name} (or still busy)\n{app.Log()}");
+            app.Invoke(() => tab.SelectedProperty = row);
+            return Next<T>(app);
+        }
+
+        /// <summary>Picks the choice shown as <paramref name="choice"/> in the lookup (or yes/no) editor of that property and saves.</summary>
+        private void EditLookup(AppHarness app, ComponentDetailsControlViewModel control, string name, string choice)
+        {
+            var edit = Edit<EditLookupPropertyDialogViewModel>(app, control, name);
+            app.Invoke(() => { edit.NewValue = edit.ValueChoices.Single(c => c.DisplayValue == choice); edit.SaveCommand.Execute(); });
         }
 
         private static IEnumerable<Element> Descendants(Element root) =>
@@ -255,10 +281,7 @@ namespace Freedom.Tests.App
 
             app.Invoke(() => page.EditCommand.Execute());
             Assert.True(app.WaitFor(() => control.IsEdit));
-            var (tab, area) = app.WaitFor(() => control.ComponentPropertyTabs.SelectMany(t => t.Properties.Select(p => (t, p))).FirstOrDefault(x => x.p.Name == "Area"));
-            Assert.NotNull(area);
-            app.Invoke(() => tab.SelectedProperty = area);
-            var edit = Next<EditPrimitivePropertyDialogViewModel>(app);
+            var edit = Edit<EditPrimitivePropertyDialogViewModel>(app, control, "Area");
             app.Invoke(() =>
             {
                 edit.NewValue = "South";
@@ -325,14 +348,7 @@ namespace Freedom.Tests.App
         {
             using var app = AppHarness.StartCheckedOut();
             AndroidDevice.SetLocation(29.7605, -95.3605, 3);
-            var menu = app.Invoke(() => (MenuPageViewModel)((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Flyout.BindingContext);
-
-            app.Invoke(() => menu.SelectedMenuItem = menu.MenuItems.Single(i => i.Title == AppResources.AddNewComponentFromScratch));
-            Choose(app, "NewInstall");
-            Choose(app, "U1");
-
-            var page = app.WaitFor(() => app.CurrentPage?.BindingContext is ComponentDetailsPageViewModel m && m.Component != null ? m : null, 20);
-            Assert.True(page != null, app.Log());
+            var page = AddFromScratch(app);
             var id = Assert.Single(NewComponents(app));
             Assert.Equal(id, app.Invoke(() => page.Component.ComponentId));
             Assert.True(app.Invoke(() => page.IsEdit));
@@ -342,6 +358,95 @@ namespace Freedom.Tests.App
             Assert.Equal(29.7605, row.Lat, 4);
             Assert.Equal("New Components", app.Database.Scalar("SELECT t.Name FROM ComponentTourMap m JOIN Tour t ON t.Id = m.TourId WHERE m.ComponentId = $c", ("$c", id.ToString())));
             Assert.Equal(1L, app.Database.Scalar("SELECT count(*) FROM InspectionWhy WHERE ComponentId = $c", ("$c", id.ToString())));
+        }
+
+        /// <summary>
+        /// The menu's Add new component from scratch (NewInstall, U1): its details page once loaded
+        /// (the menu is on the page on top, which may be a modal one).
+        /// </summary>
+        private ComponentDetailsPageViewModel AddFromScratch(AppHarness app)
+        {
+            var menu = app.Invoke(() =>
+            {
+                var main = Xamarin.Forms.Application.Current.MainPage;
+                return (MenuPageViewModel)((FlyoutPage)(main.Navigation.ModalStack.LastOrDefault() ?? main)).Flyout.BindingContext;
+            });
+            app.Invoke(() => menu.SelectedMenuItem = menu.MenuItems.Single(i => i.Title == AppResources.AddNewComponentFromScratch));
+            Choose(app, "NewInstall");
+            Choose(app, "U1");
+            var page = app.WaitFor(() => app.CurrentPage?.BindingContext is ComponentDetailsPageViewModel m && m.Component != null && !m.IsLoading ? m : null, 20);
+            Assert.True(page != null, app.Log());
+            return page;
+        }
+
+        /// <summary>The back key, and the page it leads to once shown.</summary>
+        private static Page Back(AppHarness app)
+        {
+            var from = app.CurrentPage;
+            AndroidDevice.Back();
+            return app.WaitFor(() => app.CurrentPage != from ? app.CurrentPage : null, 20);
+        }
+
+        /// <summary>
+        /// Jobs 46-47 (issue 17): a component added from scratch gets type, physical state, stream,
+        /// location description and DTM saved and shown, and stays when left complete (back: Home);
+        /// the next one, left with required values missing, is deleted with its tour map and why.
+        /// </summary>
+        [Fact]
+        public void AddFromScratch_FillAndLeave()
+        {
+            using var app = AppHarness.StartCheckedOut(db => db.AddLookup("Stream", "Gas 1"));
+            var page = AddFromScratch(app);
+            var control = Control(app);
+            var id = app.Invoke(() => page.Component.ComponentId);
+
+            var type = Edit<EditTypePropertiesDialogViewModel>(app, control, KnownProperty.Type);
+            app.Invoke(() => { type.NewType = type.AvailableTypes.Single(t => t.DisplayValue == "Valve"); type.SaveCommand.Execute(); });
+            EditLookup(app, control, KnownProperty.PhysicalState, "GV");
+            EditLookup(app, control, KnownProperty.Stream, "Gas 1");
+            EditLookup(app, control, KnownProperty.DTM, "Yes");
+            var text = Edit<EditPrimitivePropertyDialogViewModel>(app, control, KnownProperty.LocationDescription);
+            app.Invoke(() => { text.NewValue = "Line 9 west flange"; text.SaveCommand.Execute(); });
+
+            var names = new[] { KnownProperty.Type, KnownProperty.PhysicalState, KnownProperty.Stream, KnownProperty.DTM, KnownProperty.LocationDescription };
+            var shown = new[] { "Valve", "GV", "Gas 1", "True", "Line 9 west flange" };
+            Assert.True(app.WaitFor(() => names.Select(n => Row(control, n).Row?.Value).SequenceEqual(shown)), app.Log());
+            var db = app.Database;
+            var row = db.Query("SELECT Type_Val, PhysicalState_Val, Stream_Val, DTM_Val, LocationDescription_Val FROM Component WHERE Id = $c",
+                r => (Guid.Parse(r.GetString(0)), Guid.Parse(r.GetString(1)), Guid.Parse(r.GetString(2)), r.GetInt64(3), r.GetString(4)), ("$c", id.ToString())).Single();
+            Assert.Equal((db.Lookup("ComponentType", "Valve").Value, db.Lookup("PhysicalState", "GV").Value, db.Lookup("Stream", "Gas 1").Value, 1L, "Line 9 west flange"), row);
+
+            Assert.IsType<CyvoTro.Freedom.Views.HomePage>(Back(app));
+            Assert.Equal(new[] { id }, NewComponents(app));
+
+            var second = AddFromScratch(app);
+            var incomplete = app.Invoke(() => second.Component.ComponentId);
+            Assert.IsType<CyvoTro.Freedom.Views.HomePage>(Back(app));
+            Assert.True(app.WaitFor(() => NewComponents(app).SequenceEqual(new[] { id })), app.Log());
+            foreach (var table in new[] { "ComponentTourMap", "InspectionWhy" })
+            {
+                Assert.Equal(0L, db.Scalar($"SELECT count(*) FROM {table} WHERE ComponentId = $c", ("$c", incomplete.ToString())));
+            }
+        }
+
+        /// <summary>
+        /// Issue 18: a details page opened after another one (V-100's, left for the menu's Add new
+        /// component from scratch) saves and shows an edit without an error.
+        /// </summary>
+        [Fact]
+        public void SecondDetailsPage_SavesItsEdit()
+        {
+            using var app = AppHarness.StartCheckedOut();
+            OpenDetails(app, 0);
+            AddFromScratch(app);
+            var control = Control(app);
+
+            var type = Edit<EditTypePropertiesDialogViewModel>(app, control, KnownProperty.Type);
+            app.Invoke(() => { type.NewType = type.AvailableTypes.Single(t => t.DisplayValue == "Valve"); type.SaveCommand.Execute(); });
+
+            Assert.True(app.WaitFor(() => Row(control, KnownProperty.Type).Row?.Value == "Valve"), app.Log());
+            var error = app.WaitFor(() => app.TopDialog as SimpleDialogViewModel, 2);
+            Assert.True(error == null, app.Invoke(() => error?.Message) + app.Log());
         }
 
         /// <summary>
