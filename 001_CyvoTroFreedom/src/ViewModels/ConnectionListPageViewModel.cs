@@ -90,14 +90,17 @@ namespace CyvoTro.Freedom.ViewModels
 
             _connectionManager.DeleteConnection(chosen.Connection);
             Connections = Connections.Where(c => c != chosen).ToList();
-            // Without the deleted one, the default connection (if any) becomes current.
+            // Without the deleted one, the default connection becomes current; with no valid one left
+            // (the menu reads its open database) a connection is made first, as on a first start.
             if (_connectionManager.CurrentConnectionSetting?.Id == chosen.Connection.Id)
             {
-                await _connectionManager.ReloadConnections();
-                if (_connectionManager.CurrentConnectionSetting?.IsValid != true)
+                if (_connectionManager.GetDefaultConnectionSetting()?.IsValid != true)
                 {
                     await Navigate("/ConnectionConfigurationPage");
+                    return;
                 }
+
+                await _connectionManager.ReloadConnections();
             }
         }
 

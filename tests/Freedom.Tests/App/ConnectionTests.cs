@@ -194,6 +194,26 @@ namespace Freedom.Tests.App
             Assert.Equal(0L, Master.Scalar("SELECT count(*) FROM ConnectionCredentials WHERE ConnectionId = $id", ("$id", plantB.Id.ToString())));
         }
 
+        /// <summary>Job 4: ticking the only connection (the current one) and deleting it leads to ConnectionConfigurationPage.</summary>
+        [Fact]
+        public void ConnectionList_DeleteTheLastConnection_OpensConnectionConfiguration()
+        {
+            using var app = AppHarness.Start();
+            var page = ConfigurationPage(app);
+            Fill(app, page, "Plant", SeedDatabase.UserName, SeedDatabase.Password);
+            Save(app, page);
+
+            var list = OpenConnectionList(app);
+            app.Invoke(() => list.Connections.Single().IsSelected = true);
+            app.Invoke(() => list.DeleteCommand.Execute(null));
+            Assert.NotNull(app.WaitFor(() => app.TopDialog));
+            Assert.True(app.TapDialogButton(AppResources.Yes));
+
+            Assert.NotNull(ConfigurationPage(app));
+            Assert.Empty(app.Invoke(() => app.Resolve<IConnectionManager>().GetConnectionSettings()));
+            Assert.Empty(app.Alerts);
+        }
+
         /// <summary>
         /// Jobs 7 and 5: Refresh adds a database the server now lists and keeps the selection; choosing a
         /// technician sets the context, choosing the new database saves the choice.
