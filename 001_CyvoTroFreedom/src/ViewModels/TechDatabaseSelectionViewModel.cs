@@ -75,9 +75,16 @@ namespace CyvoTro.Freedom.ViewModels
                 if (_selectedDatabase == value || value == null) return;
 
                 SetProperty(ref _selectedDatabase, value);
+                var opened = dik.CurrentConnectionSetting.SelectedDatabase;
                 dik.CurrentConnectionSetting.SelectedDatabase = value;
                 dik.SaveConnectionSetting(dik.CurrentConnectionSetting);
                 _eventAggregator.GetEvent<DatabaseSelectedEvent>().Publish(value);
+                // Another database than the one open is opened (its missing tables added); the same
+                // one written back, as during and after a check-out, is left as it is.
+                if (opened?.Id != value.Id)
+                {
+                    dik.SetCurrentConnection(dik.CurrentConnectionSetting).Wait();
+                }
                 // Technicians are reloaded from the newly selected database, so the previous tech
                 // is kept only if a technician with the same Id exists there.
                 Technicians = _databaseProvider.GetMobileDatabase().Technicians.GetAll();

@@ -17,8 +17,9 @@ using Xunit;
 namespace Freedom.Tests.App
 {
     /// <summary>
-    /// Jobs 9–14: check in (sync up), daily tech sign-off, versions, the app update check, manual
-    /// and automatic backups; each on an app with Plant1 checked out from the back-office stand-in.
+    /// Job 5 (another database, checked out), jobs 9–14: check in (sync up), daily tech sign-off,
+    /// versions, the app update check, manual and automatic backups; each on an app with Plant1
+    /// checked out from the back-office stand-in.
     /// </summary>
     [Collection("Android device")]
     public sealed class SyncTests
@@ -116,6 +117,45 @@ namespace Freedom.Tests.App
                 $"{DateTime.Now:yyyy_MM_dd}_{checkedOutId}.zip");
             Assert.True(File.Exists(backup), backup);
             Assert.DoesNotContain("Error applying patch", app.Log());
+        }
+
+        /// <summary>Picks the database named <paramref name="name"/> in HomePage's database picker, as a tap does.</summary>
+        private static void PickDatabase(AppHarness app, string name)
+        {
+            var picker = app.WaitFor(() => app.CurrentPage is HomePage page && app.TopDialog == null
+                ? Descendants(page).OfType<Picker>().SingleOrDefault(p => p.Items.Contains(name)) : null, 20);
+            app.Invoke(() => picker.SelectedIndex = picker.Items.IndexOf(name));
+        }
+
+        private static string TourName(AppHarness app) =>
+            app.Invoke(() => app.Resolve<CyvoTro.Freedom.Data.IDatabaseProvider>().GetMobileDatabase().Tours.GetAll().Single().Name);
+
+        /// <summary>
+        /// Job 5 with a check-out: the other database, picked on HomePage, is opened (its own technicians:
+        /// none yet); its check-out downloads into its file, which tours then read; picking back reopens Plant1.
+        /// </summary>
+        [Fact]
+        public void PickAnotherDatabase_OpensIt_CheckOutAndToursUseIt_PickingBackReopensTheFirst()
+        {
+            using var app = AppHarness.StartCheckedOut(db =>
+                SeedDatabase.Create(Path.Combine(Path.GetDirectoryName(db.Path), "Plant2.sqlite")).Execute("UPDATE Tour SET Name = 'Tour 2'"));
+            app.Navigate("SyncPage");
+            var sync = app.WaitFor(() => app.CurrentPage?.BindingContext as SyncPageViewModel, 20);
+            app.Invoke(() => sync.RefreshDatabasesCommand.Execute(null));
+            Assert.True(app.WaitFor(() => sync.Databases?.Count == 2, 20));
+            app.Navigate("HomePage");
+
+            PickDatabase(app, "Plant2");
+            Assert.Empty(app.Invoke(() => ((HomePageViewModel)app.CurrentPage.BindingContext).Technicians));
+            TapSync(app);
+            FinishSync(app);
+            Assert.Equal("Plant2", Selected(app).Name);
+            Assert.True(Selected(app).CheckedOut);
+            Assert.Equal("Tour 2", TourName(app));
+
+            PickDatabase(app, SeedDatabase.DatabaseName);
+            Assert.Equal("Tour A", TourName(app));
+            Assert.Equal(SeedDatabase.AnnId, Assert.Single(app.Invoke(() => ((HomePageViewModel)app.CurrentPage.BindingContext).Technicians)).Id);
         }
 
         /// <summary>
