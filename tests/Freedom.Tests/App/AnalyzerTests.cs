@@ -266,7 +266,7 @@ namespace Freedom.Tests.App
                 {
                     Assert.Equal(AppResources.SerialNumbersDoNotMatch, _app.WaitFor(() => (_app.TopDialog as SimpleDialogViewModel)?.Title));
                     _app.TapDialogButton("Ok");
-                    Assert.Same(list, _app.WaitFor(() => _app.TopDialog as AnalyzerListDialogViewModel));
+                    Assert.Same(list, _app.WaitFor(() => _app.TopDialog is AnalyzerListDialogViewModel l && !l.IsBusy ? l : null));
                 }
             }
 
