@@ -37,48 +37,14 @@ namespace Freedom.Tests.App
     {
         public const int TakeCarePpm = 500;
         public const int LeaveNowPpm = 1000;
-        private readonly Process _simulator;
+        private readonly Simulator _simulator;
 
         public AnalyzerFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            // tests/Freedom.Tests/bin/<Configuration>/<tfm>/ or <artifacts>/bin/Freedom.Tests/<configuration>/
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var dll = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "AnalyzerSimulator", "bin", output.Parent.Name, output.Name, "AnalyzerSimulator.dll");
-            if (!File.Exists(dll))
-            {
-                dll = Path.Combine(output.Parent.Parent.FullName, "AnalyzerSimulator", output.Name, "AnalyzerSimulator.dll");
-            }
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (var arg in new[] { dll, "--port", Port.ToString() })
-            {
-                start.ArgumentList.Add(arg);
-            }
-            _simulator = Process.Start(start);
-            _simulator.OutputDataReceived += (s, e) => { };
-            _simulator.BeginOutputReadLine();
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (true)
-            {
-                try
-                {
-                    Sim("list");
-                    break;
-                }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !_simulator.HasExited)
-                {
-                    Thread.Sleep(200);
-                }
-            }
-            Environment.SetEnvironmentVariable("FREEDOM_SIM_PORT", Port.ToString());
+            _simulator = new Simulator();
             App = AppHarness.StartCheckedOut(db =>
             {
-                var marker = Path.Combine(AndroidDevice.DataDirectory, "storage", "Documents", "CyvoTro", "simulate.dat");
-                Directory.CreateDirectory(Path.GetDirectoryName(marker));
-                File.WriteAllText(marker, "");
+                Simulator.Mark();
                 foreach (var (name, value) in new[] { ("Enabled", "True"), ("TakeCarePpm", TakeCarePpm.ToString()), ("LeaveNowPpm", LeaveNowPpm.ToString()),
                     ("MaxTimeAtTakeCarePpm", "1"), ("RequireNotification", "True"), ("RequiredPerson", "Sam"), ("RequireSignature", "True") })
                 {
@@ -87,19 +53,10 @@ namespace Freedom.Tests.App
             });
         }
 
-        public int Port { get; }
-
         public AppHarness App { get; }
 
         /// <summary>Sends one line to the simulator and returns its reply ("OK ..." or "ERR ...").</summary>
-        public string Sim(string line)
-        {
-            using var client = new TcpClient("127.0.0.1", Port);
-            using var reader = new StreamReader(client.GetStream());
-            using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
-            writer.WriteLine(line);
-            return reader.ReadLine();
-        }
+        public string Sim(string line) => _simulator.Send(line);
 
         public void Dispose()
         {
@@ -109,9 +66,6 @@ namespace Freedom.Tests.App
             }
             finally
             {
-                Environment.SetEnvironmentVariable("FREEDOM_SIM_PORT", null);
-                _simulator.Kill(true);
-                _simulator.WaitForExit(10000);
                 _simulator.Dispose();
             }
         }

@@ -26,6 +26,7 @@ using Prism.Events;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using Xunit;
 
 namespace Freedom.Tests.App
 {
@@ -43,6 +44,7 @@ namespace Freedom.Tests.App
         private readonly List<(string Text, string[] Buttons, Action<string> Answer)> _pending = new List<(string, string[], Action<string>)>();
         private readonly List<string> _alerts = new List<string>();
         private readonly List<string> _toasts = new List<string>();
+        private readonly HashSet<object> _answered = new HashSet<object>();
         private Process _server;
 
         private AppHarness()
@@ -163,6 +165,41 @@ namespace Freedom.Tests.App
             var view = PopupNavigation.Instance.PopupStack.LastOrDefault()?.Content;
             return view?.BindingContext ?? view;
         });
+
+        /// <summary>The next dialog of type T not answered yet.</summary>
+        public T Next<T>(int seconds = 10) where T : class
+        {
+            var dialog = WaitFor(() => TopDialog is T d && !_answered.Contains(d) ? d : null, seconds);
+            Assert.True(dialog != null, $"no {typeof(T).Name}; top dialog {TopDialog?.GetType().Name} {Invoke(() => (TopDialog as SimpleDialogViewModel)?.Message)}; alerts {string.Join("; ", Alerts)} {Log()}");
+            _answered.Add(dialog);
+            return dialog;
+        }
+
+        /// <summary>Picks <paramref name="choice"/> in the next choice dialog.</summary>
+        public void Choose(string choice)
+        {
+            var dialog = Next<ChoiceDialogViewModel>();
+            Assert.Contains(choice, Invoke(() => dialog.Choices.ToList()));
+            Invoke(() => dialog.SelectedChoice = choice);
+            WaitIdle();
+        }
+
+        /// <summary>Presses the button of the next simple (OK / Yes-No) dialog; returns "Title | Message".</summary>
+        public string Press(string label)
+        {
+            var dialog = Next<SimpleDialogViewModel>();
+            var message = Invoke(() => dialog.Title + " | " + dialog.Message);
+            Invoke(() =>
+            {
+                var command = dialog.ChoiceOneLabel == label ? dialog.ChoiceOneCommand
+                    : dialog.ChoiceTwoLabel == label ? dialog.ChoiceTwoCommand
+                    : dialog.ChoiceThreeLabel == label ? dialog.ChoiceThreeCommand : null;
+                Assert.True(command != null, $"no button {label} in {message}\n{Log()}");
+                command.Execute();
+            });
+            WaitIdle();
+            return message;
+        }
 
         /// <summary>Clicks the button with this text in the top dialog (as a tap does); false if none.</summary>
         public bool TapDialogButton(string text)

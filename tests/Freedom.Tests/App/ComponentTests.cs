@@ -24,8 +24,6 @@ namespace Freedom.Tests.App
     [Collection("Android device")]
     public sealed class ComponentTests
     {
-        private readonly HashSet<object> _answered = new HashSet<object>();
-
         /// <summary>
         /// Runs the title bar's context menu item with this title on the main loop (a tap runs it
         /// on a pool thread, where a page reload such as Copy to add's races the headless layout).
@@ -37,32 +35,6 @@ namespace Freedom.Tests.App
             Assert.True(item != null, $"no menu item {title}: {string.Join(", ", app.Invoke(() => bar.ContextMenuItems?.Select(i => i.Title) ?? new string[0]))}\n{app.Log()}");
             app.Invoke(() => item.Command.Execute());
             app.WaitIdle();
-        }
-
-        /// <summary>The next dialog of type T not answered yet.</summary>
-        private T Next<T>(AppHarness app, int seconds = 10) where T : class
-        {
-            var dialog = app.WaitFor(() => app.TopDialog is T d && !_answered.Contains(d) ? d : null, seconds);
-            Assert.True(dialog != null, $"no {typeof(T).Name}; top dialog {app.TopDialog?.GetType().Name}; alerts {string.Join("; ", app.Alerts)}");
-            _answered.Add(dialog);
-            return dialog;
-        }
-
-        /// <summary>Presses the button of the next simple (OK / Yes-No) dialog; returns "Title | Message".</summary>
-        private string Press(AppHarness app, string label)
-        {
-            var dialog = Next<SimpleDialogViewModel>(app);
-            var message = app.Invoke(() => dialog.Title + " | " + dialog.Message);
-            app.Invoke(() =>
-            {
-                var command = dialog.ChoiceOneLabel == label ? dialog.ChoiceOneCommand
-                    : dialog.ChoiceTwoLabel == label ? dialog.ChoiceTwoCommand
-                    : dialog.ChoiceThreeLabel == label ? dialog.ChoiceThreeCommand : null;
-                Assert.True(command != null, $"no button {label} in {message}\n{app.Log()}");
-                command.Execute();
-            });
-            app.WaitIdle();
-            return message;
         }
 
         /// <summary>The shown updatable dialog's package once <paramref name="ready"/> holds for it.</summary>
@@ -98,7 +70,7 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             TapMenu(app, AppResources.RecordDeviation);
-            var entry = Next<TextEntryDialogViewModel>(app);
+            var entry = app.Next<TextEntryDialogViewModel>();
             app.Invoke(() => { entry.Text = "Camera fogged"; entry.OkCommand.Execute(); });
 
             Assert.True(app.WaitFor(() => app.Toasts.Contains(AppResources.DeviationRecorded)), string.Join("; ", app.Toasts) + app.Log());
@@ -122,15 +94,15 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             TapMenu(app, AppResources.LeakDetails);
-            Assert.Equal($"Leak Details | {AppResources.WorkOrder}: WO-17", Press(app, AppResources.Ok));
+            Assert.Equal($"Leak Details | {AppResources.WorkOrder}: WO-17", app.Press(AppResources.Ok));
 
             TapMenu(app, AppResources.LeakImages);
-            var images = Next<LeakImageDialogViewModel>(app);
+            var images = app.Next<LeakImageDialogViewModel>();
             Assert.Equal(new byte[] { 9 }, Assert.Single(app.Invoke(() => images.LeakImages)).Image);
             app.Invoke(() => images.CloseCommand.Execute());
 
             TapMenu(app, AppResources.TourPath);
-            var image = Next<ImageDialogViewModel>(app);
+            var image = app.Next<ImageDialogViewModel>();
             Assert.Equal(picture, app.Invoke(() => image.Image));
         }
 
@@ -159,7 +131,7 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             TapMenu(app, AppResources.ReportSafetyIssue);
-            var entry = Next<TextEntryDialogViewModel>(app);
+            var entry = app.Next<TextEntryDialogViewModel>();
             app.Invoke(() => { entry.Text = "Loose grating"; entry.OkCommand.Execute(); });
 
             var row = app.WaitFor(() => app.Database.Query("SELECT ChateauUserId, Issue, Latitude FROM ReportedSafetyIssue", r => (Tech: r.GetString(0), Issue: r.GetString(1), Lat: r.GetDouble(2))).FirstOrDefault());
@@ -184,9 +156,9 @@ namespace Freedom.Tests.App
             Assert.DoesNotContain(AppResources.MissingTag, app.Invoke(() => app.Resolve<TitleBarViewModel>().ContextMenuItems.Select(i => i.Title).ToList()));
 
             TapMenu(app, AppResources.DidNotMonitor);
-            var choice = Next<ChoiceDialogViewModel>(app);
+            var choice = app.Next<ChoiceDialogViewModel>();
             app.Invoke(() => choice.SelectedChoice = "Inaccessible");
-            Press(app, AppResources.Ok);
+            app.Press(AppResources.Ok);
             var reason = app.Database.Scalar("SELECT UnmonitoredReasonId FROM UnmonitoredComponent WHERE ComponentId = $c AND ReportedById = $t",
                 ("$c", SeedDatabase.ComponentIds[0].ToString()), ("$t", SeedDatabase.AnnId.ToString()));
             Assert.Equal(app.Database.Lookup("UnmonitoredReasons", "Inaccessible"), Guid.Parse((string)reason));
@@ -194,7 +166,7 @@ namespace Freedom.Tests.App
             app.Database.Execute("UPDATE SimpleSetting SET Value = 'True' WHERE PrimaryName = 'MOC - Missing Tags'");
             app.OpenComponent(1);
             TapMenu(app, AppResources.MissingTag);
-            Press(app, AppResources.Ok);
+            app.Press(AppResources.Ok);
             Assert.Equal(SeedDatabase.ComponentIds[1].ToString(), app.WaitFor(() => (string)app.Database.Scalar("SELECT ComponentId FROM MissingTag")), StringComparer.OrdinalIgnoreCase);
         }
 
@@ -213,7 +185,7 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             TapMenu(app, AppResources.SuspectNonn + " VOC");
-            Press(app, AppResources.Ok);
+            app.Press(AppResources.Ok);
             Button(app, AppResources.LooksGood);
             Pick(app, "3");
             Button(app, AppResources.Ok);
@@ -221,7 +193,7 @@ namespace Freedom.Tests.App
             Assert.Equal((SeedDatabase.ComponentIds[0], "3"), suspect);
 
             TapMenu(app, AppResources.UnknownComponent);
-            Press(app, AppResources.Ok);
+            app.Press(AppResources.Ok);
             Pick(app, ">5");
             var reference = Step(app, p => p.IsTextEntryVisible, "reference location");
             app.Invoke(() => reference.TextEntry = "Two metres north");
@@ -259,7 +231,7 @@ namespace Freedom.Tests.App
             var (tab, row) = app.WaitFor(() => !control.IsBusy ? Row(control, name) : default);
             Assert.True(row != null, $"no row {name} (or still busy)\n{app.Log()}");
             app.Invoke(() => tab.SelectedProperty = row);
-            return Next<T>(app);
+            return app.Next<T>();
         }
 
         /// <summary>Picks the choice shown as <paramref name="choice"/> in the lookup (or yes/no) editor of that property and saves.</summary>
@@ -305,11 +277,11 @@ namespace Freedom.Tests.App
             var editor = app.Resolve<EditComponentController>();
             var edit = System.Threading.Tasks.Task.Run(() => editor.EditComponentProperty(component, KnownProperty.LocationDescription,
                 EditComponentController.EditComponentPropertyDialogOptions.AllowLocationDescriptionEditor));
-            var primitive = Next<EditPrimitivePropertyDialogViewModel>(app);
+            var primitive = app.Next<EditPrimitivePropertyDialogViewModel>();
             Assert.True(app.Invoke(() => primitive.ShowLocationDescriptionEditorButton));
             app.Invoke(() => primitive.EditInLocEditorCommand.Execute());
 
-            var dialog = Next<LocationDescriptionEditorDialogViewModel>(app);
+            var dialog = app.Next<LocationDescriptionEditorDialogViewModel>();
             var root = (StackLayout)app.Invoke(() => ((Frame)app.TopDialogView).Content);
             var buttons = app.Invoke(() => Descendants(root).OfType<Button>().Select(b => b.Text).ToList());
             Assert.Equal(6 + 3, app.Invoke(() => root.Children.Count));
@@ -326,14 +298,6 @@ namespace Freedom.Tests.App
             var saved = (string)app.Database.Scalar("SELECT LocationDescription_Val FROM Component WHERE Id = $c", ("$c", SeedDatabase.ComponentIds[0].ToString()));
             Assert.Equal("REN: P-101 (10ft N); UNIQ: Top", saved);
         }
-        private void Choose(AppHarness app, string choice)
-        {
-            var dialog = Next<ChoiceDialogViewModel>(app);
-            Assert.True(app.Invoke(() => dialog.Choices.Contains(choice)), string.Join(", ", app.Invoke(() => dialog.Choices.ToList())));
-            app.Invoke(() => dialog.SelectedChoice = choice);
-            app.WaitIdle();
-        }
-
         /// <summary>Ids of the components that are IsNew.</summary>
         private static List<Guid> NewComponents(AppHarness app) =>
             app.Database.Query("SELECT Id FROM Component WHERE IsNew = 1", r => Guid.Parse(r.GetString(0)));
@@ -372,8 +336,8 @@ namespace Freedom.Tests.App
                 return (MenuPageViewModel)((FlyoutPage)(main.Navigation.ModalStack.LastOrDefault() ?? main)).Flyout.BindingContext;
             });
             app.Invoke(() => menu.SelectedMenuItem = menu.MenuItems.Single(i => i.Title == AppResources.AddNewComponentFromScratch));
-            Choose(app, "NewInstall");
-            Choose(app, "U1");
+            app.Choose("NewInstall");
+            app.Choose("U1");
             var page = app.WaitFor(() => app.CurrentPage?.BindingContext is ComponentDetailsPageViewModel m && m.Component != null && !m.IsLoading ? m : null, 20);
             Assert.True(page != null, app.Log());
             return page;
@@ -460,7 +424,7 @@ namespace Freedom.Tests.App
             var (page, _) = OpenDetails(app, 0);
 
             TapMenu(app, AppResources.CopyToAdd);
-            Choose(app, "NewInstall");
+            app.Choose("NewInstall");
             var copy = app.WaitFor(() => NewComponents(app).SingleOrDefault());
             Assert.NotEqual(Guid.Empty, copy);
             var tours = app.Database.Query("SELECT t.Name FROM ComponentTourMap m JOIN Tour t ON t.Id = m.TourId WHERE m.ComponentId = $c ORDER BY t.Name", r => r.GetString(0), ("$c", copy.ToString()));
@@ -468,10 +432,10 @@ namespace Freedom.Tests.App
             Assert.True(app.WaitFor(() => page.Component?.ComponentId == copy && !page.IsLoading));
 
             TapMenu(app, AppResources.DeleteNewCompoent);
-            Press(app, AppResources.No);
+            app.Press(AppResources.No);
             Assert.Equal(new[] { copy }, NewComponents(app));
             TapMenu(app, AppResources.DeleteNewCompoent);
-            Press(app, AppResources.Yes);
+            app.Press(AppResources.Yes);
             Assert.True(app.WaitFor(() => NewComponents(app).Count == 0), app.Log());
         }
         /// <summary>
@@ -491,7 +455,7 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             TapMenu(app, app.Resolve<CyvoTro.Freedom.Controllers.FieldEvents.BadRouteController>().MenuLabel);
-            Press(app, AppResources.Ok);
+            app.Press(AppResources.Ok);
             Button(app, AppResources.IWantToChangeIt);
             var text = Step(app, p => p.IsTextEntryVisible, "location description");
             app.Invoke(() => text.TextEntry = "Line 1 west flange");

@@ -31,120 +31,6 @@ namespace Freedom.Tests.App
     public sealed class InspectionTests
     {
         private const int Pump = 2;
-        private readonly HashSet<object> _answered = new HashSet<object>();
-
-        /// <summary>The next dialog of type T not answered yet.</summary>
-        private T Next<T>(AppHarness app, int seconds = 10) where T : class
-        {
-            var dialog = app.WaitFor(() => app.TopDialog is T d && !_answered.Contains(d) ? d : null, seconds);
-            Assert.True(dialog != null, $"no {typeof(T).Name}; top dialog {app.TopDialog?.GetType().Name} {app.Invoke(() => (app.TopDialog as SimpleDialogViewModel)?.Message)}; alerts {string.Join("; ", app.Alerts)} {app.Log()}");
-            _answered.Add(dialog);
-            return dialog;
-        }
-
-        private void Choose(AppHarness app, string choice)
-        {
-            var dialog = Next<ChoiceDialogViewModel>(app);
-            Assert.Contains(choice, app.Invoke(() => dialog.Choices.ToList()));
-            app.Invoke(() => dialog.SelectedChoice = choice);
-            app.WaitIdle();
-        }
-
-        /// <summary>Presses the button of the next simple (OK / Yes-No) dialog; returns its message.</summary>
-        private string Press(AppHarness app, string label)
-        {
-            var dialog = Next<SimpleDialogViewModel>(app);
-            var message = app.Invoke(() => dialog.Title + " | " + dialog.Message);
-            app.Invoke(() =>
-            {
-                var command = dialog.ChoiceOneLabel == label ? dialog.ChoiceOneCommand
-                    : dialog.ChoiceTwoLabel == label ? dialog.ChoiceTwoCommand
-                    : dialog.ChoiceThreeLabel == label ? dialog.ChoiceThreeCommand : null;
-                Assert.True(command != null, $"no button {label} in {message} {app.Log()}");
-                command.Execute();
-            });
-            app.WaitIdle();
-            return message;
-        }
-
-        /// <summary>
-        /// stubs/AnalyzerSimulator started from its build output on a free port, with
-        /// simulate.dat in the app's data folder and FREEDOM_SIM_PORT pointing at it.
-        /// </summary>
-        private sealed class Simulator : IDisposable
-        {
-            private readonly Process _process;
-            private readonly int _port;
-            private readonly string _previousPort = Environment.GetEnvironmentVariable("FREEDOM_SIM_PORT");
-
-            public Simulator()
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-                var dll = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "AnalyzerSimulator", "bin", output.Parent.Name, output.Name, "AnalyzerSimulator.dll");
-                if (!File.Exists(dll))
-                {
-                    dll = Path.Combine(output.Parent.Parent.FullName, "AnalyzerSimulator", output.Name, "AnalyzerSimulator.dll");
-                }
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { dll, "--port", _port.ToString() })
-                {
-                    start.ArgumentList.Add(arg);
-                }
-                _process = Process.Start(start);
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
-                for (var i = 0; Send("list") == null; i++)
-                {
-                    Assert.True(i < 300 && !_process.HasExited, $"AnalyzerSimulator ({dll}) did not start");
-                    Thread.Sleep(100);
-                }
-                Environment.SetEnvironmentVariable("FREEDOM_SIM_PORT", _port.ToString());
-            }
-
-            /// <summary>simulate.dat in the data folder of the app about to start (call from the seed hook).</summary>
-            public static void Mark()
-            {
-                var marker = Path.Combine(AndroidDevice.DataDirectory, "storage", "Documents", "CyvoTro", "simulate.dat");
-                Directory.CreateDirectory(Path.GetDirectoryName(marker));
-                File.WriteAllText(marker, "");
-            }
-
-            /// <summary>One command line; its reply, or null when the simulator cannot be reached.</summary>
-            public string Send(string line)
-            {
-                try
-                {
-                    using var client = new TcpClient("127.0.0.1", _port);
-                    using var stream = client.GetStream();
-                    using var writer = new StreamWriter(stream) { AutoFlush = true };
-                    using var reader = new StreamReader(stream);
-                    writer.WriteLine(line);
-                    return reader.ReadLine();
-                }
-                catch (SocketException)
-                {
-                    return null;
-                }
-            }
-
-            public void Dispose()
-            {
-                Environment.SetEnvironmentVariable("FREEDOM_SIM_PORT", _previousPort);
-                try
-                {
-                    _process.Kill(true);
-                    _process.WaitForExit(10000);
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                _process.Dispose();
-            }
-        }
 
         /// <summary>Taps the button with this text that the page shows (it and its layouts visible), as the host's tap does.</summary>
         private static void TapButton(AppHarness app, string text)
@@ -172,14 +58,14 @@ namespace Freedom.Tests.App
         private IPhxDeviceService ConnectAndIgnite(AppHarness app)
         {
             app.Invoke(() => app.Resolve<IDialogService>().ShowDialog("AnalyzerListDialog"));
-            var list = Next<AnalyzerListDialogViewModel>(app);
+            var list = app.Next<AnalyzerListDialogViewModel>();
             var item = app.WaitFor(() => list.Analyzers.FirstOrDefault(a => a.Name.StartsWith("phx42")), 20);
             Assert.True(item != null, $"{app.Resolve<IDeviceManagerService>().GetType()} {string.Join(",", app.Invoke(() => list.Analyzers.Select(a => a.Name).ToList()))} {app.Log()}");
             app.Invoke(() => list.SelectedAnalyzer = item);
-            Press(app, AppResources.Yes);
+            app.Press(AppResources.Yes);
             var device = app.WaitFor(() => app.Resolve<IDeviceManagerService>().ConnectedDevices.FirstOrDefault() as IPhxDeviceService, 20);
             Assert.True(device != null, app.Log());
-            var details = Next<AnalyzerDetailsDialogViewModel>(app);
+            var details = app.Next<AnalyzerDetailsDialogViewModel>();
             app.Invoke(() => details.IgniteCommand.Execute(null));
             Assert.True(app.WaitFor(() => device.IsRunning, 20), app.Log());
             app.Invoke(() => details.DoneCommand.Execute(null));
@@ -207,7 +93,7 @@ namespace Freedom.Tests.App
 
             TapButton(app, AppResources.StartInspection);
 
-            var monitor = Next<M21MonitorDialogViewModel>(app);
+            var monitor = app.Next<M21MonitorDialogViewModel>();
             Assert.True(app.WaitFor(() => monitor.CanSave, 20), app.Log());
             app.Invoke(() => monitor.SaveCommand.Execute(null));
             var row = app.WaitFor(() => app.Database.Query("SELECT MaxReading, BackgroundReading, IsLeak, M21Why, Instrument FROM ComponentInspection WHERE ComponentId = $c",
@@ -256,7 +142,7 @@ namespace Freedom.Tests.App
         private void ManualM21(AppHarness app, string ppm)
         {
             TapButton(app, AppResources.StartInspection);
-            var entry = Next<ManualPpmDialogViewModel>(app);
+            var entry = app.Next<ManualPpmDialogViewModel>();
             app.Invoke(() =>
             {
                 entry.SelectedAnalyzer = entry.ManualAnalyzers.Single();
@@ -278,7 +164,7 @@ namespace Freedom.Tests.App
         private void FailAvo(AppHarness app)
         {
             TapButton(app, AppResources.Fail);
-            Choose(app, "Visual");
+            app.Choose("Visual");
         }
 
         /// <summary>Job 32: with no analyzer connected, Monitor takes the reading through ManualPpmDialog from a manual-entry analyzer.</summary>
@@ -308,7 +194,7 @@ namespace Freedom.Tests.App
 
             TapButton(app, AppResources.Pass);
 
-            Assert.StartsWith("Cannot monitor DeActivated component", Press(app, "Ok"));
+            Assert.StartsWith("Cannot monitor DeActivated component", app.Press("Ok"));
             Assert.Empty(AvoRows(app));
         }
 
@@ -329,7 +215,7 @@ namespace Freedom.Tests.App
             app.OpenComponent(Pump);
 
             TapButton(app, AppResources.Pass);
-            var permit = Next<ConfinedSpaceDialogViewModel>(app);
+            var permit = app.Next<ConfinedSpaceDialogViewModel>();
             Assert.Equal("Tank 1", app.Invoke(() => permit.Title));
             app.Invoke(() =>
             {
@@ -358,7 +244,7 @@ namespace Freedom.Tests.App
             var page = app.OpenComponent(Pump);
 
             TapButton(app, AppResources.Pass);
-            Choose(app, answer);
+            app.Choose(answer);
 
             app.WaitFor(() => AvoRows(app).Count == rows && app.Invoke(() => !page.ShowAvo || rows == 0), 5);
             var saved = AvoRows(app);
@@ -383,7 +269,7 @@ namespace Freedom.Tests.App
             app.OpenComponent(Pump);
 
             FailAvo(app);
-            Press(app, AppResources.TakePhoto);
+            app.Press(AppResources.TakePhoto);
 
             var inspection = app.WaitFor(() => AvoRows(app).Count == 1 ? app.Database.Scalar("SELECT Id FROM AVOInspection") : null);
             Assert.True(app.WaitFor(() => (long)app.Database.Scalar("SELECT count(*) FROM MocAvo WHERE InspectionId = $i AND length(Photo) > 0", ("$i", inspection)) == 1), app.Log());
@@ -406,7 +292,7 @@ namespace Freedom.Tests.App
 
             ManualM21(app, "120");
 
-            Assert.Equal(AppResources.AttemptRepair + " | " + AppResources.WouldYouLikeToAttemptRepair, Press(app, AppResources.No));
+            Assert.Equal(AppResources.AttemptRepair + " | " + AppResources.WouldYouLikeToAttemptRepair, app.Press(AppResources.No));
             Assert.False(Assert.Single(M21Rows(app, 0)).Leak);
         }
 
@@ -419,9 +305,9 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             ManualM21(app, "300");
-            Press(app, AppResources.Yes);
-            Press(app, AppResources.Yes);
-            Press(app, AppResources.No);
+            app.Press(AppResources.Yes);
+            app.Press(AppResources.Yes);
+            app.Press(AppResources.No);
 
             var row = Assert.Single(M21Rows(app, 0));
             Assert.True(row.Leak);
@@ -446,10 +332,10 @@ namespace Freedom.Tests.App
             app.OpenComponent(0);
 
             ManualM21(app, "300");
-            Press(app, AppResources.No);
-            var picker = Next<EmissionPointDialogViewModel>(app);
+            app.Press(AppResources.No);
+            var picker = app.Next<EmissionPointDialogViewModel>();
             app.Invoke(() => picker.SelectedEmissionPoint = picker.EmissionPoints.Single(e => e.Description == "Packing"));
-            Press(app, AppResources.Yes);
+            app.Press(AppResources.Yes);
 
             Assert.True(app.WaitFor(() => M21Rows(app, 0).SingleOrDefault().EmissionPoint != null), app.Log());
             Assert.Equal(packing, Guid.Parse(M21Rows(app, 0).Single().EmissionPoint));
@@ -469,8 +355,8 @@ namespace Freedom.Tests.App
             var page = app.OpenComponent(Pump);
 
             FailAvo(app);
-            Press(app, AppResources.Yes);
-            var attempt = Next<AttemptDialogViewModel>(app);
+            app.Press(AppResources.Yes);
+            var attempt = app.Next<AttemptDialogViewModel>();
             app.Invoke(() =>
             {
                 attempt.SelectedAttemptMethod = attempt.AttemptMethods.Single();
@@ -499,8 +385,8 @@ namespace Freedom.Tests.App
             app.OpenComponent(Pump);
 
             FailAvo(app);
-            Press(app, AppResources.Yes);
-            var checklist = Next<AttemptChecklistDialogViewModel>(app);
+            app.Press(AppResources.Yes);
+            var checklist = app.Next<AttemptChecklistDialogViewModel>();
             Assert.Equal("Area barricaded?", app.Invoke(() => checklist.Items.Single().Question));
             app.Invoke(() =>
             {
@@ -508,7 +394,7 @@ namespace Freedom.Tests.App
                 checklist.OkCommand.Execute();
             });
 
-            Assert.Equal(AppResources.UnsafeToContinueAAttempt + " | " + AppResources.BasedOnTheChecklist, Press(app, "Ok"));
+            Assert.Equal(AppResources.UnsafeToContinueAAttempt + " | " + AppResources.BasedOnTheChecklist, app.Press("Ok"));
             Assert.Null(app.TopDialog);
             Assert.Equal(0L, app.Database.Scalar("SELECT count(*) FROM Attempt"));
         }
