@@ -318,11 +318,18 @@ namespace Freedom.Tests.App
         private void StartServer(Action<SeedDatabase> seed)
         {
             ServerDatabase = SeedDatabase.SeedServerFolder(ServerDirectory, seed);
+            _server = StartServer(ServerDirectory, out var url);
+            ServerUrl = url;
+        }
+
+        /// <summary>stubs/FreedomServer from its build output on a free loopback port, serving <paramref name="dataDirectory"/>; returns once it answers.</summary>
+        public static Process StartServer(string dataDirectory, out string url)
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            ServerUrl = $"http://127.0.0.1:{port}/";
+            url = $"http://127.0.0.1:{port}/";
 
             // tests/Freedom.Tests/bin/<Configuration>/<tfm>/ -> stubs/FreedomServer/bin/<Configuration>/<tfm>/
             var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -334,16 +341,16 @@ namespace Freedom.Tests.App
                 dll = Path.Combine(output.Parent.Parent.FullName, "FreedomServer", output.Name, "FreedomServer.dll");
             }
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { dll, "--urls", ServerUrl.TrimEnd('/'), "--data", ServerDirectory })
+            foreach (var arg in new[] { dll, "--urls", url.TrimEnd('/'), "--data", dataDirectory })
             {
                 start.ArgumentList.Add(arg);
             }
-            _server = Process.Start(start);
-            _server.OutputDataReceived += (s, e) => { };
+            var server = Process.Start(start);
+            server.OutputDataReceived += (s, e) => { };
             var errors = new System.Text.StringBuilder();
-            _server.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
-            _server.BeginOutputReadLine();
-            _server.BeginErrorReadLine();
+            server.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
 
             using var http = new HttpClient();
             var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -351,10 +358,11 @@ namespace Freedom.Tests.App
             {
                 try
                 {
-                    http.GetAsync(ServerUrl + "v1/Meta/Version").GetAwaiter().GetResult();
-                    return;
+                    // Any answer (401 without a token) means it is listening.
+                    http.GetAsync(url + "v1/Meta/Version").GetAwaiter().GetResult();
+                    return server;
                 }
-                catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_server.HasExited)
+                catch (HttpRequestException) when (DateTime.UtcNow < deadline && !server.HasExited)
                 {
                     Thread.Sleep(200);
                 }

@@ -1,11 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json;
-using System.Threading;
+using Freedom.Tests.App;
 using Microsoft.Data.Sqlite;
 
 namespace Freedom.Tests.Services
@@ -31,38 +28,8 @@ namespace Freedom.Tests.Services
                 new { Id = BobId, FirstName = "Bob", LastName = "Ray", UserName = "bob", Password = "pw-bob", Roles = "" }
             }));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = $"http://127.0.0.1:{port}/";
-
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { ServerDll(), "--urls", Url.TrimEnd('/'), "--data", DataDir })
-            {
-                start.ArgumentList.Add(arg);
-            }
-            _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { };
-            _process.ErrorDataReceived += (s, e) => { };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-
-            using var http = new HttpClient();
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (true)
-            {
-                try
-                {
-                    // Any answer (401 without a token) means it is listening.
-                    http.GetAsync(Url + "v1/Meta/Version").GetAwaiter().GetResult();
-                    break;
-                }
-                catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-                {
-                    Thread.Sleep(200);
-                }
-            }
+            _process = AppHarness.StartServer(DataDir, out var url);
+            Url = url;
         }
 
         public string Url { get; }
@@ -95,16 +62,6 @@ namespace Freedom.Tests.Services
             using var command = connection.CreateCommand();
             command.CommandText = "SELECT Value FROM Marker";
             return (string)command.ExecuteScalar();
-        }
-
-        private static string ServerDll()
-        {
-            // This assembly is in tests/Freedom.Tests/bin/<Configuration>/<tfm>/; the server's
-            // output is at the same place under stubs/FreedomServer.
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var project = output.Parent.Parent.Parent;
-            var root = project.Parent.Parent.FullName;
-            return Path.Combine(root, "stubs", "FreedomServer", "bin", output.Parent.Name, output.Name, "FreedomServer.dll");
         }
 
         public void Dispose()
