@@ -474,11 +474,7 @@ namespace Freedom.Tests.App
                     signature.PositiveCommand.Execute();
                 });
 
-                // The alarm's dialogs are all gone (a dialog another part of the app opened meanwhile may stay).
-                var alarmTitles = new[] { AppResources.TakeCare, AppResources.EVACUATE, AppResources.SignatureRequired };
-                Assert.True(_app.WaitFor(() => !PopupNavigation.Instance.PopupStack.Select(p => p.Content?.BindingContext)
-                    .Any(d => d is EvacuateDialogViewModel || alarmTitles.Contains((d as UpdatableDialogViewModel)?.Package?.Title)), 20),
-                    $"alarm dialog left: {_app.TopDialog?.GetType().Name} {_app.Log()}");
+                Assert.True(_app.WaitFor(() => _app.TopDialog == null));
                 var row = _app.Database.Query("SELECT TechId, PersonNotified, Signature, MaxPpm, EndDate FROM SafetyBackgroundEvent",
                     r => (r.GetString(0), r.GetString(1), (byte[])r[2], r.GetDouble(3), r.IsDBNull(4))).Single();
                 Assert.Equal((SeedDatabase.AnnId.ToString(), "Sam Boss", false), (row.Item1.ToLowerInvariant(), row.Item2, row.Item5));

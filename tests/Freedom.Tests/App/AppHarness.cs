@@ -451,20 +451,31 @@ namespace Freedom.Tests.App
                     _server.Dispose();
                 }
                 SqliteConnection.ClearAllPools();
-                foreach (var dir in new[] { DataDirectory, ServerDirectory })
-                {
-                    try
-                    {
-                        Directory.Delete(dir, true);
-                    }
-                    catch (IOException)
-                    {
-                    }
-                    catch (UnauthorizedAccessException)
-                    {
-                    }
-                }
+                DeleteAtExit(DataDirectory);
+                DeleteAtExit(ServerDirectory);
             }
+        }
+
+        /// <summary>
+        /// Deletes <paramref name="dir"/> when the test run ends, not with its app: a page of a finished app
+        /// may still be loading, and with its files gone its failed task would later show "Unexpected Error"
+        /// over another test's app.
+        /// </summary>
+        public static void DeleteAtExit(string dir)
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
+            {
+                try
+                {
+                    Directory.Delete(dir, true);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            };
         }
     }
 }

@@ -46,13 +46,7 @@ namespace Freedom.Tests.App
         {
             MainLoop.Invoke(() => AndroidDevice.CurrentActivity?.Finish());
             MainLoop.WaitIdle(TimeSpan.FromSeconds(5));
-            try
-            {
-                Directory.Delete(_data, true);
-            }
-            catch (IOException)
-            {
-            }
+            AppHarness.DeleteAtExit(_data);
         }
 
         /// <summary>A saved default connection whose database file exists, as Save on ConnectionConfigurationPage leaves it.</summary>
