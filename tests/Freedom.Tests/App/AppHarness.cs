@@ -305,7 +305,8 @@ namespace Freedom.Tests.App
             }
         }
 
-        private static IEnumerable<Element> Descendants(Element root)
+        /// <summary><paramref name="root"/> and every element it holds (none for null).</summary>
+        public static IEnumerable<Element> Descendants(Element root)
         {
             if (root == null) yield break;
             yield return root;
@@ -325,21 +326,8 @@ namespace Freedom.Tests.App
         /// <summary>stubs/FreedomServer from its build output on a free loopback port, serving <paramref name="dataDirectory"/>; returns once it answers.</summary>
         public static Process StartServer(string dataDirectory, out string url)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            url = $"http://127.0.0.1:{port}/";
-
-            // tests/Freedom.Tests/bin/<Configuration>/<tfm>/ -> stubs/FreedomServer/bin/<Configuration>/<tfm>/
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var root = output.Parent.Parent.Parent.Parent.Parent.FullName;
-            var dll = Path.Combine(root, "stubs", "FreedomServer", "bin", output.Parent.Name, output.Name, "FreedomServer.dll");
-            if (!File.Exists(dll))
-            {
-                // --artifacts-path layout: <artifacts>/bin/<project>/<configuration>/
-                dll = Path.Combine(output.Parent.Parent.FullName, "FreedomServer", output.Name, "FreedomServer.dll");
-            }
+            url = $"http://127.0.0.1:{FreePort()}/";
+            var dll = StubDll("FreedomServer");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in new[] { dll, "--urls", url.TrimEnd('/'), "--data", dataDirectory })
             {
@@ -454,6 +442,31 @@ namespace Freedom.Tests.App
                 DeleteAtExit(DataDirectory);
                 DeleteAtExit(ServerDirectory);
             }
+        }
+
+        /// <summary>A loopback port free now.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>The build output of stubs/<paramref name="project"/> beside this test assembly's.</summary>
+        public static string StubDll(string project)
+        {
+            // tests/Freedom.Tests/bin/<Configuration>/<tfm>/ -> stubs/<project>/bin/<Configuration>/<tfm>/
+            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            var root = output.Parent.Parent.Parent.Parent.Parent.FullName;
+            var dll = Path.Combine(root, "stubs", project, "bin", output.Parent.Name, output.Name, project + ".dll");
+            if (!File.Exists(dll))
+            {
+                // --artifacts-path layout: <artifacts>/bin/<project>/<configuration>/
+                dll = Path.Combine(output.Parent.Parent.FullName, project, output.Name, project + ".dll");
+            }
+            return dll;
         }
 
         /// <summary>

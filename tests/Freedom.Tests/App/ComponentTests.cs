@@ -216,7 +216,7 @@ namespace Freedom.Tests.App
         private static ComponentDetailsControlViewModel Control(AppHarness app)
         {
             var control = app.WaitFor(() => app.CurrentPage.LogicalChildren.Count > 0
-                ? Descendants(app.CurrentPage).OfType<ComponentDetailsControl>().FirstOrDefault()?.BindingContext as ComponentDetailsControlViewModel : null);
+                ? AppHarness.Descendants(app.CurrentPage).OfType<ComponentDetailsControl>().FirstOrDefault()?.BindingContext as ComponentDetailsControlViewModel : null);
             Assert.NotNull(control);
             return control;
         }
@@ -240,9 +240,6 @@ namespace Freedom.Tests.App
             var edit = Edit<EditLookupPropertyDialogViewModel>(app, control, name);
             app.Invoke(() => { edit.NewValue = edit.ValueChoices.Single(c => c.DisplayValue == choice); edit.SaveCommand.Execute(); });
         }
-
-        private static IEnumerable<Element> Descendants(Element root) =>
-            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(Descendants));
 
         /// <summary>Job 46: in edit mode, tapping Area opens the primitive editor; ann (approver) saves the value with a reason.</summary>
         [Fact]
@@ -283,7 +280,7 @@ namespace Freedom.Tests.App
 
             var dialog = app.Next<LocationDescriptionEditorDialogViewModel>();
             var root = (StackLayout)app.Invoke(() => ((Frame)app.TopDialogView).Content);
-            var buttons = app.Invoke(() => Descendants(root).OfType<Button>().Select(b => b.Text).ToList());
+            var buttons = app.Invoke(() => AppHarness.Descendants(root).OfType<Button>().Select(b => b.Text).ToList());
             Assert.Equal(6 + 3, app.Invoke(() => root.Children.Count));
             Assert.Contains("Ground", buttons);
             app.Invoke(() =>

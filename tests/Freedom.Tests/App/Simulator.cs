@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Android.Host;
@@ -21,16 +20,8 @@ namespace Freedom.Tests.App
 
         public Simulator()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var dll = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "AnalyzerSimulator", "bin", output.Parent.Name, output.Name, "AnalyzerSimulator.dll");
-            if (!File.Exists(dll))
-            {
-                dll = Path.Combine(output.Parent.Parent.FullName, "AnalyzerSimulator", output.Name, "AnalyzerSimulator.dll");
-            }
+            _port = AppHarness.FreePort();
+            var dll = AppHarness.StubDll("AnalyzerSimulator");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in new[] { dll, "--port", _port.ToString() })
             {

@@ -62,7 +62,7 @@ namespace Freedom.Tests.App
         private static void Sign(AppHarness app)
         {
             Assert.NotNull(app.WaitFor(() => app.TopDialog as SignatureDialogViewModel, 20));
-            app.Invoke(() => Descendants(app.TopDialogView).OfType<SignaturePadView>().Single()
+            app.Invoke(() => AppHarness.Descendants(app.TopDialogView).OfType<SignaturePadView>().Single()
                 .AddStroke(new[] { new Point(10, 40), new Point(40, 10), new Point(70, 40) }));
             Assert.True(app.WaitFor(() => ((SignatureDialogViewModel)app.TopDialog).Signature != null));
             Assert.True(app.TapDialogButton(AppResources.Confirm));
@@ -74,9 +74,6 @@ namespace Freedom.Tests.App
             database.Run(async db => rows = await db.TechSignOffs.GetAllAsync());
             return rows;
         }
-
-        private static IEnumerable<Element> Descendants(Element root) =>
-            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(Descendants));
 
         /// <summary>
         /// Job 9: Check In prepares, backs up and uploads the database and its logs; the server's file
@@ -123,7 +120,7 @@ namespace Freedom.Tests.App
         private static void PickDatabase(AppHarness app, string name)
         {
             var picker = app.WaitFor(() => app.CurrentPage is HomePage page && app.TopDialog == null
-                ? Descendants(page).OfType<Picker>().SingleOrDefault(p => p.Items.Contains(name)) : null, 20);
+                ? AppHarness.Descendants(page).OfType<Picker>().SingleOrDefault(p => p.Items.Contains(name)) : null, 20);
             app.Invoke(() => picker.SelectedIndex = picker.Items.IndexOf(name));
         }
 

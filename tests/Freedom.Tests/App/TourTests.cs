@@ -164,7 +164,7 @@ namespace Freedom.Tests.App
             Assert.True(Tap(app, AppResources.False));
             Assert.True(Tap(app, AppResources.Sign));
             Assert.True(app.WaitFor(() => Describe(app).Contains(AppResources.PleaseSignYourName)));
-            app.Invoke(() => Descendants(app.TopDialogView).OfType<SignaturePad.Forms.SignaturePadView>().First().AddStroke(new[] { new Point(1, 1), new Point(20, 9) }));
+            app.Invoke(() => AppHarness.Descendants(app.TopDialogView).OfType<SignaturePad.Forms.SignaturePadView>().First().AddStroke(new[] { new Point(1, 1), new Point(20, 9) }));
             Assert.True(Tap(app, AppResources.Done));
 
             Assert.NotNull(app.WaitFor(() => app.CurrentPage?.BindingContext as ComponentListPageViewModel));
@@ -285,17 +285,7 @@ namespace Freedom.Tests.App
         }
 
         private static string Describe(AppHarness app) => app.Invoke(() =>
-            string.Join(" / ", Descendants(app.TopDialogView).Select(e => e is Label l ? l.Text : e is Button b && b.IsVisible ? "[" + b.Text + "]" : null).Where(t => t != null)));
-
-        private static IEnumerable<Element> Descendants(Element root)
-        {
-            if (root == null) yield break;
-            yield return root;
-            foreach (var child in ((IElementController)root).LogicalChildren.SelectMany(Descendants))
-            {
-                yield return child;
-            }
-        }
+            string.Join(" / ", AppHarness.Descendants(app.TopDialogView).Select(e => e is Label l ? l.Text : e is Button b && b.IsVisible ? "[" + b.Text + "]" : null).Where(t => t != null)));
 
         /// <summary>Job 21: the sensitivity check page, filled in and saved, writes an OGISensitivityCheck row and returns home.</summary>
         [Fact]
@@ -313,7 +303,7 @@ namespace Freedom.Tests.App
             TapMenu(app, AppResources.OGI_SensitivityCheck);
             var page = app.WaitFor(() => app.CurrentPage?.BindingContext as SensitivityCheckPageViewModel);
             Assert.NotNull(page);
-            Assert.Equal(new[] { "SN-1" }, app.Invoke(() => Descendants(app.CurrentPage).OfType<Picker>().Single(p => p.ItemsSource == page.CameraSerialNumbers).Items.ToArray()));
+            Assert.Equal(new[] { "SN-1" }, app.Invoke(() => AppHarness.Descendants(app.CurrentPage).OfType<Picker>().Single(p => p.ItemsSource == page.CameraSerialNumbers).Items.ToArray()));
             app.Invoke(() =>
             {
                 page.SelectedCylinderId = page.CylinderIds.First(c => c.Code == "CYL-7");
