@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Cyvotro.Common.Services;
 
@@ -52,22 +53,39 @@ namespace Cyvotro.Common.Devices
                 search = ++_search;
                 _isSearching = true;
             }
+            // A scan's results and its end reach the thread that started it (the app's main
+            // thread), as Android delivers Bluetooth discovery broadcasts on the main thread.
+            var caller = SynchronizationContext.Current;
+            void Report(Action report)
+            {
+                if (caller == null)
+                {
+                    report();
+                }
+                else
+                {
+                    caller.Post(_ => report(), null);
+                }
+            }
             Task.Run(async () =>
             {
                 var found = Search().Select(Track).ToList();
-                lock (_lock)
+                Report(() =>
                 {
-                    if (search != _search)
+                    lock (_lock)
                     {
-                        return;
+                        if (search != _search)
+                        {
+                            return;
+                        }
                     }
-                }
-                if (found.Count > 0)
-                {
-                    DevicesFound?.Invoke(new DevicesFoundEventArgs(found));
-                }
+                    if (found.Count > 0)
+                    {
+                        DevicesFound?.Invoke(new DevicesFoundEventArgs(found));
+                    }
+                });
                 await Task.Delay(ScanTime).ConfigureAwait(false);
-                EndSearch(search);
+                Report(() => EndSearch(search));
             });
         }
 
