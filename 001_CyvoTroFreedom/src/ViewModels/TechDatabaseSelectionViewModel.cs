@@ -74,8 +74,8 @@ namespace CyvoTro.Freedom.ViewModels
                 // event is not republished.
                 if (_selectedDatabase == value || value == null) return;
 
+                var opened = _selectedDatabase;
                 SetProperty(ref _selectedDatabase, value);
-                var opened = dik.CurrentConnectionSetting.SelectedDatabase;
                 dik.CurrentConnectionSetting.SelectedDatabase = value;
                 dik.SaveConnectionSetting(dik.CurrentConnectionSetting);
                 _eventAggregator.GetEvent<DatabaseSelectedEvent>().Publish(value);

@@ -155,6 +155,38 @@ namespace Freedom.Tests.App
             Assert.Equal(SeedDatabase.AnnId, Assert.Single(app.Invoke(() => ((HomePageViewModel)app.CurrentPage.BindingContext).Technicians)).Id);
         }
 
+        /// <summary>Taps the refresh beside SyncPage's database picker, as the host's tap does.</summary>
+        private static void TapRefreshDatabases(AppHarness app, SyncPageViewModel sync)
+        {
+            var page = app.CurrentPage;
+            app.Invoke(() =>
+            {
+                var image = AppHarness.Descendants(page).OfType<View>().Single(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(g => g.Command == sync.RefreshDatabasesCommand));
+                image.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(image);
+            });
+        }
+
+        /// <summary>
+        /// Job 7: the back-office no longer lists the open database; the refresh selects the other one and
+        /// the app reads that file (no tours yet), not the dropped one.
+        /// </summary>
+        [Fact]
+        public void RefreshDropsTheOpenDatabase_OpensTheOneItSelects()
+        {
+            using var app = AppHarness.StartCheckedOut(db => SeedDatabase.Create(Path.Combine(Path.GetDirectoryName(db.Path), "Plant2.sqlite")));
+            app.Navigate("SyncPage");
+            var sync = app.WaitFor(() => app.CurrentPage?.BindingContext as SyncPageViewModel, 20);
+            TapRefreshDatabases(app, sync);
+            Assert.True(app.WaitFor(() => sync.Databases?.Count == 2, 20));
+
+            File.Delete(app.ServerDatabase.Path);
+            TapRefreshDatabases(app, sync);
+            Assert.True(app.WaitFor(() => app.Toasts.Count(t => t == AppResources.DatabaseListRefreshed) == 2, 20));
+            Assert.Single(sync.Databases);
+            Assert.Equal("Plant2", Selected(app).Name);
+            Assert.Empty(app.Invoke(() => app.Resolve<CyvoTro.Freedom.Data.IDatabaseProvider>().GetMobileDatabase().Tours.GetAll()));
+        }
+
         /// <summary>
         /// Job 10: Tech Signoff on HomePage (CMM/EnableTechSignoff) stores ann's signature as a
         /// TechSignoff row.
