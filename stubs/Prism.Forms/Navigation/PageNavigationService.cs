@@ -20,6 +20,7 @@ namespace Prism.Navigation
     public class PageNavigationService : INavigationService, IPageAware
     {
         private readonly IContainerProvider _container;
+        private static bool _goingBack;
 
         public PageNavigationService(IContainerProvider container)
         {
@@ -123,7 +124,15 @@ namespace Prism.Navigation
                 {
                     popped = navigationPage.CurrentPage;
                     Invoke<INavigationAware>(popped, a => a.OnNavigatedFrom(parameters));
-                    await navigationPage.PopAsync(false);
+                    _goingBack = true;
+                    try
+                    {
+                        await navigationPage.PopAsync(false);
+                    }
+                    finally
+                    {
+                        _goingBack = false;
+                    }
                 }
                 else if (page != null && ModalStack.Contains(RootOf(page)))
                 {
@@ -248,8 +257,28 @@ namespace Prism.Navigation
                 ViewModelLocator.SetAutowireViewModel(page, true);
             }
             Invoke<IInitialize>(page, a => a.Initialize(parameters));
+            if (page is NavigationPage navigationPage)
+            {
+                navigationPage.Popped += OnSystemGoBack;
+            }
             created.Add(page);
             return page;
+        }
+
+        /// <summary>
+        /// As Prism's behavior on each NavigationPage: a page it pops itself (the back key), not through
+        /// GoBackAsync, is told it is left and destroyed, and the page revealed that it is navigated to.
+        /// </summary>
+        private static void OnSystemGoBack(object sender, NavigationEventArgs e)
+        {
+            if (_goingBack)
+            {
+                return;
+            }
+            var parameters = new NavigationParameters();
+            Invoke<INavigationAware>(e.Page, a => a.OnNavigatedFrom(parameters));
+            Invoke<INavigationAware>(Leaf(((NavigationPage)sender).CurrentPage), a => a.OnNavigatedTo(parameters));
+            Destroy(Tree(e.Page));
         }
 
         private static void Destroy(IEnumerable<Page> pages)

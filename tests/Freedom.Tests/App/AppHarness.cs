@@ -407,7 +407,7 @@ namespace Freedom.Tests.App
         {
             if (!ok)
             {
-                throw new InvalidOperationException($"{what} (page {CurrentPage?.GetType().Name}, dialog {TopDialog?.GetType().Name}, alerts: {string.Join("; ", Alerts)})\n{Log()}");
+                throw new InvalidOperationException($"{what} (page {CurrentPage?.GetType().Name}, dialog {TopDialog?.GetType().Name} {Invoke(() => (TopDialog as SimpleDialogViewModel)?.Title + ": " + (TopDialog as SimpleDialogViewModel)?.Message)}, alerts: {string.Join("; ", Alerts)})\n{Log()}");
             }
         }
 

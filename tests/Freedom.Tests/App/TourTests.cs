@@ -240,21 +240,33 @@ namespace Freedom.Tests.App
             Assert.Equal(expected, app.WaitFor(() => list.ViewedComponents.Count == 3 ? Shown(app, list) : null));
         }
 
+        /// <summary>Taps row <paramref name="index"/> of ComponentListPage's list, as the host's tap selects it; the list.</summary>
+        private static CollectionView TapRow(AppHarness app, int index)
+        {
+            var page = app.CurrentPage;
+            var rows = app.Invoke(() => AppHarness.Descendants(page).OfType<CollectionView>().Single());
+            app.Invoke(() => rows.SelectedItem = ((ComponentListPageViewModel)page.BindingContext).ViewedComponents[index]);
+            return rows;
+        }
+
         /// <summary>
-        /// Job 29: tapping a component opens its page ("1 of 3"); Next/Previous step through the
-        /// tour; a GPS fix and compass heading give distance and bearing to the component.
+        /// Job 29: tapping a component opens its page ("1 of 3", its last M21); Next/Previous
+        /// step through the tour; a GPS fix and compass heading give distance and bearing to the component;
+        /// the back key shows the tour's rows again, and a tap there opens the next component.
         /// </summary>
         [Fact]
         public void ComponentPage_NextPreviousAndDistanceToTheComponent()
         {
-            using var app = AppHarness.StartCheckedOut();
+            using var app = AppHarness.StartCheckedOut(db => db.Run(d => d.Inspections.InsertOrUpdateAsync(new ComponentInspection
+                { Id = Guid.NewGuid(), ComponentId = SeedDatabase.ComponentIds[0], NetReading = 12.35f, SampleStartTime = DateTime.UtcNow.AddYears(-1) })));
             var list = OpenComponentList(app);
 
-            app.Invoke(() => list.SelectedComponent = list.ViewedComponents.First());
+            var rows = TapRow(app, 0);
             var page = app.WaitFor(() => app.CurrentPage?.BindingContext as BasicComponentPageViewModel);
             Assert.NotNull(page);
             Assert.True(app.WaitFor(() => page.Tag == "V-100" && page.Status != null));
             Assert.Equal(("1 of 3 Tags", false, true, "U1"), app.Invoke(() => (page.Status, page.HasPrevious, page.HasNext, page.LUnit)));
+            Assert.Contains(app.Invoke(() => AppHarness.Descendants(app.CurrentPage).OfType<Label>().ToList()), l => l.Text?.StartsWith("M21 ") == true && l.Text.EndsWith(": 12.35"));
 
             app.Invoke(() => page.NextCommand.Execute());
             Assert.True(app.WaitFor(() => page.Tag == "V-101"));
@@ -270,6 +282,11 @@ namespace Freedom.Tests.App
             Assert.InRange(distance, 111, 111.4);
             Assert.InRange(bearing, 269, 271);
             Assert.Equal(string.Format(AppResources.BearingInX, "111.2", fromNorth), app.Invoke(() => page.DistanceString));
+
+            AndroidDevice.Back();
+            Assert.True(app.WaitFor(() => app.CurrentPage?.BindingContext == list && rows.IsVisible && !list.IsBusy && list.ViewedComponents.Count == 3, 20));
+            TapRow(app, 1);
+            Assert.True(app.WaitFor(() => app.CurrentPage?.BindingContext is BasicComponentPageViewModel next && next.Tag == "V-101", 20));
         }
 
         /// <summary>Taps the button once a dialog showing it is on top (dialogs of the before-tour checks come from a background task).</summary>
