@@ -261,6 +261,30 @@ namespace Freedom.Tests.App
             Assert.Equal("South", app.WaitFor(() => (string)app.Database.Scalar("SELECT Area_Val FROM Component WHERE Id = $c", ("$c", SeedDatabase.ComponentIds[0].ToString())) == "South" ? "South" : null));
         }
 
+        /// <summary>In the primitive editor on top, picks the first change reason and types <paramref name="text"/>, as the host's pick and type do.</summary>
+        private static void EditTo(AppHarness app, string text)
+        {
+            var view = app.TopDialogView;
+            app.Invoke(() => AppHarness.Descendants(view).OfType<Picker>().Single().SelectedIndex = 0);
+            app.Invoke(() => AppHarness.Descendants(view).OfType<Entry>().Single().Text = text);
+            app.WaitIdle();
+        }
+
+        /// <summary>Issue 26: RouteSequence's editor keeps Save off for "twelve" and turns it on for "12.5" typed next.</summary>
+        [Fact]
+        public void DetailsEdit_SaveFollowsTheTypedValuesCheck()
+        {
+            using var app = AppHarness.StartCheckedOut();
+            var (page, control) = OpenDetails(app, 0);
+            app.Invoke(() => page.EditCommand.Execute());
+            Assert.True(app.WaitFor(() => control.IsEdit));
+            Edit<EditPrimitivePropertyDialogViewModel>(app, control, KnownProperty.RouteSequence);
+            EditTo(app, "twelve");
+            Assert.False(app.TapDialogButton(AppResources.Save));
+            EditTo(app, "12.5");
+            Assert.True(app.TapDialogButton(AppResources.Save));
+        }
+
         /// <summary>
         /// Job 46, the location description editor (issue 11): opened from the primitive editor it
         /// shows its code-built sections below the XAML's controls, and Done saves the description

@@ -98,8 +98,8 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
         public EditPrimitivePropertyDialogViewModel()
         {
             // SaveCommand comes from the base class. This adds re-evaluation whenever NewValue
-            // changes.
-            SaveCommand = SaveCommand.ObservesProperty(()=>NewValue);
+            // or its Verification changes.
+            SaveCommand = SaveCommand.ObservesProperty(()=>NewValue).ObservesProperty(()=>Verification);
             EditInLocEditorCommand = new DelegateCommand(ExecuteEditInLocEditorCommand);
         }
 
