@@ -170,8 +170,8 @@ namespace CyvoTro.Freedom.Data.Models
 
         /// <summary>
         /// Adds the suggestion under its property name. It replaces the entry with the same
-        /// SuggestionId and, being pending, any other pending one, so one pending entry per
-        /// property is kept.
+        /// SuggestionId and any pending one, so one pending entry per property is kept and an
+        /// approved one leaves none.
         /// </summary>
         public void AddOrReplaceSuggestion(ComponentPropertySuggestion suggestion)
         {
@@ -179,7 +179,7 @@ namespace CyvoTro.Freedom.Data.Models
             {
                 Suggestions[suggestion.Name] = list = new List<ComponentPropertySuggestion>();
             }
-            list.RemoveAll(s => s.SuggestionId == suggestion.SuggestionId || (IsPending(s) && IsPending(suggestion)));
+            list.RemoveAll(s => s.SuggestionId == suggestion.SuggestionId || IsPending(s));
             list.Add(suggestion);
         }
 

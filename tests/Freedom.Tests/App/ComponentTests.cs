@@ -285,6 +285,27 @@ namespace Freedom.Tests.App
             Assert.True(app.TapDialogButton(AppResources.Save));
         }
 
+        /// <summary>Issue 26: ann's edit of Area to North over bob's pending South leaves her approved suggestion only.</summary>
+        [Fact]
+        public void DetailsEdit_ApproverEditLeavesNoPendingSuggestion()
+        {
+            var bob = Guid.Parse("7a1f2c3d-4e5b-4c6d-8e7f-9a0b1c2d3e02");
+            using var app = AppHarness.StartCheckedOut(db => db.Run(d => d.Components.InsertOrUpdateSuggestionAsync(new ComponentPropertySuggestion
+            {
+                ComponentId = SeedDatabase.ComponentIds[0], SuggestionId = Guid.NewGuid(), Name = KnownProperty.Area, Type = "string",
+                SuggestedValue = "South", SuggesterId = bob, SuggestionEnteredById = bob, SuggestedDate = DateTime.UtcNow
+            })));
+            var (page, control) = OpenDetails(app, 0);
+            app.Invoke(() => page.EditCommand.Execute());
+            Assert.True(app.WaitFor(() => control.IsEdit));
+            Edit<EditPrimitivePropertyDialogViewModel>(app, control, KnownProperty.Area);
+            EditTo(app, "North");
+            Assert.True(app.TapDialogButton(AppResources.Save));
+
+            Assert.True(app.WaitFor(() => app.Database.Scalar("SELECT count(*) FROM ComponentPropertySuggestion WHERE ApprovedDate IS NOT NULL") is 1L), app.Log());
+            Assert.Equal(new[] { "North" }, app.Database.Query("SELECT SuggestedValue FROM ComponentPropertySuggestion", r => r.GetString(0)));
+        }
+
         /// <summary>
         /// Job 46, the location description editor (issue 11): opened from the primitive editor it
         /// shows its code-built sections below the XAML's controls, and Done saves the description
