@@ -417,8 +417,8 @@ namespace CyvoTro.Freedom.ViewModels {
                         ? _databaseProvider.GetMobileDatabase().Lookups.Get(inspection.WhyId).DisplayValue
                         : "--";
                     AVOLastInspectionBarcodeScanned = inspection.BarcodeScanned;
-                    AvoWhy = null;
                     _avoAlreadyInspected = true;
+                    AvoWhy = null;
                 }
 
                 else {
@@ -427,6 +427,7 @@ namespace CyvoTro.Freedom.ViewModels {
                     PreviousAvoResult = "--";
                     PreviousAvoWhy = "--";
                     _avoAlreadyInspected = false;
+                    AvoWhy = AvoWhy; // raises the texts for the flag just set
                 }
             }
             catch (Exception e) {

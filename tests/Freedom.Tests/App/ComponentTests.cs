@@ -12,6 +12,8 @@ using CyvoTro.Freedom.ViewModels.Core;
 using CyvoTro.Freedom.ViewModels.Controls;
 using CyvoTro.Freedom.ViewModels.Dialog;
 using CyvoTro.Freedom.Views.Controls;
+using Telerik.XamarinForms.DataGrid;
+using Telerik.XamarinForms.Primitives;
 using Xamarin.Forms;
 using Xunit;
 
@@ -304,6 +306,29 @@ namespace Freedom.Tests.App
 
             Assert.True(app.WaitFor(() => app.Database.Scalar("SELECT count(*) FROM ComponentPropertySuggestion WHERE ApprovedDate IS NOT NULL") is 1L), app.Log());
             Assert.Equal(new[] { "North" }, app.Database.Query("SELECT SuggestedValue FROM ComponentPropertySuggestion", r => r.GetString(0)));
+        }
+
+        /// <summary>Issue 26: V-100's AVO tab reads Already inspected right after a Pass, Not scheduled once History deletes it.</summary>
+        [Fact]
+        public void AvoTabHeader_FollowsAPassAndItsDelete()
+        {
+            using var app = AppHarness.StartCheckedOut();
+            AndroidDevice.SetLocation(29.7602, -95.3602, 3);
+            OpenDetails(app, 0);
+            var tabs = app.Invoke(() => AppHarness.Descendants(app.CurrentPage).OfType<RadTabView>().SelectMany(t => t.Items.Select(i => (t, i))).ToList());
+            bool Shows(string why) => app.WaitFor(() => tabs.Any(x => x.i.HeaderText == $"AVO ({why})"));
+            View Select(string tab) => app.Invoke(() => tabs.Where(x => x.i.HeaderText.StartsWith(tab)).Select(x => x.t.SelectedItem = x.i).Single().Content);
+            void Tap(View tab, string text) => Assert.True(app.WaitFor(() => AppHarness.Descendants(tab).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisible)) is IButtonController b && app.Invoke(() => { b.SendClicked(); return true; }));
+
+            Tap(Select("AVO"), AppResources.Pass);
+            app.Choose("Routine");
+            Assert.True(Shows(AppResources.AlreadyInspected), app.Log());
+            var history = Select(AppResources.History);
+            var grid = app.WaitFor(() => AppHarness.Descendants(history).OfType<RadDataGrid>().FirstOrDefault(g => g.ItemsSource is System.Collections.IList l && l.Count == 1));
+            app.Invoke(() => grid.TapCell(((System.Collections.IList)grid.ItemsSource)[0], grid.Columns[0]));
+            Tap(history, AppResources.DeleteInspection);
+            Assert.True(app.TapDialogButton(AppResources.Ok));
+            Assert.True(Shows(AppResources.NotScheduled), app.Log());
         }
 
         /// <summary>
