@@ -17,5 +17,7 @@ namespace CyvoTro.Freedom.Data.Models
         public bool AllowManualEntry { get; set; }
         public byte[] CalibrationLog { get; set; }
         public bool IsNew { get; set; }
+
+        public override string ToString() => SerialNumber;
     }
 }

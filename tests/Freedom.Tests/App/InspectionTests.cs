@@ -9,6 +9,7 @@ using System.Threading;
 using Android.Host;
 using CyvoTro.Freedom.Data.Models;
 using CyvoTro.Freedom.Data.Models.Safety;
+using CyvoTro.Freedom.Extensions;
 using CyvoTro.Freedom.NavigationParameters;
 using CyvoTro.Freedom.Resources;
 using CyvoTro.Freedom.ViewModels;
@@ -135,17 +136,19 @@ namespace Freedom.Tests.App
         {
             db.AddLookup("M21Variance", "None");
             db.AddSetting("CMM", "BackgroundDisabled", "True", "bool");
-            db.Run(d => d.Analyzers.InsertOrUpdateAsync(new Analyzer { Id = Guid.NewGuid(), SerialNumber = "MAN-1", Model = "Manual", AllowManualEntry = true }));
+            db.Run(d => d.Analyzers.InsertOrUpdateAsync(new Analyzer { Id = Guid.NewGuid(), SerialNumber = "MAN-01", Model = "Manual", AllowManualEntry = true }));
         }
 
-        /// <summary>Monitor on the open valve with no analyzer connected: the manual analyzer and a typed PPM.</summary>
+        /// <summary>Monitor on the open valve with no analyzer connected: the manual analyzer, picked by the serial its picker shows, and a typed PPM.</summary>
         private void ManualM21(AppHarness app, string ppm)
         {
             TapButton(app, AppResources.StartInspection);
             var entry = app.Next<ManualPpmDialogViewModel>();
             app.Invoke(() =>
             {
-                entry.SelectedAnalyzer = entry.ManualAnalyzers.Single();
+                var picker = app.TopDialogView.FindByName<Picker>("Picker");
+                Assert.Equal(new[] { "MAN-01" }, picker.Items);
+                picker.SelectedIndex = 0;
                 entry.PpmString = ppm;
                 entry.SaveCommand.Execute();
             });
@@ -179,7 +182,7 @@ namespace Freedom.Tests.App
 
             Assert.True(app.WaitFor(() => app.Toasts.Contains(string.Format(AppResources.ManualM21Saved2, AppResources.Pass, SeedDatabase.Tags[0]))), string.Join("; ", app.Toasts) + app.Log());
             var row = Assert.Single(M21Rows(app, 0));
-            Assert.Equal((30d, false, "MAN-1"), (row.Max, row.Leak, row.Instrument));
+            Assert.Equal((30d, false, "MAN-01"), (row.Max, row.Leak, row.Instrument));
             Assert.Equal(app.Database.Lookup("M21Variance", "None"), Guid.Parse(row.Variance));
         }
 
@@ -255,7 +258,7 @@ namespace Freedom.Tests.App
             }
         }
 
-        /// <summary>Job 36: a failed AVO with "MOC - AVO" on records a MocAvo with the photo taken.</summary>
+        /// <summary>Job 36: a failed AVO with "MOC - AVO" on records a MocAvo with the photo taken, reported to the unit contact, who signs in the report dialog.</summary>
         [Fact]
         public void FailedAvo_RecordsTheMocWithPhoto()
         {
@@ -263,16 +266,27 @@ namespace Freedom.Tests.App
             {
                 db.AddSetting("MOC - AVO", "Enabled", "True", "bool");
                 db.AddSetting("MOC - AVO", "TakePhoto", "True", "bool");
-                db.AddSetting("MOC - AVO", "ReportTo", "None");
+                db.AddSetting("MOC - AVO", "ReportTo", "Unit Contact");
+                db.AddSetting("MOC - AVO", "RequireSignature", "True", "bool");
             });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
             app.OpenComponent(Pump);
+            var shown = new UpdatableDialogPackage(); // shown once, the report dialog opens at once as on a tablet in use (a first one opens after the flow has gone on)
+            app.Invoke(() => app.Resolve<IDialogService>().ShowUpdatableDialog(shown));
+            Assert.True(app.WaitFor(() => shown.CloseCommand != null));
+            shown.Close();
 
             FailAvo(app);
             app.Press(AppResources.TakePhoto);
+            var report = app.WaitFor(() => (app.TopDialog as UpdatableDialogViewModel)?.Package is { IsSignatureVisible: true } p ? p : null);
+            Assert.True(report != null, app.Log());
+            Thread.Sleep(500); // the report step disables OK again 200 ms after it shows the pad
+            app.Invoke(() => AppHarness.Descendants(app.TopDialogView).OfType<SignaturePadView>().First().AddStroke(new[] { new Point(1, 1), new Point(20, 9) }));
+            Assert.True(app.WaitFor(() => report.IsPositiveButtonEnabled) && app.TapDialogButton(AppResources.Ok), app.Log());
 
             var inspection = app.WaitFor(() => AvoRows(app).Count == 1 ? app.Database.Scalar("SELECT Id FROM AVOInspection") : null);
-            Assert.True(app.WaitFor(() => (long)app.Database.Scalar("SELECT count(*) FROM MocAvo WHERE InspectionId = $i AND length(Photo) > 0", ("$i", inspection)) == 1), app.Log());
+            Assert.True(app.WaitFor(() => (long)app.Database.Scalar("SELECT count(*) FROM MocAvo WHERE InspectionId = $i AND length(Photo) > 0 AND ReportedTo = $t AND length(ReportedToSignature) > 0",
+                ("$i", inspection), ("$t", AppResources.TheUnitContact)) == 1), app.Log());
             Assert.False(AvoRows(app)[0].Pass);
         }
 

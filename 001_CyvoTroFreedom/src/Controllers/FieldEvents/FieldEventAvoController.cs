@@ -87,9 +87,6 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
             // it.
             dialog.SetForMessage("", new DelegateCommand(() => { return;}), AppResources.Ok);
             await CheckReporting(dialog, avo);
-            // Runs after CheckReporting returns, which happens before the report callbacks run, so
-            // the dialog may close while they are still pending.
-            dialog.Close();
             return state;
         }
         
