@@ -272,7 +272,7 @@ namespace Freedom.Tests.App
             app.WaitIdle();
         }
 
-        /// <summary>Issue 26: RouteSequence's editor keeps Save off for "twelve" and turns it on for "12.5" typed next.</summary>
+        /// <summary>Job 46 (issue 26): RouteSequence's editor keeps Save off for "twelve" and turns it on for "12.5" typed next.</summary>
         [Fact]
         public void DetailsEdit_SaveFollowsTheTypedValuesCheck()
         {
@@ -287,7 +287,7 @@ namespace Freedom.Tests.App
             Assert.True(app.TapDialogButton(AppResources.Save));
         }
 
-        /// <summary>Issue 26: ann's edit of Area to North over bob's pending South leaves her approved suggestion only.</summary>
+        /// <summary>Job 46 (issue 26): ann's edit of Area to North over bob's pending South leaves her approved suggestion only.</summary>
         [Fact]
         public void DetailsEdit_ApproverEditLeavesNoPendingSuggestion()
         {
@@ -308,7 +308,7 @@ namespace Freedom.Tests.App
             Assert.Equal(new[] { "North" }, app.Database.Query("SELECT SuggestedValue FROM ComponentPropertySuggestion", r => r.GetString(0)));
         }
 
-        /// <summary>Issue 26: V-100's AVO tab reads Already inspected right after a Pass, Not scheduled once History deletes it.</summary>
+        /// <summary>Job 46 (issue 26): V-100's AVO tab reads Already inspected right after a Pass, Not scheduled once History deletes it.</summary>
         [Fact]
         public void AvoTabHeader_FollowsAPassAndItsDelete()
         {
