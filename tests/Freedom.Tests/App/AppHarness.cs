@@ -386,10 +386,16 @@ namespace Freedom.Tests.App
             }
         }
 
+        /// <summary>
+        /// HomePage with its database list loaded, as the user sees it before a next step: its load reads the
+        /// open database, which a check-out or a database switch started earlier closes for a while.
+        /// </summary>
+        private bool HomeLoaded => CurrentPage is HomePage { BindingContext: HomePageViewModel { Databases: not null } };
+
         /// <summary>SyncPage (its technician refresh picks ann), Check Out, the sync dialog's Done, back on HomePage.</summary>
         private void CheckOut()
         {
-            Fail(WaitFor(() => CurrentPage as HomePage, 30) != null, "HomePage not shown");
+            Fail(WaitFor(() => HomeLoaded, 30), "HomePage not shown");
             Navigate("SyncPage");
             var sync = WaitFor(() => CurrentPage?.BindingContext as SyncPageViewModel, 20);
             Fail(sync != null, "SyncPage not shown");
@@ -399,7 +405,7 @@ namespace Freedom.Tests.App
             Fail(dialog != null, "SyncProgressDialog not shown");
             Fail(WaitFor(() => dialog.IsDone, 60), "check-out did not finish");
             MainLoop.Invoke(() => dialog.DoneCommand.Execute(null));
-            Fail(WaitFor(() => CurrentPage is HomePage && TopDialog == null, 30), "HomePage not shown after check-out");
+            Fail(WaitFor(() => HomeLoaded && TopDialog == null, 30), "HomePage not shown after check-out");
             Fail(Invoke(() => Resolve<IConnectionManager>().CurrentConnectionSetting.SelectedDatabase.CheckedOut), "database not checked out");
         }
 

@@ -243,11 +243,19 @@ namespace Freedom.Tests.App
             app.Invoke(() => { edit.NewValue = edit.ValueChoices.Single(c => c.DisplayValue == choice); edit.SaveCommand.Execute(); });
         }
 
-        /// <summary>Job 46: in edit mode, tapping Area opens the primitive editor; ann (approver) saves the value with a reason.</summary>
+        /// <summary>
+        /// Job 46: in edit mode, tapping Area opens the primitive editor; ann (approver) saves the value with a
+        /// reason, and her approved suggestion replaces bob's pending one (issue 26).
+        /// </summary>
         [Fact]
         public void DetailsEdit_ApproverWritesTheNewValue()
         {
-            using var app = AppHarness.StartCheckedOut();
+            var bob = Guid.Parse("7a1f2c3d-4e5b-4c6d-8e7f-9a0b1c2d3e02");
+            using var app = AppHarness.StartCheckedOut(db => db.Run(d => d.Components.InsertOrUpdateSuggestionAsync(new ComponentPropertySuggestion
+            {
+                ComponentId = SeedDatabase.ComponentIds[0], SuggestionId = Guid.NewGuid(), Name = KnownProperty.Area, Type = "string",
+                SuggestedValue = "North", SuggesterId = bob, SuggestionEnteredById = bob, SuggestedDate = DateTime.UtcNow
+            })));
             var (page, control) = OpenDetails(app, 0);
 
             app.Invoke(() => page.EditCommand.Execute());
@@ -261,6 +269,8 @@ namespace Freedom.Tests.App
             });
 
             Assert.Equal("South", app.WaitFor(() => (string)app.Database.Scalar("SELECT Area_Val FROM Component WHERE Id = $c", ("$c", SeedDatabase.ComponentIds[0].ToString())) == "South" ? "South" : null));
+            Assert.True(app.WaitFor(() => app.Database.Scalar("SELECT count(*) FROM ComponentPropertySuggestion WHERE ApprovedDate IS NOT NULL") is 1L), app.Log());
+            Assert.Equal(new[] { "South" }, app.Database.Query("SELECT SuggestedValue FROM ComponentPropertySuggestion", r => r.GetString(0)));
         }
 
         /// <summary>In the primitive editor on top, picks the first change reason and types <paramref name="text"/>, as the host's pick and type do.</summary>
@@ -285,27 +295,6 @@ namespace Freedom.Tests.App
             Assert.False(app.TapDialogButton(AppResources.Save));
             EditTo(app, "12.5");
             Assert.True(app.TapDialogButton(AppResources.Save));
-        }
-
-        /// <summary>Job 46 (issue 26): ann's edit of Area to North over bob's pending South leaves her approved suggestion only.</summary>
-        [Fact]
-        public void DetailsEdit_ApproverEditLeavesNoPendingSuggestion()
-        {
-            var bob = Guid.Parse("7a1f2c3d-4e5b-4c6d-8e7f-9a0b1c2d3e02");
-            using var app = AppHarness.StartCheckedOut(db => db.Run(d => d.Components.InsertOrUpdateSuggestionAsync(new ComponentPropertySuggestion
-            {
-                ComponentId = SeedDatabase.ComponentIds[0], SuggestionId = Guid.NewGuid(), Name = KnownProperty.Area, Type = "string",
-                SuggestedValue = "South", SuggesterId = bob, SuggestionEnteredById = bob, SuggestedDate = DateTime.UtcNow
-            })));
-            var (page, control) = OpenDetails(app, 0);
-            app.Invoke(() => page.EditCommand.Execute());
-            Assert.True(app.WaitFor(() => control.IsEdit));
-            Edit<EditPrimitivePropertyDialogViewModel>(app, control, KnownProperty.Area);
-            EditTo(app, "North");
-            Assert.True(app.TapDialogButton(AppResources.Save));
-
-            Assert.True(app.WaitFor(() => app.Database.Scalar("SELECT count(*) FROM ComponentPropertySuggestion WHERE ApprovedDate IS NOT NULL") is 1L), app.Log());
-            Assert.Equal(new[] { "North" }, app.Database.Query("SELECT SuggestedValue FROM ComponentPropertySuggestion", r => r.GetString(0)));
         }
 
         /// <summary>Job 46 (issue 26): V-100's AVO tab reads Already inspected right after a Pass, Not scheduled once History deletes it.</summary>
