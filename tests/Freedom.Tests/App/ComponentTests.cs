@@ -250,11 +250,10 @@ namespace Freedom.Tests.App
         [Fact]
         public void DetailsEdit_ApproverWritesTheNewValue()
         {
-            var bob = Guid.Parse("7a1f2c3d-4e5b-4c6d-8e7f-9a0b1c2d3e02");
             using var app = AppHarness.StartCheckedOut(db => db.Run(d => d.Components.InsertOrUpdateSuggestionAsync(new ComponentPropertySuggestion
             {
                 ComponentId = SeedDatabase.ComponentIds[0], SuggestionId = Guid.NewGuid(), Name = KnownProperty.Area, Type = "string",
-                SuggestedValue = "North", SuggesterId = bob, SuggestionEnteredById = bob, SuggestedDate = DateTime.UtcNow
+                SuggestedValue = "North", SuggesterId = SeedDatabase.BobId, SuggestionEnteredById = SeedDatabase.BobId, SuggestedDate = DateTime.UtcNow
             })));
             var (page, control) = OpenDetails(app, 0);
 

@@ -24,6 +24,7 @@ namespace Freedom.Tests.App
         public const string UserName = "ann";
         public const string Password = "pw1";
         public static readonly Guid AnnId = Guid.Parse("5d3c8a4e-1f6b-4a52-9a1e-0c7d2b9e4f01");
+        public static readonly Guid BobId = Guid.Parse("7a1f2c3d-4e5b-4c6d-8e7f-9a0b1c2d3e02");
         public static readonly Guid TourId = Guid.Parse("0b1e7c52-7a44-4c1e-9f0e-2d6a8c3b5a10");
         public static readonly Guid StreamId = Guid.Parse("1c2d3e4f-5a6b-4c7d-8e9f-a0b1c2d3e4f5");
         public static readonly Guid[] ComponentIds =
@@ -128,7 +129,7 @@ namespace Freedom.Tests.App
             File.WriteAllText(System.IO.Path.Combine(dataDir, "technicians.json"), JsonSerializer.Serialize(new[]
             {
                 new { Id = AnnId, FirstName = "Ann", LastName = "Lee", UserName, Password, Roles = "Approver", Email = "ann@example.com" },
-                new { Id = Guid.Parse("7a1f2c3d-4e5b-4c6d-8e7f-9a0b1c2d3e02"), FirstName = "Bob", LastName = "Ray", UserName = "bob", Password = "pw2", Roles = "", Email = "bob@example.com" }
+                new { Id = BobId, FirstName = "Bob", LastName = "Ray", UserName = "bob", Password = "pw2", Roles = "", Email = "bob@example.com" }
             }));
             var database = Create(System.IO.Path.Combine(dataDir, "databases", DatabaseName + ".sqlite"));
             seed?.Invoke(database);
