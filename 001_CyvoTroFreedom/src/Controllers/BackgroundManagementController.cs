@@ -363,36 +363,36 @@ namespace CyvoTro.Freedom.Controllers
 
                 _audioService.Play("CyvoTro.Freedom.Assets.TakeCare.mp3", true);
 
-                // The dialog is shown only when a new event starts, so if an unsaved event from an
-                // earlier alarm still exists, the sound plays without a dialog.
+                // An unsaved event from an earlier alarm (its signature still pending) is kept, as in
+                // Evacuate, and the dialog is shown either way, so the sound can be stopped.
                 if (_backgroundEvent == null) {
                     _backgroundEvent = CreateBackgroundEvent(averageRange, averagePpm);
                     _databaseProvider.GetMobileDatabase().SafetyBackgroundEvents.InsertOrUpdate(_backgroundEvent);
-
-                    var message = String.Format(AppResources.TooHighPPMEnviron, _takeCarePpm);
-                    if (_requiredToNotify) {
-                        message += " " + String.Format(AppResources.Notify, " " + _personToNotify);
-                        if (_requiresSignature) {
-                            message += AppResources.TheyWillBeRequiredToGiveaSignatureOnTheFollowingScreen;
-                        }
-                        else {
-                            message += ".";
-                        }
-                    }
-
-                    _currentDialog = new UpdatableDialogPackage();
-                    _currentDialog.SetForMessage(message, _okCommand, AppResources.Ok, null, null, String.Format(AppResources.CurrentlyAtAveragePpm, currentPpm, averagePpm), AppResources.TakeCare, true, true);
-                    _currentDialog.IsCancelButtonVisible = false;
-                    _currentDialog.IsNegativeButtonVisible = false;
-
-                    // When this is set, the technician can dismiss the dialog only after
-                    // TakeCareOver shows the button again.
-                    if (_blockFreedomUntilSafe) {
-                        _currentDialog.IsPositiveButtonVisible = false;
-                    }
-
-                    _dialogService.ShowUpdatableDialog(_currentDialog);
                 }
+
+                var message = String.Format(AppResources.TooHighPPMEnviron, _takeCarePpm);
+                if (_requiredToNotify) {
+                    message += " " + String.Format(AppResources.Notify, " " + _personToNotify);
+                    if (_requiresSignature) {
+                        message += AppResources.TheyWillBeRequiredToGiveaSignatureOnTheFollowingScreen;
+                    }
+                    else {
+                        message += ".";
+                    }
+                }
+
+                _currentDialog = new UpdatableDialogPackage();
+                _currentDialog.SetForMessage(message, _okCommand, AppResources.Ok, null, null, String.Format(AppResources.CurrentlyAtAveragePpm, currentPpm, averagePpm), AppResources.TakeCare, true, true);
+                _currentDialog.IsCancelButtonVisible = false;
+                _currentDialog.IsNegativeButtonVisible = false;
+
+                // When this is set, the technician can dismiss the dialog only after
+                // TakeCareOver shows the button again.
+                if (_blockFreedomUntilSafe) {
+                    _currentDialog.IsPositiveButtonVisible = false;
+                }
+
+                _dialogService.ShowUpdatableDialog(_currentDialog);
             }
             catch(Exception ex) {
                 _loggingService.Error(ex);
