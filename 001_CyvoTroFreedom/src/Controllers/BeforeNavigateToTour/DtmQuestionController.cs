@@ -120,7 +120,7 @@ namespace CyvoTro.Freedom.Controllers.BeforeNavigateToTour
 
                 // Any stored result whose date matches today's date counts, regardless of who
                 // filled it out.
-                var filledOutToday = (await _databaseProvider.GetMobileDatabase().DtmQuestions.GetAllResultsAsync()).Where(r => r.Date.Date == DateTime.Today);
+                var filledOutToday = (await _databaseProvider.GetMobileDatabase().DtmQuestions.GetAllResultsAsync()).Where(r => DateTime.SpecifyKind(r.Date, DateTimeKind.Utc).ToLocalTime().Date == DateTime.Today);
 
                 if (filledOutToday.Any())
                 {
@@ -166,6 +166,12 @@ namespace CyvoTro.Freedom.Controllers.BeforeNavigateToTour
                     {
                         quiz.Add((question.TrueStatement, true, question.TrueStatement));
                     }
+                }
+
+                if (!quiz.Any())
+                {
+                    _loggingService.Info("Skipping DTM questions because there are no DTM questions stored.");
+                    return true;
                 }
 
                 int i = 1;
@@ -321,8 +327,7 @@ namespace CyvoTro.Freedom.Controllers.BeforeNavigateToTour
                     dialog.Close();
                 }
 
-                // Stored with a UTC date, while today's check above compares against local
-                // DateTime.Today.
+                // Stored with a UTC date, which today's check above converts to local time.
                 await _databaseProvider.GetMobileDatabase().DtmQuestions.InsertAsync(new DtmQuestionResults
                 {
                     Id = Guid.NewGuid(),
