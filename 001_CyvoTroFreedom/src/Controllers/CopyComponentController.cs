@@ -163,6 +163,11 @@ namespace CyvoTro.Freedom.Controllers
                         {
                             PropertyId = Guid.NewGuid(), Id = componentId, Name = "IsNew", Type = "bool", OriginalValue = "true", Value = "true"
                         });
+                else
+                {
+                    copyToComponent.ComponentProperties["IsNew"].Value = "true";
+                    copyToComponent.ComponentProperties["IsNew"].OriginalValue = "true";
+                }
 
                 // add identity property 
                 copyToComponent.ComponentProperties.Add("Id", new ComponentProperty
