@@ -326,10 +326,8 @@ namespace CyvoTro.Freedom.Controllers
 					else if (TemplateComponent.Value.IsPropertyValid(propertyDef.Name))
 					{
 						// This propery isn't present in this component... add it.
-						var prop = TemplateComponent.Value.ComponentProperties[propertyDef.Name];
-						prop.Id = component.ComponentId;
-						prop.Value = parameter.NewValue;
-						component.ComponentProperties.Add(propertyDef.Name, prop);
+						AddComponentPropertyIfMissing(component, propertyDef.Name);
+						component.ComponentProperties[propertyDef.Name].Value = parameter.NewValue;
 					}
 					else
 					{
@@ -571,10 +569,8 @@ namespace CyvoTro.Freedom.Controllers
 					else if (TemplateComponent.Value.IsPropertyValid(propertyDef.Name))
 					{
 						// This propery isn't present in this component... add it.
-						var prop = TemplateComponent.Value.ComponentProperties[propertyDef.Name];
-						prop.Id = component.ComponentId;
-						prop.Value = parameter.NewValue.Id == Guid.Empty ? null : parameter.NewValue.Id.ToString();
-						component.ComponentProperties.Add(propertyDef.Name, prop);
+						AddComponentPropertyIfMissing(component, propertyDef.Name);
+						component.ComponentProperties[propertyDef.Name].Value = parameter.NewValue.Id == Guid.Empty ? null : parameter.NewValue.Id.ToString();
 					}
 					else
 					{
@@ -993,10 +989,8 @@ namespace CyvoTro.Freedom.Controllers
 					else if (TemplateComponent.Value.IsPropertyValid(propertyDef.Name))
 					{
 						// This propery isn't present in this component... add it.
-						var prop = TemplateComponent.Value.ComponentProperties[propertyDef.Name];
-						prop.Id = component.ComponentId;
-						prop.Value = parsedValue;
-						component.ComponentProperties.Add(propertyDef.Name, prop);
+						AddComponentPropertyIfMissing(component, propertyDef.Name);
+						component.ComponentProperties[propertyDef.Name].Value = parsedValue;
 					}
 					else
 					{
