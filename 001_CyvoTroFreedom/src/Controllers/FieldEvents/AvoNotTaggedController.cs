@@ -208,6 +208,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                     // First throws if no component has the chosen tag. The choice comes from the
                     // list built by NewCompNearestTag.
                     _referenceComponent = components.First();
+                    mocAvoNotTagged.ReferenceComponentId = _referenceComponent.ComponentId;
                     FieldEventSharedSteps.VerifyLocationDescription(dialog, _referenceComponent, () => Advance(dialog, mocAvoNotTagged), _freedomContext, _databaseProvider);
                 }
                 else
@@ -539,8 +540,8 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
             }
             if (avo.AttemptMethodId.HasValue)
             {
-                var attemptMethod = _databaseProvider.GetMobileDatabase().Lookups.Get(avo.AttemptMethodId.Value);
-                summary.AppendLine(string.Format(Resources.AppResources.SimpleMaintenance, attemptMethod.Code));
+                var attemptMethod = _databaseProvider.GetMobileDatabase().AttemptMethods.GetAll().First(t => t.Id == avo.AttemptMethodId.Value);
+                summary.AppendLine(string.Format(Resources.AppResources.SimpleMaintenance, attemptMethod.Name));
                 summary.AppendLine();
             }
             // When the confirmation was skipped, M21ConfPpm is null and the line is left out. A
