@@ -355,7 +355,7 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
                 // event raised by the reset does not leave it enabled.
                 Task.Delay(200).ContinueWith((task) =>
                 {
-                    dialog.IsPositiveButtonEnabled = false;
+                    MainThread.BeginInvokeOnMainThread(() => dialog.IsPositiveButtonEnabled = false);
                 });
             }
             else
