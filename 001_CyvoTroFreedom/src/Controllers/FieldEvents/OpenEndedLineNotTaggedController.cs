@@ -242,6 +242,8 @@ namespace CyvoTro.Freedom.Controllers.FieldEvents
 
                         _referenceComponent = referenceComponents.First();
 
+                        openEndedLine.ReferenceComponentId = _referenceComponent.ComponentId;
+
                         FieldEventSharedSteps.ReferenceLocation(
                             dialog,
                             choice,
