@@ -36,6 +36,7 @@ namespace CyvoTro.Freedom.Controllers.Interval
             new Dictionary<IGrouping<int, IIntervalTask>, IIntervalTask>();
 
         readonly Queue<object> _queuedGroups = new Queue<object>();
+        private readonly object _sync = new object();
         /// <summary>
         /// False while an inspection flow is in progress; ticks arriving then are queued and run
         /// after it completes.
@@ -77,10 +78,18 @@ namespace CyvoTro.Freedom.Controllers.Interval
             });
             _eventAggregator.GetEvent<Events.InspectionFlowComplete>().Subscribe(() =>
             {
-                _canExecute = true;
-                // Only one queued group is started here; RunPluginGroup itself then drains any
-                // others.
-                if (_queuedGroups.TryDequeue(out var group))
+                object group = null;
+                lock (_sync)
+                {
+                    _canExecute = true;
+                    // Only one queued group is started here; RunPluginGroup itself then drains any
+                    // others.
+                    if (!_callbackInProgress && _queuedGroups.TryDequeue(out group))
+                    {
+                        _callbackInProgress = true;
+                    }
+                }
+                if (group != null)
                 {
                     Device.BeginInvokeOnMainThread(async () => { await RunPluginGroup(group); });
                 }
@@ -94,7 +103,10 @@ namespace CyvoTro.Freedom.Controllers.Interval
         {
             // Queued groups belong to the old timers and would not match the new grouping keys, so
             // they are dropped.
-            _queuedGroups.Clear();
+            lock (_sync)
+            {
+                _queuedGroups.Clear();
+            }
             if (_timers.Any())
             {
                 foreach (var timer in _timers)
@@ -117,17 +129,21 @@ namespace CyvoTro.Freedom.Controllers.Interval
 
         private void TimerCallback(object g)
         {
-            if (_canExecute && !_callbackInProgress)
+            lock (_sync)
             {
-                Device.BeginInvokeOnMainThread(async () => { await RunPluginGroup(g); });
-            }
-            else
-            {
-                // Each group is queued at most once, so many missed ticks still lead to a single
-                // run.
-                if (!_queuedGroups.Contains(g))
+                if (_canExecute && !_callbackInProgress)
                 {
-                    _queuedGroups.Enqueue(g);
+                    _callbackInProgress = true;
+                    Device.BeginInvokeOnMainThread(async () => { await RunPluginGroup(g); });
+                }
+                else
+                {
+                    // Each group is queued at most once, so many missed ticks still lead to a single
+                    // run.
+                    if (!_queuedGroups.Contains(g))
+                    {
+                        _queuedGroups.Enqueue(g);
+                    }
                 }
             }
         }
@@ -185,13 +201,25 @@ namespace CyvoTro.Freedom.Controllers.Interval
             }
             finally
             {
-                _callbackInProgress = false;
+                lock (_sync)
+                {
+                    _callbackInProgress = false;
+                }
             }
 
 //if there is a queued group, run it next
-            if (_queuedGroups.Any())
+            object next = null;
+            lock (_sync)
             {
-                await RunPluginGroup(_queuedGroups.Dequeue());
+                if (_canExecute && !_callbackInProgress && _queuedGroups.Any())
+                {
+                    next = _queuedGroups.Dequeue();
+                    _callbackInProgress = true;
+                }
+            }
+            if (next != null)
+            {
+                await RunPluginGroup(next);
             }
 
         }
