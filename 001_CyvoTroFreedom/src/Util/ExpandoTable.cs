@@ -118,9 +118,14 @@ internal class ExpandoTable : INotifyCollectionChanged, IEnumerable<ExpandoObjec
     /// <param name="changed">Rows affected by the action</param>
     internal void RaiseCollectionChanged(NotifyCollectionChangedAction action, ExpandoTableRow? changed = null)
     {
+        RaiseCollectionChanged(action, changed, -1);
+    }
+
+    private void RaiseCollectionChanged(NotifyCollectionChangedAction action, ExpandoTableRow? changed, int index)
+    {
         // For Reset, changed must stay null, because this event-args constructor rejects a changed
         // item for that action.
-        CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(action, changed));
+        CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(action, changed?.Expando, index));
     }
 
     #endregion
@@ -435,7 +440,7 @@ internal class ExpandoTable : INotifyCollectionChanged, IEnumerable<ExpandoObjec
             // The row is not checked against this table's columns or owner, so a row from another
             // table is accepted as it is.
             _rows.Add(row);
-            Table!.RaiseCollectionChanged(NotifyCollectionChangedAction.Add, changed: row);
+            Table!.RaiseCollectionChanged(NotifyCollectionChangedAction.Add, row, _rows.Count - 1);
         }
 
         public void Clear()
@@ -461,12 +466,13 @@ internal class ExpandoTable : INotifyCollectionChanged, IEnumerable<ExpandoObjec
         /// <returns>True if the row is found and removed. False otherwise.</returns>
         public bool Remove(ExpandoTableRow row)
         {
+            var index = _rows.IndexOf(row);
             var retValue = _rows.Remove(row);
             // The event is raised only when the row was actually found, so removing a row that is
             // not present stays silent.
             if (retValue)
             {
-                Table!.RaiseCollectionChanged(NotifyCollectionChangedAction.Remove, changed: row);
+                Table!.RaiseCollectionChanged(NotifyCollectionChangedAction.Remove, row, index);
             }
             return retValue;
         }
@@ -479,9 +485,9 @@ internal class ExpandoTable : INotifyCollectionChanged, IEnumerable<ExpandoObjec
         public void Insert(int index, ExpandoTableRow row)
         {
             _rows.Insert(index, row);
-            // Raised as Add with no position, so listeners learn which row arrived but not where
+            // Raised as Add with the position, so listeners learn which row arrived and where
             // it was inserted.
-            Table!.RaiseCollectionChanged(NotifyCollectionChangedAction.Add, row);
+            Table!.RaiseCollectionChanged(NotifyCollectionChangedAction.Add, row, index);
         }
 
         /// <summary>
