@@ -1642,7 +1642,7 @@ namespace CyvoTro.Freedom.ViewModels
             try
             {
                 leakPpm = Convert.ToDouble(inspection.Component.TriggerPpm);
-                if (leakPpm < 1)
+                if (leakPpm <= 1)
                 {
                     leakPpm = 100;
                 }

@@ -1186,8 +1186,9 @@ namespace CyvoTro.Freedom.ViewModels {
                     }
                     else {
                         // Does this component have the same LUnit as the current component?  That's our next best one
-                        component = components.SingleOrDefault(t =>
-                            t.GetGuidProperty("LocationUnit") == Component.GetGuidProperty("LocationUnit"));
+                        var sameUnit = components.Where(t =>
+                            t.GetGuidProperty("LocationUnit") == Component.GetGuidProperty("LocationUnit")).Take(2).ToList();
+                        component = sameUnit.Count == 1 ? sameUnit[0] : null;
 
                         if (component != null) {
                             targetComponent = component;
@@ -2266,11 +2267,11 @@ namespace CyvoTro.Freedom.ViewModels {
             // We need to check for a leak or deflection
             double leakPpm = 100; // leak is assumed to be 100 ppm
 
-            // A TriggerPpm below 1, or one that cannot be converted, falls back to 100 ppm.
+            // A TriggerPpm of 1 or below, or one that cannot be converted, falls back to 100 ppm.
             try {
                 leakPpm = Convert.ToDouble(inspection.Component.TriggerPpm);
 
-                if (leakPpm < 1) { // leakPpm system defaults to 1, so we reject that.
+                if (leakPpm <= 1) { // leakPpm system defaults to 1, so we reject that.
                     leakPpm = 100;
                 }
             }

@@ -208,10 +208,10 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
         //Get Leak PPM from component
         try
         {
-            // A trigger below 1, or one that cannot be converted, falls back to 100 ppm. A zero
+            // A trigger of 1 or below, or one that cannot be converted, falls back to 100 ppm. A zero
             // trigger would otherwise make every reading a leak and break the color scaling.
             LeakPpm = Convert.ToDouble(_inspection.Component.TriggerPpm);
-            if (LeakPpm < 1)
+            if (LeakPpm <= 1)
                 LeakPpm = 100;
         }
         catch
@@ -340,7 +340,7 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
                     // The trigger is read again so the classification uses the same fallback rules
                     // as when the dialog opened.
                     LeakPpm = Convert.ToDouble(_inspection.Component.TriggerPpm);
-                    if (LeakPpm < 1)
+                    if (LeakPpm <= 1)
                         LeakPpm = 100;
                 }
                 catch
