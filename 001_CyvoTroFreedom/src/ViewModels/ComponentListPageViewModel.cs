@@ -435,6 +435,8 @@ namespace CyvoTro.Freedom.ViewModels
                         // surrounding try.
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
+                            try
+                            {
                             IsBusy = true;
 
                             if (component == null)
@@ -491,6 +493,13 @@ namespace CyvoTro.Freedom.ViewModels
                             await Navigate("ComponentDetailsPage", navParams);
 
                             IsBusy = false;
+                            }
+                            catch (Exception ex)
+                            {
+                                IsBusy = false;
+                                Log.Error("Problem adding from the component list: " + ex.Message, ex);
+                                _dialogService.ShowUnexpectedException(ex).DontWait();
+                            }
                         });
                     }
                     IsBusy = false;
