@@ -209,9 +209,9 @@ namespace CyvoTro.Freedom.ViewModels.Controls
             {
                 UnloadProperties();
                 Image = null;
-                // HistoryItems is null until LoadHistory has run once, so this Clear assumes a
-                // component was loaded before.
-                HistoryItems.Clear();
+                // Queued like LoadHistory's publish, so an earlier pending list cannot overwrite
+                // this empty one.
+                Device.BeginInvokeOnMainThread(() => { HistoryItems = new List<HistoryItem>(); });
                 EndNavigation();
                 return;
             }
@@ -573,8 +573,8 @@ namespace CyvoTro.Freedom.ViewModels.Controls
 
             // The effective date is added only when the current profile lookup's SysCode does not
             // start with "TU". This mirrors the TU branch in
-            // RefreshComponentDetailsPropertyViewModel. Lookups.Get is dereferenced directly here.
-            if (propertyDefs.All(p => p.Name != "ComponentProfileChangeEffectiveDate") && component.HasSuggestion("ComponentProfileChangeEffectiveDate") && Guid.TryParse(component.GetPropertyValue("ComponentProfile"), out var profileId) && !_databaseProvider.GetMobileDatabase().Lookups.Get(profileId).SysCode.StartsWith("TU", StringComparison.InvariantCultureIgnoreCase))
+            // RefreshComponentDetailsPropertyViewModel. A missing lookup counts as not "TU".
+            if (propertyDefs.All(p => p.Name != "ComponentProfileChangeEffectiveDate") && component.HasSuggestion("ComponentProfileChangeEffectiveDate") && Guid.TryParse(component.GetPropertyValue("ComponentProfile"), out var profileId) && _databaseProvider.GetMobileDatabase().Lookups.Get(profileId)?.SysCode?.StartsWith("TU", StringComparison.InvariantCultureIgnoreCase) != true)
             {
                 propertyDefs.Add(new ComponentDefinitionProperty
                 {
@@ -805,21 +805,23 @@ namespace CyvoTro.Freedom.ViewModels.Controls
 
         /// <summary>
         /// Recomputes a property's display value and suggester, recursing into sub-properties. The
-        /// value setter is queued to the UI thread, but the profile checks below read
-        /// property.Value at once and may see the old value.
+        /// value setter is queued to the UI thread, and the profile checks below use the newly
+        /// computed value.
         /// </summary>
         private void RefreshComponentDetailsPropertyViewModel(ComponentDetailsPropertyViewModel property, IComponent component)
         {
             var propertyName = property.ComponentDefinitionProperty.Name;
+            var displayValue = GetPropertyDisplayValue(component, property.ComponentDefinitionProperty);
             Device.BeginInvokeOnMainThread(() =>
             {
-                property.Value = GetPropertyDisplayValue(component, property.ComponentDefinitionProperty);
+                property.Value = displayValue;
             });
 
             if (component.HasSuggestion(propertyName))
             {
                 var techId = component.GetLastSuggestion(propertyName).SuggesterId;
-                property.Suggester = $"({GetTechNameFromId(techId)})";
+                var suggesterText = $"({GetTechNameFromId(techId)})";
+                Device.BeginInvokeOnMainThread(() => { property.Suggester = suggesterText; });
             }
 
             if (property.SubProperties != null && property.SubProperties.Any())
@@ -836,9 +838,11 @@ namespace CyvoTro.Freedom.ViewModels.Controls
             // effective date; the other case does the reverse. The change reason is shown in both.
             if (property.Name == "Profile" || property.Name == "ComponentProfile")
             {
+                Device.InvokeOnMainThreadAsync(() =>
+                {
                 // First() throws if no Profile or ComponentProfile property is loaded in any tab.
                 var targetProfile = ComponentPropertyTabs.SelectMany(p => p.Properties).First(p => p.Name == "Profile" || p.Name == "ComponentProfile");
-                if (property.Value.StartsWith("TU"))
+                if (displayValue?.StartsWith("TU") == true)
                 {
                     modifiedSubProperties |= RemoveSubProperty(targetProfile, "ComponentProfileChangeEffectiveDate");
                     modifiedSubProperties |= AddSubProperty(targetProfile, component, "TUSource", AppResources.TUSource, 3, PropertyType.String);
@@ -857,6 +861,7 @@ namespace CyvoTro.Freedom.ViewModels.Controls
                     var tab = ComponentPropertyTabs.FirstOrDefault(t => t.Properties.Any(p => p.Name == property.Name)) ?? ComponentPropertyTabs.FirstOrDefault();
                     Device.BeginInvokeOnMainThread(() => RefreshTabUi(tab));
                 }
+                }).Wait();
             }
 
             // The "type" check is case-insensitive, so any property whose label contains "type"
@@ -1241,7 +1246,7 @@ namespace CyvoTro.Freedom.ViewModels.Controls
                 deletedInspection.Id = inspection.Id;
                 deletedInspection.TechId = inspection.InspectorId.Value;
                 deletedInspection.ComponentId = inspection.ComponentId;
-                deletedInspection.DatePerformed = inspection.SampleStartTime.Value;
+                deletedInspection.DatePerformed = inspection.SampleStartTime ?? inspection.UtcDateTime.Value;
                 deletedInspection.DeletedById = _freedomContext.CurrentTech.Id;
                 deletedInspection.DeletedDate = DateTime.UtcNow;
                 deletedInspection.InspectionReasonId = inspection.M21Why;
