@@ -63,7 +63,7 @@ namespace CyvoTro.Freedom.ViewModels.Core
             set
             {
                 RaisePropertyChanged();
-                value.Command?.Execute();
+                value?.Command?.Execute();
             }
         }
 
@@ -493,7 +493,7 @@ namespace CyvoTro.Freedom.ViewModels.Core
                 component.ComponentProperties[@"Longitude"].Value = longitude;
                 if (!component.ComponentProperties.ContainsKey(@"ProfileChangeReasonId"))
                 {
-                    component.ComponentProperties.Add(@"IsNew", new ComponentProperty
+                    component.ComponentProperties.Add(@"ProfileChangeReasonId", new ComponentProperty
                     {
                         PropertyId = Guid.NewGuid(),
                         Id = component.ComponentId,
