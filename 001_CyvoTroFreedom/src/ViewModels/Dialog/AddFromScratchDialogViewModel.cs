@@ -267,9 +267,9 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
 						// SubSubType, so the whole chain resets.
 						subType.Value = null;
 						if (!string.IsNullOrEmpty(changed.GetStringValue())) {
-							// The selected entry is matched by Code against the field's string
-							// value.
-							var selectedType = changed.Lookups.First(l => l.Code == changed.GetStringValue());
+							// The selected entry is matched by display value against the field's
+							// string value.
+							var selectedType = changed.Lookups.First(l => l.DisplayValue == changed.GetStringValue());
 							var lookup = _databaseProvider.GetMobileDatabase().Lookups.GetAll(KnownPicklist.ComponentType)
 								.Where(l => !l.IsDeleted).Where(o => o.ParentId == selectedType.Id).OrderByRank();
 							var list = lookup.Cast<ILookupItem>().ToList();
@@ -282,7 +282,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
 						if (!string.IsNullOrEmpty(changed.GetStringValue())) {
 							var types = _databaseProvider.GetMobileDatabase().Lookups.GetAll(KnownPicklist.ComponentType)
 								.Where(l => !l.IsDeleted).SortByRankIEnumerable();
-							var selectedSubType = changed.Lookups.First(l => l.Code == changed.GetStringValue());
+							var selectedSubType = changed.Lookups.First(l => l.DisplayValue == changed.GetStringValue());
 							types = types.Where(o => o.ParentId == selectedSubType.Id);
 							subType.Lookups = types.ToList();
 							subType.Values = types.Select(l => l.DisplayValue).ToList();
