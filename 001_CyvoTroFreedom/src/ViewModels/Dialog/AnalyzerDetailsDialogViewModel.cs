@@ -442,6 +442,12 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
             // Clearing this stops a later binding update from writing the probe type into the
             // shared context after the dialog has closed.
             _opened = false;
+            _analyzerService.StatusChanged -= AnalyzerServiceOnStatusChanged;
+            _analyzerService.PropertyChanged -= AnalyzerServiceRaisePropertyChanged;
+            _analyzerService.PhxDataPolled -= AnalyzerServiceOnPhxDataPolled;
+            if (IsPhx42)
+                ((IPhx42DeviceService) _analyzerService).CommandError -= Phx42DeviceService_CommandError;
+            if (IsTva) ((_analyzerService as ITvaDeviceService)!).TvaError -= AnalyzerServiceViewModel_TvaError;
         }
 
         public void OnDialogOpened(IDialogParameters parameters)
