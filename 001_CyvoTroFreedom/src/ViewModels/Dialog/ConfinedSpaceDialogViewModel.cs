@@ -123,9 +123,11 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
             if (!parameters.ContainsKey(ConfinedSpaceDialogPackage.Key))
             {
                 RequestClose?.Invoke(null);
+                return;
             }
             _package = parameters.GetValue<ConfinedSpaceDialogPackage>(ConfinedSpaceDialogPackage.Key);
             ConfinedSpace = _package.ConfinedSpace;
+            DoneCommand.RaiseCanExecuteChanged();
             RaisePropertyChanged("Title");
             RaisePropertyChanged("Message");
         }
