@@ -95,7 +95,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
                 // then StartsWith matches which aren't already added
                 theList.AddRange(_allChoices.Where(c => !theList.Contains(c) && c.Code.StartsWith(FilterText, StringComparison.InvariantCultureIgnoreCase)));
                 // then Contains matches which aren't already added
-                theList.AddRange(_allChoices.Where(c => !theList.Contains(c) && CultureInfo.InvariantCulture.CompareInfo.IndexOf(c.Code, FilterText) >= 0));
+                theList.AddRange(_allChoices.Where(c => !theList.Contains(c) && CultureInfo.InvariantCulture.CompareInfo.IndexOf(c.Code, FilterText, CompareOptions.IgnoreCase) >= 0));
                 ValueChoices.Clear();
                 ValueChoices.AddRange(theList);
                 // A selection filtered out of view is cleared, and a single remaining match is
@@ -143,7 +143,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
             {
                 if(await _dialogService.ShowYesNoAsync(string.Format(AppResources.CreateNewProp, PropertyName),string.Format(AppResources.AreYouSureCreateNewPropName, PropertyName, FilterText))==DialogResult.Yes)
                 {
-                    var item = new LookupItem {Id = Guid.NewGuid(), Code = FilterText, Description = FilterText, SysCode = FilterText, IsNew = true, Type = _editLookupPropertyPackage.PicklistType};
+                    var item = new LookupItem {Id = Guid.NewGuid(), Code = FilterText.Trim(), Description = FilterText.Trim(), SysCode = FilterText.Trim(), IsNew = true, Type = _editLookupPropertyPackage.PicklistType};
                     // The new item is written before it is added to the choices, so a failed
                     // insert leaves the list unchanged.
                     await _databaseProvider.GetMobileDatabase().Lookups.InsertAllAsync(new List<LookupItem>{item});
@@ -152,7 +152,7 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
                     // Reassigning reruns the filter, so the new item is listed and
                     // AddToLookupEnabled turns false now that the code exists. NewValue is then
                     // set so the new item is selected.
-                    FilterText = FilterText;
+                    FilterText = FilterText.Trim();
                     NewValue = item;
                 }
             }

@@ -824,9 +824,10 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
                 if (result == CyvoTro.Freedom.Extensions.DialogResult.Cancel) return;
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    // The code is added as typed, untrimmed and without a duplicate check. The
+                    // The code is added trimmed and without a duplicate check. The
                     // list is then re-sorted case-insensitively and reassigned, so the filtered
                     // list and the quick picks are rebuilt.
+                    RenFilter = RenFilter.Trim();
                     RensSource.Add(RenFilter);
                     RensSource = RensSource.OrderBy(s => s.ToLower()).ToList();
                     // These waits block the main thread for about 600 ms in total between steps.
@@ -1099,9 +1100,10 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
                 if (result == CyvoTro.Freedom.Extensions.DialogResult.Cancel) return;
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    // The code is added untrimmed, the list is re-sorted case-insensitively and
+                    // The code is added trimmed, the list is re-sorted case-insensitively and
                     // reassigned to rebuild the filtered list and the picks. The blocking waits
                     // keep the steps apart on the main thread.
+                    SubRenFilter = SubRenFilter.Trim();
                     SubRensSource.Add(SubRenFilter);
                     SubRensSource = SubRensSource.OrderBy(s => s.ToLower()).ToList();
                     Task.Delay(200).Wait();
