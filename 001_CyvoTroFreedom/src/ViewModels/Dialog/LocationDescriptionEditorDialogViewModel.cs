@@ -155,38 +155,38 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
                     var rens = _databaseProvider.GetMobileDatabase().Lookups.GetAll(KnownPicklist.ReferenceEquipmentNumber);
                     if (rens == null || !rens.Any())
                     {
-                        RensSource = new List<string>();
+                        MainThread.BeginInvokeOnMainThread(() => RensSource = new List<string>());
                     }
                     else
                     {
                         // Null codes and the "<None>" placeholder, matched case-insensitively, are
                         // never offered as choices.
                         var filteredRens = rens.Where(l => l?.Code != null && !"<None>".Equals(l.Code, StringComparison.CurrentCultureIgnoreCase)).ToList();
-                        RensSource = !filteredRens.Any() ? new List<string>() : filteredRens.Select(l => l.Code).ToList();
+                        MainThread.BeginInvokeOnMainThread(() => RensSource = !filteredRens.Any() ? new List<string>() : filteredRens.Select(l => l.Code).ToList());
                     }
                 }
                 catch (Exception ex)
                 {
                     Log.Error("Error getting Rens", ex);
-                    RensSource = new List<string>();
+                    MainThread.BeginInvokeOnMainThread(() => RensSource = new List<string>());
                 }
                 try
                 {
                     var subRens = _databaseProvider.GetMobileDatabase().Lookups.GetAll(KnownPicklist.SubRen);
                     if (subRens == null || !subRens.Any())
                     {
-                        SubRensSource = new List<string>();
+                        MainThread.BeginInvokeOnMainThread(() => SubRensSource = new List<string>());
                     }
                     else
                     {
                         var filteredSubRens = subRens.Where(l => l?.Code != null && !"<None>".Equals(l.Code, StringComparison.CurrentCultureIgnoreCase)).ToList();
-                        SubRensSource = !filteredSubRens.Any() ? new List<string>() : filteredSubRens.Select(l => l.Code).ToList();
+                        MainThread.BeginInvokeOnMainThread(() => SubRensSource = !filteredSubRens.Any() ? new List<string>() : filteredSubRens.Select(l => l.Code).ToList());
                     }
                 }
                 catch (Exception ex)
                 {
                     Log.Error("Error getting SubRens", ex);
-                    SubRensSource = new List<string>();
+                    MainThread.BeginInvokeOnMainThread(() => SubRensSource = new List<string>());
                 }
             });
         }
