@@ -257,6 +257,7 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
             }
 
             CanSave = false;
+            var deviceService = _deviceService;
 
             try
             {
@@ -321,6 +322,7 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
                     if (temp < MaxReading)
                     {
                         _inspection.MaxReading = (float)MaxReading;
+                        _inspection.NetReading = (float)MaxReading - _inspection.BackgroundReading;
                     }
                 }
 
@@ -391,6 +393,17 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
             catch (Exception ex)
             {
                 Log.Error("Problem saving inspection " + ex.Message, ex);
+                if (_deviceService == null && deviceService != null)
+                {
+                    _deviceService = deviceService;
+                    _deviceService.ReadingUpdated += ComponentMonitorViewModel_ReadingUpdated;
+                    _deviceService.Disconnected += PhxDeviceService_Disconnected;
+                }
+                if (!FlameOutDetected)
+                {
+                    StartTimer();
+                }
+                CanSave = true;
                 _dialogService.ShowOk("There was a problem saving inspection", "Problem: " + ex.Message);
             }
         }
@@ -440,7 +453,7 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
             if (TimerSeconds != timerSeconds)
             {
                 // The countdown is clamped at zero. Reaching zero fills the progress and allows
-                // saving.
+                // saving, except while a deflection waits for its dwell to start.
                 TimerSeconds = timerSeconds >= 0 ? timerSeconds : 0;
                 if (timerSeconds > 0)
                 {
@@ -450,7 +463,7 @@ internal class M21MonitorDialogViewModel : DialogViewModelBase, IDisposable
                 else
                 {
                     TimerPercent = 1;
-                    CanSave = true;
+                    CanSave = !_isDeflection || _inspection.DwellStartTime != null;
                 }
                 RaisePropertyChanged(nameof(ElapsedTime));
             }
