@@ -227,15 +227,15 @@ namespace CyvoTro.Freedom.ViewModels
             //We need to clear the SubSubType if the Type or SubType are going to be changed and the SubSubType is not being carried. If this is not done Freedom lite will grab the first SubSubType where the type and SubType match which will cause the row to change.
             //Note, we don't have to check for the type here because if the type is changed we will have already used the autoSelect=false parameter and started carrying both type and subsubtype.
 
-            if (!CarriedEdits.Any(ce => ce.PropertyDef.Name.Equals("subsubtype", StringComparison.OrdinalIgnoreCase)))
+            if (!CarriedEdits.Any(ce => ce.Apply && ce.PropertyDef.Name.Equals("subsubtype", StringComparison.OrdinalIgnoreCase)))
             {
                 // When SubType is carried without SubSubType, SubSubType is cleared first so a
                 // stale value does not survive under the new SubType.
-                if (CarriedEdits.Any(ce => ce.PropertyDef.Name.Equals("subtype", StringComparison.OrdinalIgnoreCase)))
+                if (CarriedEdits.Any(ce => ce.Apply && ce.PropertyDef.Name.Equals("subtype", StringComparison.OrdinalIgnoreCase)))
                 {
                     _editController.ApplyPropertyEdit(row.Component, "SubSubType", null, _freedomContext.LastChangeReasonId.Value);
                 }
-                else if (CarriedEdits.Any(ce => ce.PropertyDef.Name.Equals("type", StringComparison.OrdinalIgnoreCase)))
+                else if (CarriedEdits.Any(ce => ce.Apply && ce.PropertyDef.Name.Equals("type", StringComparison.OrdinalIgnoreCase)))
                 {
                     // When only Type is carried, both SubType and SubSubType are cleared before
                     // the carried Type is applied, so no child value from the old Type remains.
@@ -339,6 +339,8 @@ namespace CyvoTro.Freedom.ViewModels
         private void AddCarriedEdit(IEnumerable<ComponentDefinitionProperty> componentDefinitionProperties, FixTagComponentRowViewModel row, string propertyName)
         {
             var propertyDef = componentDefinitionProperties.FirstOrDefault(def => def.Name.Equals(propertyName, StringComparison.InvariantCultureIgnoreCase));
+            if (propertyDef == null)
+                return;
             var value = row.Component.GetPropertyValueOrEmpty(propertyName);
             // A blank value is stored as null, so the carried edit clears the property rather than
             // writing whitespace.
