@@ -178,10 +178,14 @@ namespace CyvoTro.Freedom.ViewModels
 
         private void LocationService_LocationChanged(object sender, LocationInfo e)
         {
-            // Returns without touching HasDistance, so after a landmark or unit change the flags
-            // stay false until a landmark with coordinates is selected.
+            // Clears both flags and returns when there are no coordinates, so the flags stay
+            // false until a landmark with coordinates is selected.
             if (SelectedLandmark?.GpsData?.Latitude == default)
+            {
+                HasDistance = false;
+                HasBearing = false;
                 return;
+            }
             HasDistance = true;
             Distance = _locationService.DistanceTo(SelectedLandmark.GpsData.Latitude, SelectedLandmark.GpsData.Longitude);
             // Bearing is refreshed here only when the service reports a heading; otherwise the
