@@ -781,15 +781,15 @@ namespace CyvoTro.Freedom.ViewModels {
                 component.ComponentProperties["LocationUnit"].Value = unitId.ToString();
 
                 // Without an enabled location service and a last fix, both stay "0.00000000",
-                // which the inspection paths treat as no position. ToString uses the current
-                // culture, so the decimal separator follows device settings.
+                // which the inspection paths treat as no position. ToString uses the invariant
+                // culture, so the decimal separator is a dot as in the default.
                 string latitude = "0.00000000";
                 string longitude = "0.00000000";
 
                 if (_locationService.IsEnabled && _locationService.LastLocation!=null)
                 {
-                    latitude = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString();
-                    longitude = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString();
+                    latitude = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    longitude = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                 }
 
@@ -813,7 +813,7 @@ namespace CyvoTro.Freedom.ViewModels {
                             PropertyId = Guid.NewGuid(),
                             Id = component.ComponentId,
                             Name = "ComponentProfileChangeEffectiveDate",
-                            Type = "Guid"
+                            Type = "DateTime"
                         });
 
                 if (!component.ComponentProperties.ContainsKey("ComponentProfileStartDate"))

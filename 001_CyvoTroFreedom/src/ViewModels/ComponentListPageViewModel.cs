@@ -342,10 +342,10 @@ namespace CyvoTro.Freedom.ViewModels
 
                         if (_locationService.IsEnabled && _locationService.LastLocation != null)
                         {
-                            // Converting through decimal writes the value with the current
-                            // culture, so the decimal separator follows device settings.
-                            lat = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString();
-                            lon = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString();
+                            // Converting through decimal writes the value with the invariant
+                            // culture, so the decimal separator is a dot as in the default.
+                            lat = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            lon = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString(System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         component.ComponentProperties["Latitude"].Value = lat;
@@ -372,7 +372,7 @@ namespace CyvoTro.Freedom.ViewModels
                                 PropertyId = Guid.NewGuid(),
                                 Id = component.ComponentId,
                                 Name = "ComponentProfileChangeEffectiveDate",
-                                Type = "Guid"
+                                Type = "DateTime"
                             });
                         }
 

@@ -14,6 +14,7 @@ using Prism.Navigation;
 using Prism.Services.Dialogs;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
@@ -66,6 +67,7 @@ namespace CyvoTro.Freedom.ViewModels
 			{
 				// Clear the search term to clear vm
 				_searchTerm = string.Empty;
+				RaisePropertyChanged(nameof(SearchTerm));
 				// Writes the field directly, so the SearchTerm setter's search does not run.
 				SearchResults = null;
 			});
@@ -170,8 +172,8 @@ namespace CyvoTro.Freedom.ViewModels
 
 				if (_locationService.IsEnabled && _locationService.LastLocation != null)
 				{
-					latitude = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString();
-					longitude = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString();
+					latitude = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString(CultureInfo.InvariantCulture);
+					longitude = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString(CultureInfo.InvariantCulture);
 				}
 
 				component.ComponentProperties["Latitude"].Value = latitude;
@@ -198,7 +200,7 @@ namespace CyvoTro.Freedom.ViewModels
 							PropertyId = Guid.NewGuid(),
 							Id = component.ComponentId,
 							Name = "ComponentProfileChangeEffectiveDate",
-							Type = "Guid"
+							Type = "DateTime"
 						});
 				}
 				if (!component.ComponentProperties.ContainsKey("ComponentProfileStartDate"))
@@ -388,11 +390,11 @@ namespace CyvoTro.Freedom.ViewModels
 
 				SetProperty(ref _showPreviouslyFailed, value);
 
-				// With no term and the filter off, there is nothing to show; the list is cleared
-				// in place, so SearchResults does not raise a change.
+				// With no term and the filter off, there is nothing to show; the results are
+				// reset, so SearchResults raises a change.
 				if (string.IsNullOrEmpty(SearchTerm) && !_showPreviouslyFailed)
 				{
-					SearchResults?.Clear();
+					SearchResults = null;
 					return;
 				}
 

@@ -485,8 +485,8 @@ namespace CyvoTro.Freedom.ViewModels.Core
                 var longitude = "0.00000000";
                 if (_locationService.IsEnabled && _locationService.LastLocation != null)
                 {
-                    latitude = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString();
-                    longitude = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString();
+                    latitude = Convert.ToDecimal(_locationService.LastLocation.Latitude).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    longitude = Convert.ToDecimal(_locationService.LastLocation.Longitude).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 component.ComponentProperties[@"Latitude"].Value = latitude;

@@ -415,8 +415,8 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
 				try {
 					// Only Value is set here, so the coordinates differ from OriginalValue. A
 					// missing property throws, and the exception is swallowed.
-					newComponent.ComponentProperties["Latitude"].Value = currentLatitude.ToString();
-					newComponent.ComponentProperties["Longitude"].Value = currentLongitude.ToString();
+					newComponent.ComponentProperties["Latitude"].Value = currentLatitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+					newComponent.ComponentProperties["Longitude"].Value = currentLongitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
 				} catch (Exception) {
 					// Lat/Lng might be missing
 				}

@@ -777,8 +777,8 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
         if (_locationService.HasLocationFix)
         {
           var loc = _locationService.AverageLocation;
-          row[LatitudeLabel] = loc.Latitude.ToString();
-          row[LongitudeLabel] = loc.Longitude.ToString();
+          row[LatitudeLabel] = loc.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+          row[LongitudeLabel] = loc.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         // A row that becomes valid while NotReady is promoted to Ready here, which keeps
         // TotalReady in step.
@@ -1664,8 +1664,8 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
         if (_locationService.HasLocationFix)
         {
           var loc = _locationService.AverageLocation;
-          row[LatitudeLabel] = loc.Latitude.ToString();
-          row[LongitudeLabel] = loc.Longitude.ToString();
+          row[LatitudeLabel] = loc.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+          row[LongitudeLabel] = loc.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         if ((string)row[ReadyLabel] == DocumentingStatus.Documented)
