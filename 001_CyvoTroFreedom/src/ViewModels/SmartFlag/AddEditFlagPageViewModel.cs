@@ -811,6 +811,32 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                     }
                 }
 
+                // Update/Add date time properties.
+                foreach (var flagPropertyViewModel in FlagProperties.OfType<FlagPropertyViewModel<DateTime?>>())
+                {
+                    var propertyToSave = flagToSave.DateTimeProperties.FirstOrDefault(p => p.ComponentPropertyDefinitionId == flagPropertyViewModel.Property.Id && !p.HistoricalEnd.HasValue);
+
+                    if (propertyToSave != null && propertyToSave.Value == flagPropertyViewModel.Value) continue;
+
+                    if (propertyToSave != null)
+                    {
+                        propertyToSave.HistoricalEnd = now;
+                    }
+
+                    if (flagPropertyViewModel.Value != null)
+                    {
+                        flagToSave.DateTimeProperties.Add(new FlagDateTimeProperty
+                        {
+                            Id = Guid.NewGuid(),
+                            ComponentPropertyDefinitionId = flagPropertyViewModel.Property.Id,
+                            IsNew = true,
+                            Value = flagPropertyViewModel.Value.Value,
+                            FlagId = flagToSave.Id,
+                            HistoricalStart = now
+                        });
+                    }
+                }
+
                 // Update/Add string properties.
                 foreach (var flagPropertyViewModel in FlagProperties.OfType<FlagPropertyViewModel<string>>())
                 {
@@ -1038,7 +1064,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
 
                     fullFlagProperties.Add(new FlagPropertyViewModel<int?>(componentDefinitionProperty,intProperty?.Value));
                 }
-                else if (componentDefinitionProperty.Type.ToLower() == "DateTime")
+                else if (componentDefinitionProperty.Type.ToLower() == "datetime")
                 {
                     // It's a date time.
                     var dateTimeProp = flag.DateTimeProperties.FirstOrDefault(b => b.ComponentPropertyDefinitionId == componentDefinitionProperty.Id && !b.HistoricalEnd.HasValue);
