@@ -113,11 +113,11 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
       _freedomContext = freedomContext;
       _objectBackupService = objectBackupService;
       _databaseProvider = databaseProvider;
-      GenerateTagsCommand = new DelegateCommand(ExecuteGenerateTagsCommand, () => !IsSaving);
-      CopyAddSubTagCommand = new DelegateCommand(ExecuteCopyAddSubTagCommand, () => !IsSaving);
-      AddTagCommand = new DelegateCommand(ExecuteAddTagCommand, () => !IsSaving);
-      DeleteTagCommand = new DelegateCommand(ExecuteDeleteTagCommand, () => !IsSaving);
-      BackCommand = new DelegateCommand(async () => await NavigateBack(), () => !IsSaving);
+      GenerateTagsCommand = new DelegateCommand(ExecuteGenerateTagsCommand, () => !IsSaving).ObservesProperty(() => IsSaving);
+      CopyAddSubTagCommand = new DelegateCommand(ExecuteCopyAddSubTagCommand, () => !IsSaving).ObservesProperty(() => IsSaving);
+      AddTagCommand = new DelegateCommand(ExecuteAddTagCommand, () => !IsSaving).ObservesProperty(() => IsSaving);
+      DeleteTagCommand = new DelegateCommand(ExecuteDeleteTagCommand, () => !IsSaving).ObservesProperty(() => IsSaving);
+      BackCommand = new DelegateCommand(async () => await NavigateBack(), () => !IsSaving).ObservesProperty(() => IsSaving);
     }
 
     public override System.Windows.Input.ICommand BackCommand { get; }
@@ -956,7 +956,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
       {
         // A tag already in use in this location unit is rejected unless it is the row's own old
         // tag.
-        if (_databaseProvider.GetMobileDatabase().Components.GetLite((string)tag, lunit.Id) != null && row[OldTagLabel] != row[TagLabel])
+        if (_databaseProvider.GetMobileDatabase().Components.GetLite((string)tag, lunit.Id) != null && !object.Equals(row[OldTagLabel], row[TagLabel]))
         {
           return string.Format(AppResources.TagAlreadyExistsInLUnit, tag, lunit.Code);
         }
@@ -968,7 +968,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
         Task.Delay(1000).Wait();
         try
         {
-          if (_databaseProvider.GetMobileDatabase().Components.GetLite((string)tag, lunit.Id) != null && row[OldTagLabel] != row[TagLabel])
+          if (_databaseProvider.GetMobileDatabase().Components.GetLite((string)tag, lunit.Id) != null && !object.Equals(row[OldTagLabel], row[TagLabel]))
           {
             return string.Format(AppResources.TagAlreadyExistsInLUnit, tag, lunit.Code);
           }
@@ -1010,7 +1010,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
       var tag = row[TagLabel];
       var lu = row[Properties.First(p => p.Name == "LocationUnit").Label];
       var lunit = _databaseProvider.GetMobileDatabase().Lookups.GetAll(KnownPicklist.LUnit).First(l => l.Code == (string)lu);
-      if (_databaseProvider.GetMobileDatabase().Components.GetLite((string)tag, lunit.Id) != null && row[OldTagLabel] != row[TagLabel])
+      if (_databaseProvider.GetMobileDatabase().Components.GetLite((string)tag, lunit.Id) != null && !object.Equals(row[OldTagLabel], row[TagLabel]))
       {
         return string.Format(AppResources.TagAlreadyExistsInLUnit, tag, lunit.Code);
       }
@@ -1207,9 +1207,9 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
         var p = properties.First(p => p.Label == column.ColumnName);
         if (p.Type == "bool")
         {
-          // The grid holds "Yes" as text. Any other value saves as false.
-          newComponent.ComponentProperties[p.Name].OriginalValue = (string)row[column.ColumnName] == "Yes" ? bool.TrueString : bool.FalseString;
-          newComponent.ComponentProperties[p.Name].Value = (string)row[column.ColumnName] == "Yes" ? bool.TrueString : bool.FalseString;
+          // The grid holds the localized yes text. Any other value saves as false.
+          newComponent.ComponentProperties[p.Name].OriginalValue = (string)row[column.ColumnName] == AppResources.Yes ? bool.TrueString : bool.FalseString;
+          newComponent.ComponentProperties[p.Name].Value = (string)row[column.ColumnName] == AppResources.Yes ? bool.TrueString : bool.FalseString;
         }
         else if (p.Type == "Guid")
         {
@@ -1342,7 +1342,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
         value = row[column.ColumnName]?.ToString();
         if (p.Type == "bool")
         {
-          value = value == "Yes" ? bool.TrueString : bool.FalseString;
+          value = value == AppResources.Yes ? bool.TrueString : bool.FalseString;
           // If old component exists in db prop is valid and value is different.
           if (!oldComponent.IsPropertyValid(p.Name) || oldComponent.ComponentProperties[p.Name].Value != value)
           {
