@@ -170,8 +170,9 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
             // loading.
             if (parameters.TryGetValue("FlagId", out Guid flagId))
             {
-                // Every reload through OnNavigatedTo comes back here and subscribes again; the
-                // unsubscribe happens only in OnNavigatedFrom.
+                // Every reload through OnNavigatedTo comes back here, so any earlier subscription
+                // is dropped before subscribing again; OnNavigatedFrom also unsubscribes.
+                _eventAggregator.GetEvent<TagSequenceDeleteRequestedEvent>().Unsubscribe(HandleSequenceDelete);
                 _eventAggregator.GetEvent<TagSequenceDeleteRequestedEvent>().Subscribe(HandleSequenceDelete);
                 _flag = await _databaseProvider.GetMobileDatabase().Flags.GetAsync(flagId);
                 await LoadFromFlag(_flag);
