@@ -60,7 +60,7 @@ namespace CyvoTro.Freedom.ViewModels
         /// <summary>
         /// A checked-out database syncs up (upload); anything else syncs down.
         /// </summary>
-        public string SyncDirection => _connectionManager.CurrentConnectionSetting.SelectedDatabase.CheckedOut ? SyncDirectionUp : SyncDirectionDown;
+        public string SyncDirection => _connectionManager.CurrentConnectionSetting.SelectedDatabase?.CheckedOut == true ? SyncDirectionUp : SyncDirectionDown;
 
         public ICommand RefreshTechsCommand { get; }
         
