@@ -171,11 +171,11 @@ namespace CyvoTro.Freedom.Views.Controls{
         #endregion
 
         /// <summary>
-        /// This reads BindingContext rather than _viewModel. If a parent has replaced
-        /// BindingContext with another type, the cast yields null and EditText is skipped.
+        /// This reads _viewModel rather than BindingContext, so EditText still runs after a
+        /// parent has replaced BindingContext with another type.
         /// </summary>
         private void Entry_OnFocused(object sender, FocusEventArgs e){
-            (BindingContext as LocationDescriptionEditorViewModel)?.EditText();
+            _viewModel?.EditText();
         }
     }
 }
