@@ -86,7 +86,10 @@ namespace CyvoTro.Freedom.Views.Controls
 			{
 				foreach (var item in radDataGrid.Columns)
 				{
-					item.HeaderStyle = headerStyle;
+					if (item.HeaderStyle == null)
+					{
+						item.HeaderStyle = headerStyle;
+					}
 				}
 			}
 		}
@@ -118,7 +121,10 @@ namespace CyvoTro.Freedom.Views.Controls
 			{
 				foreach (var item in radDataGrid.Columns.OfType<DataGridTypedColumn>())
 				{
-					item.CellContentStyle = cellStyle;
+					if (item.CellContentStyle == null)
+					{
+						item.CellContentStyle = cellStyle;
+					}
 				}
 			}
 		}
