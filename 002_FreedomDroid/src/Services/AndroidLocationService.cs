@@ -243,11 +243,10 @@ namespace Freedom.Droid.Services
                 {
                     BearingChanged?.Invoke(this, LastBearing.Value);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // A throwing subscriber detaches every handler of this event, so later updates
-                    // are not raised to anyone.
-                    BearingChanged = null;
+                    // A throwing subscriber is logged; the handlers stay attached for later updates.
+                    _loggingService.Info($"BearingChanged handler failed: {ex}");
                 }
             }
 
@@ -255,9 +254,9 @@ namespace Freedom.Droid.Services
             {
                 LocationChanged?.Invoke(this, LastLocation);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                LocationChanged = null;
+                _loggingService.Info($"LocationChanged handler failed: {ex}");
             }
         }
 
@@ -341,6 +340,10 @@ namespace Freedom.Droid.Services
                 {
                     bearingTo = 360 + bearingTo;
                 }
+                else if (bearingTo >= 360)
+                {
+                    bearingTo -= 360;
+                }
                 
                 return bearingTo;
             }
@@ -380,9 +383,9 @@ namespace Freedom.Droid.Services
             {
                 BearingChanged?.Invoke(this, LastBearing.Value);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                BearingChanged = null;
+                _loggingService.Info($"BearingChanged handler failed: {ex}");
             }
         }
 
@@ -400,6 +403,11 @@ namespace Freedom.Droid.Services
             {
                 LocationManager.RemoveUpdates(this);
                 _locationManager.Dispose();
+            }
+
+            if (_sensorManager != null)
+            {
+                _sensorManager.UnregisterListener(this);
             }
         }
 

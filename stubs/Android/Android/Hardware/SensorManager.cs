@@ -39,6 +39,15 @@ namespace Android.Hardware
             return true;
         }
 
+        /// <summary>Removes every registration of <paramref name="listener"/>.</summary>
+        public void UnregisterListener(ISensorEventListener listener)
+        {
+            lock (_registrations)
+            {
+                _registrations.RemoveAll(x => x.Listener == listener);
+            }
+        }
+
         /// <summary>
         /// Device-to-world rotation matrix <paramref name="r"/> (3x3, row-major) from gravity and the
         /// geomagnetic field in device coordinates. False, leaving <paramref name="r"/> as it was, in free
