@@ -63,7 +63,7 @@ namespace Freedom.Droid.Services
 
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
-            string serial = intent.Extras.GetString("serial");
+            string serial = intent?.Extras?.GetString("serial");
             var notificationManager = (NotificationManager)GetSystemService(NotificationService);
             if ((int)Build.VERSION.SdkInt >= 26)
             {
@@ -83,6 +83,12 @@ namespace Freedom.Droid.Services
                 .Build();
             // The notification id must be non-zero for StartForeground.
             StartForeground(123123, notification);
+            // A sticky restart runs in a new process where the app (and its container) is not loaded.
+            if (MainActivity.ContainerRegistry == null)
+            {
+                StopSelf();
+                return StartCommandResult.Sticky;
+            }
             var container = Prism.DryIoc.PrismIocExtensions.GetContainer(MainActivity.ContainerRegistry);
             var deviceService = Resolver.Resolve<IDeviceManagerService>(container);
             deviceService.DevicesFound += (e) =>
@@ -96,8 +102,10 @@ namespace Freedom.Droid.Services
             var powerManager = (PowerManager)GetSystemService(PowerService);
             // A partial wake lock keeps the CPU running with the screen off while the analyzer is
             // connected. It is released in OnTaskRemoved.
-            _wakeLock = powerManager.NewWakeLock(WakeLockFlags.Partial, "Freedom:WakeLock");
-            _wakeLock.Acquire();
+            if (_wakeLock == null)
+                _wakeLock = powerManager.NewWakeLock(WakeLockFlags.Partial, "Freedom:WakeLock");
+            if (!_wakeLock.IsHeld)
+                _wakeLock.Acquire();
             // Sticky asks the system to restart the service after it kills it.
             return StartCommandResult.Sticky;
         }

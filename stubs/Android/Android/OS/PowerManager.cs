@@ -28,6 +28,8 @@ namespace Android.OS
                 _tag = tag;
             }
 
+            public bool IsHeld => _count > 0;
+
             public void Acquire()
             {
                 _count++;
