@@ -183,11 +183,13 @@ namespace Freedom.Droid
             // result arrays are not inspected, so denial and grant follow the same path.
             if (requestCode == 1131)
             {
-                RequestOtherPermissions();
+                if (RequestOtherPermissions())
+                    CheckForDatabaseMigration();
             }
             else if (requestCode == 1137)
             {
                 var builder = new AlertDialog.Builder(this);
+                builder.SetCancelable(false);
                 builder.SetTitle("This app needs background location access");
                 builder.SetMessage("Please set location access to 'All the time'.  Chateau Mobile uses background location to increase component inspection accuracy and improve routing information.");
                 builder.SetPositiveButton("OK", (object sender, DialogClickEventArgs e) =>
@@ -242,7 +244,7 @@ namespace Freedom.Droid
             {
                 // Any folder whose tree URI does not end in "CyvoTro" re-shows the dialog, so the
                 // user is prompted until the right folder is picked.
-                if (!data.DataString.EndsWith("CyvoTro"))
+                if (data?.DataString == null || !data.DataString.EndsWith("CyvoTro"))
                 {
                     ShowMigrationDialog();
                     return;
@@ -264,7 +266,8 @@ namespace Freedom.Droid
         {
             var directoryFiles = DocumentFile.FromTreeUri(this, Uri.Parse(uri)).ListFiles();
             var fileManager = new AndroidFileManager();
-            var databaseFolder = directoryFiles.FirstOrDefault(x => x.Name == "Database" && x.IsDirectory);
+            var databaseFolder = directoryFiles.FirstOrDefault(x => x.Name == "Databases" && x.IsDirectory)
+                                 ?? directoryFiles.FirstOrDefault(x => x.Name == "Database" && x.IsDirectory);
             if (databaseFolder is null)
                 throw new Exception("Could not find 'Database' folder");
             var databaseFiles = databaseFolder.ListFiles();
@@ -304,7 +307,7 @@ namespace Freedom.Droid
         }
         private void ShowMigrationDialog()
         {
-            var dialog = new AlertDialog.Builder(this).Create();
+            var dialog = new AlertDialog.Builder(this).SetCancelable(false).Create();
             dialog.SetTitle("Migrate existing files");
             dialog.SetMessage("We need to migrate some files due to updated Android security protocols.  Please select the 'CyvoTro' folder inside the 'Documents' folder in the following dialog");
             dialog.SetButton("OK", (c, ev) =>

@@ -24,6 +24,9 @@ namespace Android.App
 
         public bool IsShowing { get; internal set; }
 
+        /// <summary>Whether the back key cancels the dialog.</summary>
+        public bool Cancelable { get; private set; } = true;
+
         public void SetTitle(string title)
         {
             Title = title;
@@ -75,6 +78,12 @@ namespace Android.App
             public Builder SetMessage(string message)
             {
                 _dialog.SetMessage(message);
+                return this;
+            }
+
+            public Builder SetCancelable(bool cancelable)
+            {
+                _dialog.Cancelable = cancelable;
                 return this;
             }
 

@@ -181,14 +181,17 @@ namespace Android.Host
             RunOnMainThread(() => request.Activity.DeliverActivityResult(request.Code, result, data));
         }
 
-        /// <summary>The back key: cancels the top dialog, else goes to the activity on screen.</summary>
+        /// <summary>The back key: cancels the top dialog (a dialog that is not cancelable keeps it), else goes to the activity on screen.</summary>
         public static void Back()
         {
             RunOnMainThread(() =>
             {
                 var dialog = Dialogs.LastOrDefault();
                 if (dialog != null)
-                    DismissDialog(dialog);
+                {
+                    if (dialog.Cancelable)
+                        DismissDialog(dialog);
+                }
                 else
                     CurrentActivity?.OnBackPressed();
             });
