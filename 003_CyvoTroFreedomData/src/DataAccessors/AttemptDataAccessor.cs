@@ -4,6 +4,7 @@ using System.Data.Common;
 using System.Threading.Tasks;
 using CyvoTro.Freedom.Data.Core;
 using CyvoTro.Freedom.Data.Models;
+using Cyvotro.Common.Extensions.Data;
 using Microsoft.Data.Sqlite;
 
 namespace CyvoTro.Freedom.Data.DataAccessors
@@ -63,7 +64,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     AttemptTypeId = reader.GetGuid(4),
                     AttemptMethodId = reader.GetGuid(5),
                     IsDirectedMaintenance = reader.GetBoolean(6),
-                    AttemptBy = reader.GetString(7)
+                    AttemptBy = reader.GetStringOrDefault(7)
                 };
                 attempts.Add(newAttempt);
             }
@@ -136,7 +137,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                 attemptTypeId.Value = attempt.AttemptTypeId;
                 attemptMethodId.Value = attempt.AttemptMethodId;
                 isDirectedMaintenance.Value = attempt.IsDirectedMaintenance;
-                attemptBy.Value = attempt.AttemptBy;
+                attemptBy.Value = (object?)attempt.AttemptBy ?? DBNull.Value;
 
                 await command.ExecuteNonQueryAsync();
             }

@@ -1397,7 +1397,7 @@ where iw.ComponentId = @componentId and iw.TourId in (" + string.Join(", ", tour
                                                                     attemptReader
                                                                         .GetBoolean(6),
                                                                 AttemptBy = attemptReader
-                                                                    .GetString(7)
+                                                                    .GetStringOrDefault(7)
                                                             };
                                                         if (!attempts.ContainsKey(
                                                             attempt.ComponentId))
