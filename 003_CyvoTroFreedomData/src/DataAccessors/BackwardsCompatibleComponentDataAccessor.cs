@@ -280,7 +280,7 @@ from ComponentProperty tag
 	left join ComponentProperty isNew  on tag.[Id] = isNew.[Id] and isNew.[Name] = 'IsNew'
 	left join (
 		select distinct Id from ComponentProperty 
-		where [Value] != [OriginalValue]
+		where [Value] is not [OriginalValue]
 	) ed on tag.Id = ed.Id
 	left join ComponentPropertySuggestion sug on sug.SuggestionId = (
 		select sug2.SuggestionId
@@ -410,12 +410,13 @@ where tag.[Name] = 'Tag'
             {
                 try
                 {
-                    await InsertSuggestionsAsync(suggestions, transaction, "INSERT");
+                    await InsertSuggestionsAsync(suggestions, transaction, "REPLACE");
                     await transaction.CommitAsync();
                 }
                 catch
                 {
                     await transaction.RollbackAsync();
+                    throw;
                 }
             }
         }
@@ -611,7 +612,7 @@ WHERE lunit.Value = @locationUnitId AND tag.Value = @tag",
                     sqlBuilder.Append("select Id from ComponentProperty where 1 = 1");
                     foreach (var criterion in searchCriteria)
                     {
-                        sqlBuilder.Append(CreateWhereClause(criterion, "[Name]", "[Value]", parameters, i++));
+                        sqlBuilder.Append(" and Id in (select Id from ComponentProperty where 1 = 1" + CreateWhereClause(criterion, "[Name]", "[Value]", parameters, i++) + ")");
                     }
 
                     alreadyHaveIds = true;
@@ -628,7 +629,7 @@ WHERE lunit.Value = @locationUnitId AND tag.Value = @tag",
                     sqlBuilder.Append("select ComponentId from ComponentPropertySuggestion where 1 = 1");
                     foreach (var criterion in searchCriteria)
                     {
-                        sqlBuilder.Append(CreateWhereClause(criterion, "[Name]", "[SuggestedValue]", parameters, i++));
+                        sqlBuilder.Append(" and ComponentId in (select ComponentId from ComponentPropertySuggestion where 1 = 1" + CreateWhereClause(criterion, "[Name]", "[SuggestedValue]", parameters, i++) + ")");
                     }
                 }
                 else if (scopes.HasFlag(SearchScopes.LastSuggestion))
@@ -642,7 +643,7 @@ WHERE lunit.Value = @locationUnitId AND tag.Value = @tag",
                     sqlBuilder.Append(LastSuggestionSql);
                     foreach (var criterion in searchCriteria)
                     {
-                        sqlBuilder.Append(CreateWhereClause(criterion, "ps.[Name]", "[SuggestedValue]", parameters, i++));
+                        sqlBuilder.Append(" and ps.ComponentId in (" + LastSuggestionSql + CreateWhereClause(criterion, "ps.[Name]", "[SuggestedValue]", parameters, i++) + ")");
                     }
                 }
 
