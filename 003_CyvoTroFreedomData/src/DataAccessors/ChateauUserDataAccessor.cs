@@ -176,8 +176,8 @@ namespace CyvoTro.Freedom.Data.DataAccessors
 
             while (await reader.ReadAsync())
             {
-                // FirstName, LastName, UserName and Roles are read with GetString, which throws on
-                // NULL, while Email, Password and Certifications tolerate NULL.
+                // FirstName, LastName and UserName are read with GetString, which throws on
+                // NULL, while Email, Password, Roles and Certifications tolerate NULL.
                 var user = new ChateauUser
                 {
                     Id = reader.GetGuid(0),
@@ -190,7 +190,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     OGIExpNumInspections = reader.GetNullableInt32(7),
                     Password = reader.GetStringOrDefault(8),
                     Active = reader.GetBoolean(9),
-                    Roles = reader.GetString(10),
+                    Roles = reader.GetStringOrDefault(10),
                     Certifications = reader.GetStringOrDefault(11),
                 };
 
@@ -222,7 +222,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     OGIExpNumInspections = reader.GetNullableInt32(7),
                     Password = reader.GetStringOrDefault(8),
                     Active = reader.GetBoolean(9),
-                    Roles = reader.GetString(10),
+                    Roles = reader.GetStringOrDefault(10),
                     Certifications = reader.GetStringOrDefault(11),
                 };
 
@@ -259,7 +259,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                 OGIExpNumInspections = reader.GetNullableInt32(7),
                 Password = reader.GetStringOrDefault(8),
                 Active = reader.GetBoolean(9),
-                Roles = reader.GetString(10),
+                Roles = reader.GetStringOrDefault(10),
                 Certifications = reader.GetStringOrDefault(11),
             };
 
