@@ -286,9 +286,9 @@ order by sub.columnName";
             {
                 var name = reconReader.GetString(0);
                 // A component counts as modified when any property's current value differs from
-                // its original value. A NULL on either side makes != NULL, so those rows are not
-                // matched by that clause.
-                sql.AppendLine($"or [{name}_Val] != [{name}_OVal]");
+                // its original value. IS NOT treats NULL as a comparable value, so a value set
+                // from or cleared to NULL is matched as well.
+                sql.AppendLine($"or [{name}_Val] is not [{name}_OVal]");
             }
             
             await using var command = _connection.CreateCommand();
@@ -365,7 +365,6 @@ order by sub.columnName";
                     
                     foreach (var grouping in group)
                     {
-                        idParam.Value = grouping.Key;
                         // Every parameter is reset to NULL before each component, so columns for
                         // properties the component does not carry are written as NULL rather than
                         // keeping the previous component's values.
@@ -373,6 +372,7 @@ order by sub.columnName";
                         {
                             param.Value = DBNull.Value;
                         }
+                        idParam.Value = grouping.Key;
                         foreach (var property in grouping)
                         {
                             // Special columns have a single column and no _OVal, so they are
@@ -780,7 +780,7 @@ order by sub.columnName";
             var tours = tourIds.Select(id => ($"@tid_{i++}", (object)id)).ToList();
             var tourP = string.Join(", ", tours.Select(t => t.Item1));
 
-            return Get<Component>("SELECT ComponentId as [Id] FROM ComponentTourMap WHERE TourId IN (" + tourP + ")",
+            return Get<Component>("SELECT DISTINCT ComponentId as [Id] FROM ComponentTourMap WHERE TourId IN (" + tourP + ")",
                 tours);
         }
 
@@ -789,7 +789,7 @@ order by sub.columnName";
             var i = 0;
             var tours = tourIds.Select(id => ($"@tid_{i++}", (object)id)).ToList();
             var tourP = string.Join(", ", tours.Select(t => t.Item1));
-            return await GetHeadersAsync("SELECT ComponentId as [Id] FROM ComponentTourMap WHERE TourId IN (" + tourP + ")",
+            return await GetHeadersAsync("SELECT DISTINCT ComponentId as [Id] FROM ComponentTourMap WHERE TourId IN (" + tourP + ")",
                 tours);
         }
 
@@ -798,7 +798,7 @@ order by sub.columnName";
             var i = 0;
             var tours = tourIds.Select(id => ($"@tid_{i++}", (object)id)).ToList();
             var tourP = string.Join(", ", tours.Select(t => t.Item1));
-            return GetHeaders("SELECT ComponentId as [Id] FROM ComponentTourMap WHERE TourId IN (" + tourP + ")",
+            return GetHeaders("SELECT DISTINCT ComponentId as [Id] FROM ComponentTourMap WHERE TourId IN (" + tourP + ")",
                 tours);
         }
 
