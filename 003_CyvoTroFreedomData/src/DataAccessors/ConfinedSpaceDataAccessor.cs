@@ -158,21 +158,20 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     foreach (var confinedSpace in confinedSpaces)
                     {
                         id.Value = confinedSpace.Id;
-                        sysCode.Value = confinedSpace.SysCode;
-                        code.Value = confinedSpace.Code;
-                        desc.Value = confinedSpace.Desc;
+                        sysCode.Value = confinedSpace.SysCode ?? (object)DBNull.Value;
+                        code.Value = confinedSpace.Code ?? (object)DBNull.Value;
+                        desc.Value = confinedSpace.Desc ?? (object)DBNull.Value;
                         rank.Value = confinedSpace.Rank;
                         isDeleted.Value = confinedSpace.IsDeleted;
                         isDeletable.Value = confinedSpace.IsDeletable;
                         isReadOnly.Value = confinedSpace.IsReadOnly;
                         locationUnitId.Value = confinedSpace.LocationUnitId;
-                        // Only CustomerIdNumber is mapped to DBNull when it is null. The other
-                        // string fields go in as they are, and GetAsync reads them back with
-                        // GetString.
+                        // The string fields are mapped to DBNull when they are null, and GetAsync
+                        // reads them back with GetStringOrDefault.
                         customerIdNumber.Value = confinedSpace.CustomerIdNumber ?? (object)DBNull.Value;
                         fireWatchRequired.Value = confinedSpace.FireWatchRequired;
                         fireWatchSignatureRequired.Value = confinedSpace.FireWatchSignatureRequired;
-                        notice.Value = confinedSpace.Notice;
+                        notice.Value = confinedSpace.Notice ?? (object)DBNull.Value;
                         permitNumberRequired.Value = confinedSpace.PermitNumberRequired;
                         permitSignatureRequired.Value = confinedSpace.PermitSignatureRequired;
                         timeKeeperRequired.Value = confinedSpace.TimeKeeperRequired;
@@ -315,15 +314,14 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     }
 
                     // Read by column position in the order of ConfinedSpaceDdl. SysCode, Code,
-                    // Desc and Notice use GetString with no null handling. Only CustomerIdNumber
-                    // gets the OrDefault reader, matching the only nullable field that
-                    // InsertAllAsync maps to DBNull.
+                    // Desc, Notice and CustomerIdNumber get the OrDefault reader, matching the
+                    // string fields that InsertAllAsync maps to DBNull.
                     return new ConfinedSpace
                     {
                         Id = reader.GetGuid(0),
-                        SysCode = reader.GetString(1),
-                        Code = reader.GetString(2),
-                        Desc = reader.GetString(3),
+                        SysCode = reader.GetStringOrDefault(1),
+                        Code = reader.GetStringOrDefault(2),
+                        Desc = reader.GetStringOrDefault(3),
                         Rank = reader.GetInt32(4),
                         IsDeleted = reader.GetBoolean(5),
                         IsDeletable = reader.GetBoolean(6),
@@ -332,7 +330,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                         CustomerIdNumber = reader.GetStringOrDefault(9),
                         FireWatchRequired = reader.GetBoolean(10),
                         FireWatchSignatureRequired = reader.GetBoolean(11),
-                        Notice = reader.GetString(12),
+                        Notice = reader.GetStringOrDefault(12),
                         PermitNumberRequired = reader.GetBoolean(13),
                         PermitSignatureRequired = reader.GetBoolean(14),
                         TimeKeeperRequired = reader.GetBoolean(15),
