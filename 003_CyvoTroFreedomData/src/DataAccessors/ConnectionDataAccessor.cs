@@ -175,8 +175,9 @@ public class ConnectionDataAccessor : ICreateTables
                 MsalTokenExpiration = credentialsReader.GetNullableDateTime(5),
             };
             // A credentials or LocalDatabase row whose ConnectionId has no matching Connection
-            // throws KeyNotFoundException and aborts the whole load.
-            connectionLookup[credential.ConnectionId].Credentials = credential;
+            // is skipped.
+            if (connectionLookup.TryGetValue(credential.ConnectionId, out var owner))
+                owner.Credentials = credential;
         }
 
         using var localDatabaseCommand = _connection.CreateCommand();
@@ -197,7 +198,7 @@ public class ConnectionDataAccessor : ICreateTables
                 AccessTokenExpiration = databaseReader.GetNullableDateTime(8),
                 RefreshToken = databaseReader.GetStringOrDefault(9),
             };
-            var connection = connectionLookup[database.ConnectionId];
+            if (!connectionLookup.TryGetValue(database.ConnectionId, out var connection)) continue;
             (connection.LocalDatabases ??= new List<LocalDatabase>()).Add(database);
 
             // The selected database is attached only when the stored SelectedDatabaseId matches
@@ -217,7 +218,7 @@ public class ConnectionDataAccessor : ICreateTables
     public void InsertOrUpdate(Connection connection)
     {
         _connection.Connection.Open();
-        var transaction = _connection.Connection.BeginTransaction();
+        using var transaction = _connection.Connection.BeginTransaction();
 
         using var connectionCommand = _connection.CreateCommand();
         // REPLACE deletes any row that conflicts on Id or on the unique Name and then inserts a
@@ -243,7 +244,7 @@ public class ConnectionDataAccessor : ICreateTables
         
         var freedomUrlParameter = connectionCommand.CreateParameter();
         freedomUrlParameter.ParameterName = "@FreedomUrl";
-        freedomUrlParameter.Value = connection.FreedomUrl;
+        freedomUrlParameter.Value = connection.FreedomUrl.AsDbNull();
         connectionCommand.Parameters.Add(freedomUrlParameter);
         
         var databaseIdParameter = connectionCommand.CreateParameter();
