@@ -483,9 +483,9 @@ namespace CyvoTro.Freedom.Data.DataAccessors
 
             foreach (var property in properties)
             {
-                // Value is bound as the CLR value of its property type. For a string property, a
-                // null Value has no DBNull conversion here.
-                value.Value = property.Value;
+                // Value is bound as the CLR value of its property type. A null Value is bound as
+                // DBNull.Value.
+                value.Value = (object?)property.Value ?? DBNull.Value;
                 id.Value = property.Id;
                 flagId.Value = property.FlagId;
                 componentPropertyDefinitionId.Value = property.ComponentPropertyDefinitionId;
@@ -739,8 +739,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
         }
 
         /// <summary>
-        /// FirstTag and LastTag use GetString here, so a row with either one NULL cannot be read by
-        /// this method.
+        /// FirstTag and LastTag may be NULL and are then read as null.
         /// </summary>
         private static async Task<List<TagSequence>> TagSequenceFromDataReader(DbDataReader reader)
         {
@@ -753,8 +752,8 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     FlagId = reader.GetGuid(1),
                     TaggerId = reader.GetGuid(2),
                     DateCreated = reader.GetDateTime(3),
-                    FirstTag = reader.GetString(4),
-                    LastTag = reader.GetString(5),
+                    FirstTag = reader.GetStringOrDefault(4),
+                    LastTag = reader.GetStringOrDefault(5),
                     TotalTags = reader.GetInt32(6),
                     IsDeleted = reader.GetBoolean(7),
                 };
@@ -1056,8 +1055,8 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                     FlagId = tagSequenceReader.GetGuid(1),
                     TaggerId = tagSequenceReader.GetGuid(2),
                     DateCreated = tagSequenceReader.GetDateTime(3),
-                    FirstTag = tagSequenceReader.GetString(4),
-                    LastTag = tagSequenceReader.GetString(5),
+                    FirstTag = tagSequenceReader.GetStringOrDefault(4),
+                    LastTag = tagSequenceReader.GetStringOrDefault(5),
                     TotalTags = tagSequenceReader.GetInt32(6),
                     IsDeleted = tagSequenceReader.GetBoolean(7),
                 };
