@@ -263,7 +263,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
             {
                 Id = reader.GetGuid(0),
                 TechId = reader.GetGuid(1),
-                TechName = reader.GetString(2),
+                TechName = reader.GetStringOrDefault(2),
                 Timestamp = reader.GetDateTime(3),
                 CylinderID = reader.GetStringOrDefault(4),
                 GasMixture = reader.GetStringOrDefault(5),
