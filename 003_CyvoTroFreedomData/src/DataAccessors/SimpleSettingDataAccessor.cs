@@ -290,7 +290,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
         /// </summary>
         private System.Type GetTypeFromString(string stringType)
         {
-            switch (stringType.ToLowerInvariant())
+            switch (stringType?.ToLowerInvariant())
             {
                 case "int":
                 case "integer":
