@@ -67,7 +67,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                 id.Value = stream.Id;
                 desc.Value = stream.Desc;
                 name.Value = stream.Name;
-                detectorTypeName.Value = stream.DetectorTypeName;
+                detectorTypeName.Value = (object)stream.DetectorTypeName ?? DBNull.Value;
                 await command.ExecuteNonQueryAsync();
             }
             transaction.Commit();
