@@ -55,7 +55,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
 
         /// <summary>
         /// Positional reads follow the column order of SuspectTagDdl; adding or reordering columns
-        /// there means updating these indexes. ComponentId, ReportedById, NumberOfComponents and
+        /// there means updating these indexes. ComponentId, ReportedById and
         /// DateReported use non-null getters, so a NULL in any of them throws while reading.
         /// </summary>
         private static async Task<List<SuspectTag>> FromDataReader(DbDataReader reader)
@@ -67,7 +67,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
                 {
                     Id = reader.GetGuid(0),
                     ComponentId = reader.GetGuid(1),
-                    NumberOfComponents = reader.GetString(2),
+                    NumberOfComponents = reader.IsDBNull(2) ? null : reader.GetString(2),
                     DateReported = reader.GetDateTime(3),
                     ReportedById = reader.GetGuid(4),
                     Photo = reader.GetByteArrayOrDefault(5),
