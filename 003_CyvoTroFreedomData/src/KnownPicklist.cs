@@ -126,7 +126,7 @@ namespace CyvoTro.Freedom.Data
             ProcessUnit,
             PAndID,
             DesignType,
-            ProcessUnit,
+            ComplianceGroups,
             Exemption,
             WorkPerformed
         };
