@@ -178,7 +178,7 @@ delete from Document where IsNew = 0;";
                     // only when a Component table exists, so the script never names a missing
                     // table.
                     sql += Environment.NewLine + @"delete from ComponentPropertySuggestion where ComponentId in (select Id from Component where IsEdited = 0);
-delete from Component where IsNew = 0;";
+delete from Component where IsNew = 0 and ifnull(IsEdited, 0) = 0;";
                 }
 
                 var cleanupCommand = _connection.CreateCommand();
