@@ -162,6 +162,7 @@ from ComponentProperty tag
         where ri.ComponentId = tag.Id 
             and ri.Pass = 0
             and (rci.Id is not null or mrci.Id is not null)
+            and lmrci.Id is null
         order by ri.Timestamp Desc
         limit 1
     )

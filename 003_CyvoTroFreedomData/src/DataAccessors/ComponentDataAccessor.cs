@@ -115,6 +115,7 @@ LEFT JOIN AvoInspection avoRepaired ON avoRepaired.Id = (
     WHERE ri.ComponentId = c.Id
         AND ri.Pass = 0
         AND (rci.Id IS NOT NULL OR mrci.Id IS NOT NULL)
+        AND lmrci.Id IS NULL
     ORDER BY ri.Timestamp Desc
     LIMIT 1
 )

@@ -119,6 +119,7 @@ from ComponentProperty tag
 		where ri.ComponentId = tag.Id 
 			and ri.Pass = 0
 			and (rci.Id is not null or mrci.Id is not null)
+			and lmrci.Id is null
 		order by ri.Timestamp Desc
 		limit 1
 	)
@@ -184,8 +185,8 @@ left join AVOInspection avo on avo.ComponentId = iw.ComponentId and avo.WhyId = 
 left join ComponentInspection m21 on m21.ComponentId = iw.ComponentId and m21.M21Why = iw.WhyId and iw.InspectionTypeId = (select Id from LookupItem where Type = 'InspectionType' and SysCode = 'M21')
 where avo.Id is null and m21.Id is null";
         /// <summary>
-        /// The guard flag and _cacheLock only keep two RefreshCache calls from overlapping. The
-        /// cache fields themselves are replaced and mutated without holding the lock.
+        /// The guard flag and _cacheLock keep two RefreshCache calls from overlapping. The header
+        /// cache fields are replaced and mutated while holding the lock.
         /// </summary>
         private bool _isCacheRefreshing;
         private List<TourExt> _toursCache;
@@ -260,15 +261,17 @@ inner join (
                     // GetComponentHeaders returns null when the LUnit picklist is unavailable. The
                     // caches are then reset to empty rather than left null, so the lite getters do
                     // not throw.
-                    if (headers != null) {
-                        // Materialised here, because the header sequence is deferred and would
-                        // otherwise re-run the query on every enumeration.
-                        _componentHeaderCache = headers.ToList();
-                        _componentHeaderMapCache = _componentHeaderCache.ToDictionary(ch => ch.Id);
-                    }
-                    else {
-                        _componentHeaderCache = new List<ComponentHeader>();
-                        _componentHeaderMapCache = new Dictionary<Guid, ComponentHeader>();
+                    lock (_cacheLock) {
+                        if (headers != null) {
+                            // Materialised here, because the header sequence is deferred and would
+                            // otherwise re-run the query on every enumeration.
+                            _componentHeaderCache = headers.ToList();
+                            _componentHeaderMapCache = _componentHeaderCache.ToDictionary(ch => ch.Id);
+                        }
+                        else {
+                            _componentHeaderCache = new List<ComponentHeader>();
+                            _componentHeaderMapCache = new Dictionary<Guid, ComponentHeader>();
+                        }
                     }
                 }
                 sw.Stop();
@@ -293,17 +296,26 @@ inner join (
         /// </summary>
         private void UpdateCache(RepoConnection connection, Guid componentId) {
             RefreshTours(connection);
-            // If the component no longer has a 'Tag' or 'LocationUnit' row, this is null, and a
-            // null header is stored in both caches.
+            // If the component no longer has a 'Tag' or 'LocationUnit' row, this is null, and the
+            // component is dropped from both caches.
             var newComponentHeader = GetComponentHeaders(connection, componentId).FirstOrDefault();
-            var index = _componentHeaderCache.IndexOf(ch => ch.Id == componentId);
-            if (index > -1) {
-                _componentHeaderCache[index] = newComponentHeader;
+            lock (_cacheLock) {
+                var index = _componentHeaderCache.IndexOf(ch => ch.Id == componentId);
+                if (newComponentHeader == null) {
+                    if (index > -1) {
+                        _componentHeaderCache.RemoveAt(index);
+                    }
+                    _componentHeaderMapCache.Remove(componentId);
+                    return;
+                }
+                if (index > -1) {
+                    _componentHeaderCache[index] = newComponentHeader;
+                }
+                else {
+                    _componentHeaderCache.Add(newComponentHeader);
+                }
+                _componentHeaderMapCache[componentId] = newComponentHeader;
             }
-            else {
-                _componentHeaderCache.Add(newComponentHeader);
-            }
-            _componentHeaderMapCache[componentId] = newComponentHeader;
         }
 
         /// <summary>
@@ -578,9 +590,11 @@ values ('{componentId}', '{tourId}', (select Id from LookupItem where Type = 'In
                     }
                     RefreshTours(connection);
                 }
-                _componentHeaderCache.RemoveAll(ch => ch.Id == cid);
-                if (_componentHeaderMapCache.ContainsKey(cid)) {
-                    _componentHeaderMapCache.Remove(cid);
+                lock (_cacheLock) {
+                    _componentHeaderCache.RemoveAll(ch => ch.Id == cid);
+                    if (_componentHeaderMapCache.ContainsKey(cid)) {
+                        _componentHeaderMapCache.Remove(cid);
+                    }
                 }
             });
         }
