@@ -1609,7 +1609,7 @@ namespace CyvoTro.Freedom.ViewModels {
                 }
                 catch (Exception e) {
                     Log.Error(e);
-                    System.Diagnostics.Debugger.Break();
+                    if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
                     _dialogService.ShowUnexpectedException(e).DontWait();
                 }
                 finally {

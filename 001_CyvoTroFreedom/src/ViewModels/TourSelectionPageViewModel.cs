@@ -233,7 +233,7 @@ namespace CyvoTro.Freedom.ViewModels
             }
             catch (Exception )
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
                 throw;
             }
         }

@@ -51,7 +51,7 @@ namespace CyvoTro.Freedom.Data.Repositories
             }
             catch (SQLiteException e)
             {
-                System.Diagnostics.Debugger.Break();
+                if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
                 if (retryCount > 0)
                 {
                     if (e.Message?.ToLowerInvariant().Contains("locked") ?? false)
@@ -307,14 +307,13 @@ namespace CyvoTro.Freedom.Data.Repositories
         }
 
         /// <summary>
-        /// The delegate is wrapped in an expression, so it has to be translatable to SQL or the
-        /// NotSupportedException path above is taken.
+        /// The rows are loaded and filtered in memory, then deleted one by one by primary key.
         /// </summary>
         public int Delete<T>(Func<T, bool> selector) where T : class, new()
         {
             return DoAction(() =>
             {
-                return _underlyingConnection.Table<T>().Delete(i => selector.Invoke(i));
+                return _underlyingConnection.Table<T>().AsEnumerable().Where(selector).ToList().Sum(i => _underlyingConnection.Delete(i));
             });
         }
 
