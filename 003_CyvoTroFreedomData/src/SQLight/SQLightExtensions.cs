@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using SQLite;
 
 namespace CyvoTro.Freedom.Data.SQLight
@@ -52,14 +53,13 @@ namespace CyvoTro.Freedom.Data.SQLight
         }
         public static string ToSqlFormatString(this double? value)
         {
-            // ToString uses the current culture, so a comma decimal separator would produce SQL
-            // such as 1,5.
-            return value.HasValue ? value.Value.ToString() : "NULL";
+            // ToString uses the invariant culture, so the decimal separator is always a point.
+            return value.HasValue ? value.Value.ToString(CultureInfo.InvariantCulture) : "NULL";
         }
 
         public static string ToSqlFormatString(this float? value)
         {
-            return value.HasValue ? value.Value.ToString() : "NULL";
+            return value.HasValue ? value.Value.ToString(CultureInfo.InvariantCulture) : "NULL";
         }
 
         public static string ToSqlFormatString(this string value)
