@@ -130,7 +130,12 @@ namespace CyvoTro.Freedom.Services.Implementation
                 }
                 Logger.Info($"Backing up Freedom database complete.");
 
-                // SelectedDatabase is not checked here, unlike the sync and auto paths.
+                // SelectedDatabase is checked here, as in the sync and auto paths.
+                if (_connectionManager.CurrentConnectionSetting.SelectedDatabase is null)
+                {
+                    Logger.Warn("Cannot perform manual backup because no database is selected.");
+                    return;
+                }
                 DoBackup(_connectionManager.CurrentConnectionSetting, _connectionManager.CurrentConnectionSetting.SelectedDatabase, ManualBackupFile, DateTime.Now);
             });
         }
