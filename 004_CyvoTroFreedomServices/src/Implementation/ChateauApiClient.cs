@@ -104,10 +104,13 @@ namespace CyvoTro.Freedom.Services.Implementation
                 // connection is never reopened.
                 await _connectionManager.TerminateConnectionAsync();
 
-                await using var fileStream = _fileManager.OpenWrite(sdfPath);
                 // The body is gzip-compressed and is written over the selected database path.
                 await using var decompressionStream = new GZipStream(responseStream, CompressionMode.Decompress);
-                await decompressionStream.CopyToAsync(fileStream);
+                await using var bufferStream = new MemoryStream();
+                await decompressionStream.CopyToAsync(bufferStream);
+                bufferStream.Position = 0;
+                await using var fileStream = _fileManager.OpenWrite(sdfPath);
+                await bufferStream.CopyToAsync(fileStream);
                 return true;
             }
             catch(Exception e)

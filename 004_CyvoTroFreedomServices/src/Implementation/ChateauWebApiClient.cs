@@ -341,12 +341,17 @@ namespace CyvoTro.Freedom.Services.Implementation
                             }
                             // If OpenWrite does not truncate, a download shorter than the old file
                             // leaves the old bytes at the end.
-                            using (var fileStream = _fileManager.OpenWrite(sdfPath))
+                            using (var bufferStream = new MemoryStream())
                             {
                                 using (var stream = await response.Content.ReadAsStreamAsync())
                                 using (var decompressionStream = new GZipStream(stream, CompressionMode.Decompress))
                                 {
-                                    await decompressionStream.CopyToAsync(fileStream);
+                                    await decompressionStream.CopyToAsync(bufferStream);
+                                }
+                                bufferStream.Position = 0;
+                                using (var fileStream = _fileManager.OpenWrite(sdfPath))
+                                {
+                                    await bufferStream.CopyToAsync(fileStream);
                                 }
                             }
                         }
