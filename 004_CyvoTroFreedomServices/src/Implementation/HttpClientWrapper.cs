@@ -99,7 +99,7 @@ namespace CyvoTro.Freedom.Services.Implementation
             // The result is captured by the reader callback; if the post fails the error is logged
             // and the default value is returned instead of throwing.
             await PostAsStreamAsync(requestUri, writeToStream, async (responseStream, token) => {
-                result = await JsonSerializer.DeserializeAsync<TResult>(responseStream, options, cancellationToken); 
+                result = await JsonSerializer.DeserializeAsync<TResult>(responseStream, options ?? DefaultJsonSerializerOptions, cancellationToken); 
             }, cancellationToken, anonymous);
             return result;
         }
