@@ -94,12 +94,15 @@ namespace CyvoTro.Freedom.Services.Implementation
 
                 if (rotation != 0)
                 {
-                    // Width and height swap for the turn. The translate by the new width suits 90
-                    // degrees; other angles use the same translate.
-                    var newBmp = new SKBitmap(inputBitmap.Height, inputBitmap.Width);
+                    // Width and height swap for 90 and 270 degrees. The translate moves the
+                    // rotated image back onto the canvas for each angle.
+                    bool swap = rotation == 90 || rotation == 270;
+                    var newBmp = swap
+                        ? new SKBitmap(inputBitmap.Height, inputBitmap.Width)
+                        : new SKBitmap(inputBitmap.Width, inputBitmap.Height);
                     using (var canvas = new SKCanvas(newBmp))
                     {
-                        canvas.Translate(newBmp.Width, 0);
+                        canvas.Translate(rotation == 270 ? 0 : newBmp.Width, rotation == 90 ? 0 : newBmp.Height);
                         canvas.RotateDegrees(rotation);
                         canvas.DrawBitmap(inputBitmap, 0, 0);
                         // The source bitmap is replaced so the finally block disposes only the
