@@ -15,9 +15,9 @@ namespace CyvoTro.Freedom.Services.Interfaces
         ZeroDegreesMirrored = 2,
         OneEightyDegrees = 3,
         OneEightyDegreesMirrored = 4,
-        NinetyDegrees = 5,
-        NinetyDegreesMirrored = 6,
-        TwoSeventyDegrees = 7,
-        TwoSeventyDegreesMirrored = 8
+        NinetyDegrees = 6,
+        NinetyDegreesMirrored = 5,
+        TwoSeventyDegrees = 8,
+        TwoSeventyDegreesMirrored = 7
     }
 }
