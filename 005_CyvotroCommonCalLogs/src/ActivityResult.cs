@@ -209,6 +209,16 @@ namespace Cyvotro.Common.CalLogs
         }
 
         /// <summary>
+        /// A null end time is not written to the message, so clear the constructor value before
+        /// reading; a written end time then replaces it.
+        /// </summary>
+        [ProtoBeforeDeserialization]
+        private void OnBeforeDeserialization()
+        {
+            _endTime = null;
+        }
+
+        /// <summary>
         /// Returns the number of seconds for the results.  If the result is still pending
         /// (no end time) null is returned
         /// </summary>
