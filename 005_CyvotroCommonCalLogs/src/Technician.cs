@@ -9,7 +9,7 @@ namespace Cyvotro.Common.CalLogs
 	{
 		/// <summary>
 		/// Stays null until TechnicianId is assigned. Reading TechnicianId on a new instance, which
-		/// serialization also does, throws InvalidOperationException.
+		/// serialization also does, returns 0.
 		/// </summary>
 		private int? _id;
 		private string _name;
@@ -19,7 +19,7 @@ namespace Cyvotro.Common.CalLogs
 		[ProtoMember(1, IsRequired = true)]
 		public int TechnicianId
 		{
-			get { return _id.Value; }
+			get { return _id ?? 0; }
 			set
 			{
 				// The int is compared as nullable, so the first assignment raises the event even
