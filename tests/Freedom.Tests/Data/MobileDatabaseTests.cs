@@ -150,6 +150,19 @@ namespace Freedom.Tests.Data
             Assert.Single(await Db.Inspections.GetAllAvoInspectionsAsync());
         }
 
+        [Fact]
+        public async Task CleanupForSyncUp_KeepsAnEditedComponent()
+        {
+            await CreateSchemaAsync();
+            var edited = await SaveComponentAsync("T-300", isNew: false);
+            edited.EditProperty("Tag", "T-301");
+            await Db.Components.InsertOrUpdateAsync(edited);
+
+            await Db.CleanupDatabaseForSyncUp();
+
+            Assert.Equal("T-301", (await Db.Components.GetAsync(edited.ComponentId)).ComponentProperties["tag"].Value);
+        }
+
         private async Task CreateSchemaAsync()
         {
             await Db.ComponentPropertyDefinitions.CreateTablesAsync();

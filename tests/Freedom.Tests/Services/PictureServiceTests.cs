@@ -13,6 +13,8 @@ namespace Freedom.Tests.Services
         [Theory]
         [InlineData(0, 100, 75)]
         [InlineData(90, 75, 100)]
+        [InlineData(180, 100, 75)]
+        [InlineData(270, 75, 100)]
         public void ResizeAndAnnotate_TurnsScalesAndCaptionsTheJpeg(int rotation, int width, int height)
         {
             using var source = new SKBitmap(400, 300);
