@@ -174,7 +174,12 @@ namespace Freedom.Tests.App
         [Fact]
         public void ManualM21_SavesTheTypedReading()
         {
-            using var app = AppHarness.StartCheckedOut(ManualSeed);
+            using var app = AppHarness.StartCheckedOut(db =>
+            {
+                ManualSeed(db);
+                // The system default trigger, which stands for none set.
+                db.Execute("UPDATE Component SET TriggerPpm = 1 WHERE Id = $c", ("$c", SeedDatabase.ComponentIds[0].ToString()));
+            });
             AndroidDevice.SetLocation(29.7600, -95.3600, 3);
             app.OpenComponent(0);
 

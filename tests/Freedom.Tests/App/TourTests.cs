@@ -174,6 +174,21 @@ namespace Freedom.Tests.App
             Assert.True(RunCheckAgain<CyvoTro.Freedom.Controllers.BeforeNavigateToTour.DtmQuestionController>(app), "asked twice today");
         }
 
+        /// <summary>With no DTM questions stored, the DTM check lets the tour open.</summary>
+        [Fact]
+        public void DtmQuiz_WithNoQuestions_OpensTheTour()
+        {
+            using var app = AppHarness.StartCheckedOut(db =>
+            {
+                db.AddSetting("Safety - DTM Checklist", "Enabled", "True", "bool");
+                db.Execute("UPDATE Component SET DTM_Val = 'True' WHERE Tag_Val = $t", ("$t", "V-101"));
+            });
+
+            ContinueWithTourA(app, OpenTourSelection(app));
+
+            Assert.NotNull(app.WaitFor(() => app.CurrentPage?.BindingContext as ComponentListPageViewModel));
+        }
+
         /// <summary>Runs the app's before-tour check of that type again on Tour A; true when it passes without showing a dialog.</summary>
         private static bool RunCheckAgain<T>(AppHarness app)
         {

@@ -79,6 +79,17 @@ namespace Freedom.Tests.Data
             Assert.False(read.IsValid);
         }
 
+        [Fact]
+        public void Connection_SavedAgainUnderAnotherId_StillLoads()
+        {
+            _connections.InsertOrUpdate(NewConnection("Site A", withDatabase: true));
+            var replacement = NewConnection("Site A", withDatabase: true);
+
+            _connections.InsertOrUpdate(replacement);
+
+            Assert.Equal(replacement.Id, Assert.Single(_connections.GetAll()).Id);
+        }
+
         private Connection NewConnection(string name, bool withDatabase)
         {
             var id = Guid.NewGuid();
