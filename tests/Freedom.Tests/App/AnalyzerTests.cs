@@ -71,7 +71,7 @@ namespace Freedom.Tests.App
         }
     }
 
-    /// <summary>Jobs 15-20: analyzer connect, details, calibration, background, response factor, background alarm.</summary>
+    /// <summary>Analyzer connect, details, calibration, background, response factor, background alarm.</summary>
     [Collection("Android device")]
     public sealed class AnalyzerTests : IClassFixture<AnalyzerFixture>, IDisposable
     {
@@ -174,7 +174,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 15: a new phx21 is confirmed, connected as an FID phx21 Analyzer row, and the title
+        /// A new phx21 is confirmed, connected as an FID phx21 Analyzer row, and the title
         /// bar shows "N/A" until ignited, then the simulator's reading.
         /// </summary>
         [Fact]
@@ -197,7 +197,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 15: a TVA's serial is asked twice; a mismatch is refused and the TVA can be picked
+        /// A TVA's serial is asked twice; a mismatch is refused and the TVA can be picked
         /// again, matching serials connect it as a 1000B Analyzer row under the typed serial; the
         /// details dialog's Select and Ignite reach the simulated TVA and the title bar follows it.
         /// </summary>
@@ -235,7 +235,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 15, "Freedom"/M21FailSafe on: a phx42 needs a calibration today and a passed
+        /// With "Freedom"/M21FailSafe on, a phx42 needs a calibration today and a passed
         /// fail-safe flag, a phx21 a passing CalibrationAttempt today in its memory log; else a
         /// dialog and the analyzer is disconnected.
         /// </summary>
@@ -278,7 +278,7 @@ namespace Freedom.Tests.App
             _app.Invoke(() => list.CancelCommand.Execute(null));
         }
 
-        /// <summary>Job 16: probe type goes to the context, Ignite starts and (phx21) stops the flame, Disconnect ends the link.</summary>
+        /// <summary>Probe type goes to the context, Ignite starts and (phx21) stops the flame, Disconnect ends the link.</summary>
         [Fact]
         public void Details_ProbeTypeIgniteAndDisconnect()
         {
@@ -301,7 +301,7 @@ namespace Freedom.Tests.App
             Assert.Equal("--", bar.Ppm);
         }
 
-        /// <summary>Job 16: a running phx42 is not stopped from the app; the user is told to use its power button.</summary>
+        /// <summary>A running phx42 is not stopped from the app; the user is told to use its power button.</summary>
         [Fact]
         public void Details_IgniteOnRunningPhx42_AsksForThePowerButton()
         {
@@ -317,7 +317,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 17: menu "Calibrate", confirm, Calibrate wipes the phx21, Generate at 100 ppm adds
+        /// Menu "Calibrate", confirm, Calibrate wipes the phx21, Generate at 100 ppm adds
         /// the span, lists it, marks the analyzer calibrated and writes a DriftTest pass log.
         /// </summary>
         [Fact]
@@ -348,7 +348,7 @@ namespace Freedom.Tests.App
             _app.Invoke(() => menu.MenuItems.First().Command.Execute());
         }
 
-        /// <summary>Job 18: title-bar tap with a running analyzer makes its current reading the background.</summary>
+        /// <summary>Title-bar tap with a running analyzer makes its current reading the background.</summary>
         [Fact]
         public void SetBackground_RunningAnalyzer_TakesTheCurrentReading()
         {
@@ -363,7 +363,7 @@ namespace Freedom.Tests.App
             Assert.Contains(string.Format(AppResources.BackgroundPPMSet, 3.2), _app.WaitFor(() => _app.Toasts.LastOrDefault()));
         }
 
-        /// <summary>Job 18: no background from an analyzer not ignited, nor when CMM/BackgroundDisabled.</summary>
+        /// <summary>No background from an analyzer not ignited, nor when CMM/BackgroundDisabled.</summary>
         [Theory]
         [InlineData(false, false, "NotIgnited")]
         [InlineData(true, true, "BackgroundDisabled")]
@@ -387,7 +387,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 18, no analyzer connected but one allowing manual entry: ManualPpmDialog, pick it, type
+        /// No analyzer connected but one allowing manual entry: ManualPpmDialog, pick it, type
         /// the ppm, Set background → context ManualBackgroundPpm, title bar "Manual", toast.
         /// </summary>
         [Fact]
@@ -421,7 +421,7 @@ namespace Freedom.Tests.App
             }
         }
 
-        /// <summary>Job 19: menu "Settings", a new response factor, Save → FreedomSetting "ResponseFactor".</summary>
+        /// <summary>Menu "Settings", a new response factor, Save → FreedomSetting "ResponseFactor".</summary>
         [Fact]
         public void Settings_Save_StoresTheResponseFactor()
         {
@@ -438,7 +438,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 20: the averaged reading over TakeCarePpm plays TakeCare with its dialog, over
+        /// The averaged reading over TakeCarePpm plays TakeCare with its dialog, over
         /// LeaveNowPpm Evacuate with an EvacuateDialog that has no button until the level drops;
         /// Close asks the notified person's name and signature and completes the SafetyBackgroundEvent.
         /// </summary>
@@ -488,7 +488,7 @@ namespace Freedom.Tests.App
             }
         }
 
-        /// <summary>Job 20: readings taken during an inspection flow raise no alarm.</summary>
+        /// <summary>Readings taken during an inspection flow raise no alarm.</summary>
         [Fact]
         public void BackgroundAlarm_DuringInspection_StaysQuiet()
         {

@@ -115,7 +115,7 @@ namespace Freedom.Tests.App
             return null;
         }
 
-        /// <summary>Issue 13: from the launcher, through SplashScreen's permission prompts and MainActivity, a clean install shows ConnectionConfigurationPage.</summary>
+        /// <summary>From the launcher, through SplashScreen's permission prompts and MainActivity, a clean install shows ConnectionConfigurationPage.</summary>
         [Fact]
         public void WithoutConnection_LauncherShowsConnectionConfigurationPage()
         {
@@ -126,7 +126,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 1: a legacy install (MasterDatabase.sqlite and its database under Documents/CyvoTro/Database)
+        /// A legacy install (MasterDatabase.sqlite and its database under Documents/CyvoTro/Database)
         /// is migrated through the folder picker into internal storage, and the app opens the copy on HomePage.
         /// </summary>
         [Fact]

@@ -20,7 +20,7 @@ using Xunit;
 namespace Freedom.Tests.App
 {
     /// <summary>
-    /// Jobs 42-48: a component's context menu (deviation, leak details/images, tour path, untoured
+    /// A component's context menu (deviation, leak details/images, tour path, untoured
     /// tags, field events), ComponentDetailsPage view and edit, new components.
     /// </summary>
     [Collection("Android device")]
@@ -64,7 +64,7 @@ namespace Freedom.Tests.App
             app.WaitIdle();
         }
 
-        /// <summary>Job 42: Record deviation takes the text and writes an OGIDeviation row for ann.</summary>
+        /// <summary>Record deviation takes the text and writes an OGIDeviation row for ann.</summary>
         [Fact]
         public void RecordDeviation_WritesTheDeviation()
         {
@@ -80,7 +80,7 @@ namespace Freedom.Tests.App
             Assert.Equal(SeedDatabase.AnnId, Guid.Parse(row.Tech));
             Assert.Equal("Camera fogged", row.Text);
         }
-        /// <summary>Job 43: a leaking component with a work order, a leak photo and a tour-path image offers all three views.</summary>
+        /// <summary>A leaking component with a work order, a leak photo and a tour-path image offers all three views.</summary>
         [Fact]
         public void LeakDetailsImagesAndTourPath_ShowWhatTheDatabaseHolds()
         {
@@ -108,7 +108,7 @@ namespace Freedom.Tests.App
             Assert.Equal(picture, app.Invoke(() => image.Image));
         }
 
-        /// <summary>Job 44: Search untoured tags opens SearchPage; with DatabaseGenerationPolicy "None" the item is not offered.</summary>
+        /// <summary>Search untoured tags opens SearchPage; with DatabaseGenerationPolicy "None" the item is not offered.</summary>
         [Fact]
         public void SearchUntouredTags_OpensSearchUnlessThePolicyIsNone()
         {
@@ -124,7 +124,7 @@ namespace Freedom.Tests.App
             Assert.Contains(AppResources.RecordDeviation, app.Invoke(() => bar.ContextMenuItems.Select(i => i.Title).ToList()));
             Assert.DoesNotContain(AppResources.SearchUnTouredTags, app.Invoke(() => bar.ContextMenuItems.Select(i => i.Title).ToList()));
         }
-        /// <summary>Job 45a: Report safety issue (its setting on) writes the typed issue with ann and the fix.</summary>
+        /// <summary>Report safety issue (its setting on) writes the typed issue with ann and the fix.</summary>
         [Fact]
         public void ReportSafetyIssue_WritesTheIssue()
         {
@@ -143,7 +143,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Jobs 45g and 45i, the menu items that ask one question: Did not monitor stores the chosen
+        /// The menu items that ask one question: Did not monitor stores the chosen
         /// reason; Missing tag stores the tag after OK; neither is offered while its setting is off.
         /// </summary>
         [Fact]
@@ -173,7 +173,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Jobs 45f and 45h, the short guided reports: Suspect VOC tag (location description kept,
+        /// The short guided reports: Suspect VOC tag (location description kept,
         /// count) and Unknown component (count, reference location) write their rows.
         /// </summary>
         [Fact]
@@ -244,8 +244,8 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 46: in edit mode, tapping Area opens the primitive editor; ann (approver) saves the value with a
-        /// reason, and her approved suggestion replaces bob's pending one (issue 26).
+        /// In edit mode, tapping Area opens the primitive editor; ann (approver) saves the value with a
+        /// reason, and her approved suggestion replaces bob's pending one.
         /// </summary>
         [Fact]
         public void DetailsEdit_ApproverWritesTheNewValue()
@@ -281,7 +281,7 @@ namespace Freedom.Tests.App
             app.WaitIdle();
         }
 
-        /// <summary>Job 46 (issue 26): RouteSequence's editor keeps Save off for "twelve" and turns it on for "12.5" typed next.</summary>
+        /// <summary>RouteSequence's editor keeps Save off for "twelve" and turns it on for "12.5" typed next.</summary>
         [Fact]
         public void DetailsEdit_SaveFollowsTheTypedValuesCheck()
         {
@@ -296,7 +296,7 @@ namespace Freedom.Tests.App
             Assert.True(app.TapDialogButton(AppResources.Save));
         }
 
-        /// <summary>Job 46 (issue 26): V-100's AVO tab reads Already inspected right after a Pass, Not scheduled once History deletes it.</summary>
+        /// <summary>V-100's AVO tab reads Already inspected right after a Pass, Not scheduled once History deletes it.</summary>
         [Fact]
         public void AvoTabHeader_FollowsAPassAndItsDelete()
         {
@@ -320,7 +320,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 46, the location description editor (issue 11): opened from the primitive editor it
+        /// The location description editor: opened from the primitive editor it
         /// shows its code-built sections below the XAML's controls, and Done saves the description
         /// in the LocationDescription text format.
         /// </summary>
@@ -358,7 +358,7 @@ namespace Freedom.Tests.App
             app.Database.Query("SELECT Id FROM Component WHERE IsNew = 1", r => Guid.Parse(r.GetString(0)));
 
         /// <summary>
-        /// Job 47: the menu's Add new component from scratch (ann is an approver) asks the active
+        /// The menu's Add new component from scratch (ann is an approver) asks the active
         /// why and unit, stores an active component on the "New Components" tour and opens it in
         /// edit mode on ComponentDetailsPage.
         /// </summary>
@@ -407,7 +407,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Jobs 46-47 (issue 17): a component added from scratch gets type, physical state, stream,
+        /// A component added from scratch gets type, physical state, stream,
         /// location description and DTM saved and shown, and stays when left complete (back: Home);
         /// the next one, left with required values missing, is deleted with its tour map and why.
         /// </summary>
@@ -449,7 +449,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Issue 18: a details page opened after another one (V-100's, left for the menu's Add new
+        /// A details page opened after another one (V-100's, left for the menu's Add new
         /// component from scratch) saves and shows an edit without an error.
         /// </summary>
         [Fact]
@@ -469,7 +469,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 48: Copy to add on V-100's details makes a new component on its tour and "New
+        /// Copy to add on V-100's details makes a new component on its tour and "New
         /// Components"; Delete new component keeps it when the answer is No and deletes it on Yes.
         /// </summary>
         [Fact]
@@ -494,7 +494,7 @@ namespace Freedom.Tests.App
             Assert.True(app.WaitFor(() => NewComponents(app).Count == 0), app.Log());
         }
         /// <summary>
-        /// Job 45e, a guided report with suggestions: Bad route (ConfirmRen on) lets ann correct the
+        /// A guided report with suggestions: Bad route (ConfirmRen on) lets ann correct the
         /// location description and assign a REN, both saved as approved suggestions, then the route.
         /// </summary>
         [Fact]
@@ -531,7 +531,7 @@ namespace Freedom.Tests.App
             }, suggestions);
         }
         /// <summary>
-        /// Job 45b, the step-by-step report: Open-ended line on V-100 (not double blocked, cap
+        /// The step-by-step report: Open-ended line on V-100 (not double blocked, cap
         /// replaced, leaker tag hung, reported to the unit contact) stores those answers.
         /// </summary>
         [Fact]
@@ -560,7 +560,7 @@ namespace Freedom.Tests.App
             Assert.Equal((SeedDatabase.ComponentIds[0], 0L, 1L, 1L, AppResources.TheUnitContact), row);
         }
         /// <summary>
-        /// Job 45d, a report that describes a new component: AVO not tagged beside V-100 (AVO type,
+        /// A report that describes a new component: AVO not tagged beside V-100 (AVO type,
         /// V-100 as reference, where it is, type and size) stores the untagged leak.
         /// </summary>
         [Fact]
@@ -589,7 +589,7 @@ namespace Freedom.Tests.App
                 app.Database.Lookup("ComponentType", "Pump").Value, app.Database.Lookup("Size", "2in").Value), row);
         }
         /// <summary>
-        /// Job 45c: Open-ended line not tagged beside V-100 (reference, type, size, maybe VOC, not
+        /// Open-ended line not tagged beside V-100 (reference, type, size, maybe VOC, not
         /// double blocked, plug missing) stores the untagged line with those answers.
         /// </summary>
         [Fact]

@@ -18,7 +18,7 @@ using Xunit;
 namespace Freedom.Tests.App
 {
     /// <summary>
-    /// Jobs 2-7: data connections (ConnectionConfigurationPage, Microsoft sign-in, ConnectionListPage)
+    /// Data connections (ConnectionConfigurationPage, Microsoft sign-in, ConnectionListPage)
     /// and the technician and database choices and refreshes (HomePage, SyncPage), each on its own app.
     /// </summary>
     [Collection("Android device")]
@@ -65,7 +65,7 @@ namespace Freedom.Tests.App
 
         private static SeedDatabase Master => new SeedDatabase(new AndroidFileManager().MasterLocalDatabasePath);
 
-        /// <summary>Job 2: Test lists the server's databases, Save stores the connection (password encrypted) and opens HomePage.</summary>
+        /// <summary>Test lists the server's databases, Save stores the connection (password encrypted) and opens HomePage.</summary>
         [Fact]
         public void NewConnection_TestListsDatabases_SaveStoresItAndOpensHome()
         {
@@ -83,7 +83,7 @@ namespace Freedom.Tests.App
             Assert.NotEqual(SeedDatabase.Password, Master.Scalar("SELECT EncryptedPassword FROM ConnectionCredentials"));
         }
 
-        /// <summary>Job 3: Microsoft sign-in shows the account, Save lists the databases with its token and stores the token.</summary>
+        /// <summary>Microsoft sign-in shows the account, Save lists the databases with its token and stores the token.</summary>
         [Fact]
         public void MicrosoftSignIn_SaveStoresTheToken()
         {
@@ -109,7 +109,7 @@ namespace Freedom.Tests.App
             Assert.Equal(page.MicrosoftAuthenticationResult.AccessToken, Master.Scalar("SELECT MsalToken FROM ConnectionCredentials"));
         }
 
-        /// <summary>Job 3: a cancelled sign-in fails with a message; sign-out forgets the account, so a silent sign-in finds none.</summary>
+        /// <summary>A cancelled sign-in fails with a message; sign-out forgets the account, so a silent sign-in finds none.</summary>
         [Fact]
         public void MicrosoftSignIn_CancelledFails_SignOutForgetsTheAccount()
         {
@@ -137,7 +137,7 @@ namespace Freedom.Tests.App
             Assert.Null(app.Resolve<IAuthService>().SignSilentInAsync().Result);
         }
 
-        /// <summary>Job 2: Test's message for refused credentials, an unreachable service and a missing user name.</summary>
+        /// <summary>Test's message for refused credentials, an unreachable service and a missing user name.</summary>
         [Fact]
         public void Test_TellsWhatIsWrong()
         {
@@ -153,7 +153,7 @@ namespace Freedom.Tests.App
             Assert.Empty(app.Invoke(() => app.Resolve<IConnectionManager>().GetConnectionSettings()));
         }
 
-        /// <summary>Job 4: New adds a second connection, Edit opens it filled in, Connect switches back, Delete (confirmed) removes it with its rows.</summary>
+        /// <summary>New adds a second connection, Edit opens it filled in, Connect switches back, Delete (confirmed) removes it with its rows.</summary>
         [Fact]
         public void ConnectionList_NewEditConnectDelete()
         {
@@ -194,7 +194,7 @@ namespace Freedom.Tests.App
             Assert.Equal(0L, Master.Scalar("SELECT count(*) FROM ConnectionCredentials WHERE ConnectionId = $id", ("$id", plantB.Id.ToString())));
         }
 
-        /// <summary>Job 4: ticking the only connection (the current one) and deleting it leads to ConnectionConfigurationPage.</summary>
+        /// <summary>Ticking the only connection (the current one) and deleting it leads to ConnectionConfigurationPage.</summary>
         [Fact]
         public void ConnectionList_DeleteTheLastConnection_OpensConnectionConfiguration()
         {
@@ -215,7 +215,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Jobs 7 and 5: Refresh adds a database the server now lists and keeps the selection; choosing a
+        /// Refresh adds a database the server now lists and keeps the selection; choosing a
         /// technician sets the context, choosing the new database saves the choice.
         /// </summary>
         [Fact]
@@ -245,7 +245,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 6 with Microsoft sign-in: no signed-in account, so the refresh asks to sign in; the new token
+        /// The technicians' refresh with Microsoft sign-in: no signed-in account, so it asks to sign in; the new token
         /// is stored and the server's technicians (one added since) are written to the database.
         /// </summary>
         [Fact]

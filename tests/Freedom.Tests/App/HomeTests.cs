@@ -8,7 +8,7 @@ namespace Freedom.Tests.App
     [Collection("Android device")]
     public sealed class HomeTests
     {
-        /// <summary>Job 8: Check Out on SyncPage downloads the database for ann and marks it checked out.</summary>
+        /// <summary>Check Out on SyncPage downloads the database for ann and marks it checked out.</summary>
         [Fact]
         public void CheckOut_EndsOnHomePageWithTheDatabaseCheckedOut()
         {

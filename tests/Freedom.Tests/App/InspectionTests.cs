@@ -25,7 +25,7 @@ using Xunit;
 namespace Freedom.Tests.App
 {
     /// <summary>
-    /// Jobs 30-41: AVO and M21 inspections on BasicComponentPage with the pre- and post-inspection
+    /// AVO and M21 inspections on BasicComponentPage with the pre- and post-inspection
     /// controllers the app registers, answered through the app's own dialogs.
     /// </summary>
     [Collection("Android device")]
@@ -74,7 +74,7 @@ namespace Freedom.Tests.App
             return device;
         }
 
-        /// <summary>Job 31: Monitor with a connected, ignited phx42 records the M21 reading against the background.</summary>
+        /// <summary>Monitor with a connected, ignited phx42 records the M21 reading against the background.</summary>
         [Fact]
         public void M21WithIgnitedAnalyzer_RecordsTheMonitoredInspection()
         {
@@ -109,7 +109,7 @@ namespace Freedom.Tests.App
             app.WaitIdle();
         }
 
-        /// <summary>Job 30: Pass on the pump (an AVO is due) records a passed AVO for ann with the fix and moves on to the next unmonitored component.</summary>
+        /// <summary>Pass on the pump (an AVO is due) records a passed AVO for ann with the fix and moves on to the next unmonitored component.</summary>
         [Fact]
         public void AvoPass_RecordsThePassedInspection()
         {
@@ -170,7 +170,7 @@ namespace Freedom.Tests.App
             app.Choose("Visual");
         }
 
-        /// <summary>Job 32: with no analyzer connected, Monitor takes the reading through ManualPpmDialog from a manual-entry analyzer.</summary>
+        /// <summary>With no analyzer connected, Monitor takes the reading through ManualPpmDialog from a manual-entry analyzer.</summary>
         [Fact]
         public void ManualM21_SavesTheTypedReading()
         {
@@ -191,7 +191,7 @@ namespace Freedom.Tests.App
             Assert.Equal(app.Database.Lookup("M21Variance", "None"), Guid.Parse(row.Variance));
         }
 
-        /// <summary>Job 33: an inspection on a component whose profile is deactivated is refused.</summary>
+        /// <summary>An inspection on a component whose profile is deactivated is refused.</summary>
         [Fact]
         public void DeactivatedProfile_RefusesTheInspection()
         {
@@ -206,7 +206,7 @@ namespace Freedom.Tests.App
             Assert.Empty(AvoRows(app));
         }
 
-        /// <summary>Job 34: in a confined space the permit (number and signature) is asked once and recorded.</summary>
+        /// <summary>In a confined space the permit (number and signature) is asked once and recorded.</summary>
         [Fact]
         public void ConfinedSpace_RecordsThePermitBeforeTheInspection()
         {
@@ -240,7 +240,7 @@ namespace Freedom.Tests.App
             Assert.True(record.Signature > 0);
         }
 
-        /// <summary>Job 35: a poor fix (20 m) asks how to go on; the answer decides the stamp or stops the inspection.</summary>
+        /// <summary>A poor fix (20 m) asks how to go on; the answer decides the stamp or stops the inspection.</summary>
         [Theory]
         [InlineData("Use this location", 1, 29.7605)]
         [InlineData("Continue with no location", 1, 0d)]
@@ -263,7 +263,7 @@ namespace Freedom.Tests.App
             }
         }
 
-        /// <summary>Job 36: a failed AVO with "MOC - AVO" on records a MocAvo with the photo taken, reported to the unit contact, who signs in the report dialog.</summary>
+        /// <summary>A failed AVO with "MOC - AVO" on records a MocAvo with the photo taken, reported to the unit contact, who signs in the report dialog.</summary>
         [Fact]
         public void FailedAvo_RecordsTheMocWithPhoto()
         {
@@ -295,7 +295,7 @@ namespace Freedom.Tests.App
             Assert.False(AvoRows(app)[0].Pass);
         }
 
-        /// <summary>Job 37: a reading at the quick-repair threshold but under the trigger is no leak, yet offers a repair attempt.</summary>
+        /// <summary>A reading at the quick-repair threshold but under the trigger is no leak, yet offers a repair attempt.</summary>
         [Fact]
         public void QuickRepairReading_OffersARepairAttempt()
         {
@@ -315,7 +315,7 @@ namespace Freedom.Tests.App
             Assert.False(Assert.Single(M21Rows(app, 0)).Leak);
         }
 
-        /// <summary>Job 38: after an M21 leak each "take a picture?" Yes stores a LeakImage for the inspection.</summary>
+        /// <summary>After an M21 leak each "take a picture?" Yes stores a LeakImage for the inspection.</summary>
         [Fact]
         public void M21Leak_StoresTheLeakPhotos()
         {
@@ -333,7 +333,7 @@ namespace Freedom.Tests.App
             Assert.True(app.WaitFor(() => (long)app.Database.Scalar("SELECT count(*) FROM LeakImage WHERE ComponentId = $c AND length(Image) > 0", ("$c", SeedDatabase.ComponentIds[0].ToString())) == 2), app.Log());
         }
 
-        /// <summary>Job 39: after an M21 leak the chosen and confirmed emission point is saved on the inspection.</summary>
+        /// <summary>After an M21 leak the chosen and confirmed emission point is saved on the inspection.</summary>
         [Fact]
         public void M21Leak_SavesTheConfirmedEmissionPoint()
         {
@@ -360,7 +360,7 @@ namespace Freedom.Tests.App
             Assert.Equal(packing, Guid.Parse(M21Rows(app, 0).Single().EmissionPoint));
         }
 
-        /// <summary>Job 40: a failed AVO with simple maintenance on: attempt, "Save, retest now" and the next Pass is the AVO retest.</summary>
+        /// <summary>A failed AVO with simple maintenance on: attempt, "Save, retest now" and the next Pass is the AVO retest.</summary>
         [Fact]
         public void FailedAvo_AttemptAndRetest()
         {
@@ -390,7 +390,7 @@ namespace Freedom.Tests.App
             Assert.Equal((method, SeedDatabase.AnnId, SeedDatabase.ComponentIds[Pump]), done);
         }
 
-        /// <summary>Job 41: an unsafe answer on the simple-maintenance checklist stops the attempt.</summary>
+        /// <summary>An unsafe answer on the simple-maintenance checklist stops the attempt.</summary>
         [Fact]
         public void ChecklistAnsweredUnsafe_StopsTheAttempt()
         {

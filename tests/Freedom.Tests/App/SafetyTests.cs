@@ -55,7 +55,7 @@ namespace Freedom.Tests.App
         public void Dispose() => App.Dispose();
     }
 
-    /// <summary>Jobs 55-61: safety menu items, the timed safety dialogs, tracking, location enforcement, crash logging.</summary>
+    /// <summary>Safety menu items, the timed safety dialogs, tracking, location enforcement, crash logging.</summary>
     [Collection("Android device")]
     public sealed class SafetyTests : IClassFixture<SafetyApp>
     {
@@ -66,7 +66,7 @@ namespace Freedom.Tests.App
             _app = fixture.App;
         }
 
-        /// <summary>Jobs 55 and 56: the conditional menu item opens an OK dialog with the configured text.</summary>
+        /// <summary>The conditional menu item opens an OK dialog with the configured text.</summary>
         [Theory]
         [InlineData("AlarmCodesRallyPoints", SafetyApp.AlarmText)]
         [InlineData("IncidentResponse", SafetyApp.IncidentText)]
@@ -84,7 +84,7 @@ namespace Freedom.Tests.App
             Assert.True(_app.WaitFor(() => _app.TopDialog == null));
         }
 
-        /// <summary>Jobs 55/56 rule: the item shows only when enabled and its text is not blank.</summary>
+        /// <summary>The item shows only when enabled and its text is not blank.</summary>
         [Theory]
         [InlineData("True", "  ")]
         [InlineData("False", "Text")]
@@ -105,7 +105,7 @@ namespace Freedom.Tests.App
             }
         }
 
-        /// <summary>Job 57: the interval's safety moment; "Report issue" stores the tech's issue; the next run shows the next moment.</summary>
+        /// <summary>The interval's safety moment; "Report issue" stores the tech's issue; the next run shows the next moment.</summary>
         [Fact]
         public void SafetyMoment_ReportIssueStoresIt_NextRunShowsNextMoment()
         {
@@ -130,7 +130,7 @@ namespace Freedom.Tests.App
             Assert.True(_app.TapDialogButton(AppResources.Ok));
         }
 
-        /// <summary>Job 58: the weather task shows heat stress, then wind chill.</summary>
+        /// <summary>The weather task shows heat stress, then wind chill.</summary>
         [Fact]
         public void WeatherStress_ShowsHeatThenWindChill()
         {
@@ -148,7 +148,7 @@ namespace Freedom.Tests.App
             Assert.Equal(new[] { (AppResources.HeatStress, "Drink water every 20 minutes."), (AppResources.WindChill, "Cover exposed skin.") }, shown);
         }
 
-        /// <summary>Job 59: with a fresh fix, the tracking loop's next round (every 120 s) stores a TrackingData row for ann.</summary>
+        /// <summary>With a fresh fix, the tracking loop's next round (every 120 s) stores a TrackingData row for ann.</summary>
         [Fact]
         public void Tracking_RecordsTheTechsFix()
         {
@@ -165,7 +165,7 @@ namespace Freedom.Tests.App
             Assert.Contains((SeedDatabase.AnnId, 29.7612, -95.3701), rows);
         }
 
-        /// <summary>Job 60: GPS off shows the blocking EnableLocationDialog and "No GPS"; GPS on closes it.</summary>
+        /// <summary>GPS off shows the blocking EnableLocationDialog and "No GPS"; GPS on closes it.</summary>
         [Fact]
         public void GpsOff_ShowsEnableLocationDialogUntilGpsIsOn()
         {
@@ -184,7 +184,7 @@ namespace Freedom.Tests.App
             Assert.True(_app.WaitFor(() => !PopupNavigation.Instance.PopupStack.Any(p => p.Content?.BindingContext is EnableLocationDialogViewModel)));
         }
 
-        /// <summary>Job 60 rule: the title bar's GPS quality text follows the fix's accuracy (feet bands 15/50/150).</summary>
+        /// <summary>The title bar's GPS quality text follows the fix's accuracy (feet bands 15/50/150).</summary>
         [Theory]
         [InlineData(3f, "GPSGreat")]
         [InlineData(10f, "GPSGood")]
@@ -200,15 +200,15 @@ namespace Freedom.Tests.App
             Assert.Equal(typeof(AppResources).GetProperty(resource).GetValue(null), _app.Invoke(() => titleBar.GpsStatusText));
         }
 
-        /// <summary>Job 61: an exception escaping main-thread work is logged to the tech's daily log file and shown as "Unexpected Error".</summary>
+        /// <summary>An exception escaping main-thread work is logged to the tech's daily log file and shown as "Unexpected Error".</summary>
         [Fact]
         public void UnhandledException_IsLoggedAndShown()
         {
-            MainLoop.Post(() => throw new InvalidOperationException("Sensor went away (job 61)"));
+            MainLoop.Post(() => throw new InvalidOperationException("Sensor went away"));
 
             var dialog = _app.WaitFor(() => _app.TopDialog as SimpleDialogViewModel);
             Assert.Equal("Unexpected Error", dialog.Title);
-            Assert.Contains("Sensor went away (job 61)", dialog.Message);
+            Assert.Contains("Sensor went away", dialog.Message);
             while (_app.TopDialog is SimpleDialogViewModel)
             {
                 Assert.True(_app.TapDialogButton("Ok"));
@@ -217,7 +217,7 @@ namespace Freedom.Tests.App
             var logDirectory = _app.Invoke(() => _app.Resolve<IFileManager>().LogDirectory);
             var file = Path.Combine(logDirectory, $"{DateTime.Now:yyyyMMdd}_AnnLee__Chateau_Mobile.log");
             using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            Assert.Contains("Sensor went away (job 61)", reader.ReadToEnd());
+            Assert.Contains("Sensor went away", reader.ReadToEnd());
         }
 
         /// <summary>The view model of the title bar HomePage shows (its NavigationPage.TitleView).</summary>

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Freedom.Tests.App
 {
-    /// <summary>Jobs 49-54: search by tag, the fix-tag grid and its reconciliation, smart flags, hang tags and document tags.</summary>
+    /// <summary>Search by tag, the fix-tag grid and its reconciliation, smart flags, hang tags and document tags.</summary>
     [Collection("Android device")]
     public sealed class SearchFixTagFlagTests
     {
@@ -110,7 +110,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 49: "0" lists prefix then contained matches; "previously failed" keeps the failed AVO;
+        /// "0" lists prefix then contained matches; "previously failed" keeps the failed AVO;
         /// exact matching; a scanned tag not found is searched by hand, a found one opens its details;
         /// a tapped result opens BasicComponentPage.
         /// </summary>
@@ -148,7 +148,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 50: a cell edit carried to the next row, applied there, and Done stamping the row and
+        /// A cell edit carried to the next row, applied there, and Done stamping the row and
         /// logging a passing AVO; then Copy adds a new component below the row.
         /// </summary>
         [Fact]
@@ -179,7 +179,7 @@ namespace Freedom.Tests.App
             Assert.Equal("V-100x", app.WaitFor(() => fix.Components.Count == 3 ? fix.Components[1].Tag : null));
         }
 
-        /// <summary>Job 51: a copied (new) component matched to its old record: its changes move over and it is deleted.</summary>
+        /// <summary>A copied (new) component matched to its old record: its changes move over and it is deleted.</summary>
         [Fact]
         public void FixTagReconciliation_MatchMovesTheNewRecordOntoTheOld()
         {
@@ -207,7 +207,7 @@ namespace Freedom.Tests.App
             Assert.True(app.WaitFor(() => fix.Components.Count == 2 && app.TopDialog == null));
         }
 
-        /// <summary>Job 52: Add flag numbers it 1, a picked type and a size typed in (added to the picklist) are saved as Flag rows.</summary>
+        /// <summary>Add flag numbers it 1, a picked type and a size typed in (added to the picklist) are saved as Flag rows.</summary>
         [Fact]
         public void SmartFlags_AddFlagWithANewPicklistEntry()
         {
@@ -238,7 +238,7 @@ namespace Freedom.Tests.App
             Assert.Equal(2L, app.Database.Scalar("SELECT count(*) FROM FlagLookupProperty WHERE Value IN ($v, $s)", ("$v", app.Database.Lookup("ComponentType", "Valve")), ("$s", size3)));
         }
 
-        /// <summary>Job 53: Hang tags on a flag: the dialog counts T-003..T-007 and saves a TagSequence for ann.</summary>
+        /// <summary>Hang tags on a flag: the dialog counts T-003..T-007 and saves a TagSequence for ann.</summary>
         [Fact]
         public void HangTags_AddsATagSequence()
         {
@@ -254,7 +254,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 54: the grid lists the flag's hung tags filled from its properties; T-002 re-tags V-100;
+        /// The grid lists the flag's hung tags filled from its properties; T-002 re-tags V-100;
         /// both rows made ready and generated: T-001 a new component on the flag, V-100 suggestions.
         /// </summary>
         [Fact]

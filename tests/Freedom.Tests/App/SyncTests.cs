@@ -17,7 +17,7 @@ using Xunit;
 namespace Freedom.Tests.App
 {
     /// <summary>
-    /// Job 5 (another database, checked out), jobs 9–14: check in (sync up), daily tech sign-off,
+    /// Another database picked and checked out, check in (sync up), daily tech sign-off,
     /// versions, the app update check, manual and automatic backups; each on an app with Plant1
     /// checked out from the back-office stand-in.
     /// </summary>
@@ -76,7 +76,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 9: Check In prepares, backs up and uploads the database and its logs; the server's file
+        /// Check In prepares, backs up and uploads the database and its logs; the server's file
         /// is replaced by the cleaned copy and its check-out cleared; the app's database is checked in.
         /// </summary>
         [Fact]
@@ -128,7 +128,7 @@ namespace Freedom.Tests.App
             app.Invoke(() => app.Resolve<CyvoTro.Freedom.Data.IDatabaseProvider>().GetMobileDatabase().Tours.GetAll().Single().Name);
 
         /// <summary>
-        /// Job 5 with a check-out: the other database, picked on HomePage, is opened (its own technicians:
+        /// Another database with a check-out: the other database, picked on HomePage, is opened (its own technicians:
         /// none yet); its check-out downloads into its file, which tours then read; picking back reopens Plant1.
         /// </summary>
         [Fact]
@@ -167,7 +167,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 7: the back-office no longer lists the open database; the refresh selects the other one and
+        /// The back-office no longer lists the open database; the refresh selects the other one and
         /// the app reads that file (no tours yet), not the dropped one.
         /// </summary>
         [Fact]
@@ -188,7 +188,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 10: Tech Signoff on HomePage (CMM/EnableTechSignoff) stores ann's signature as a
+        /// Tech Signoff on HomePage (CMM/EnableTechSignoff) stores ann's signature as a
         /// TechSignoff row.
         /// </summary>
         [Fact]
@@ -254,7 +254,7 @@ namespace Freedom.Tests.App
             Assert.NotNull(app.Invoke(() => app.Resolve<CyvoTro.Freedom.Data.IDatabaseProvider>().GetMobileDatabase()));
         }
 
-        /// <summary>Job 11: the versions dialog lists the app's version and the database's "version" settings.</summary>
+        /// <summary>The versions dialog lists the app's version and the database's "version" settings.</summary>
         [Fact]
         public void ShowVersions_ListsTheAppAndDatabaseVersions()
         {
@@ -270,7 +270,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 12: the store page cannot be reached here, so HomePage shows no update prompt; a
+        /// The store page cannot be reached here, so HomePage shows no update prompt; a
         /// major/minor update, once found, blocks Check Out, and Update opens the download page.
         /// </summary>
         [Fact]
@@ -303,7 +303,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 13: Backup to SD card zips the master database and the checked-out database to
+        /// Backup to SD card zips the master database and the checked-out database to
         /// ManualBackup on the card, or to the local backup folder when no card is in.
         /// </summary>
         [Theory]
@@ -333,7 +333,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 14: the automatic backup loop is the app's one BackupService, started with HomePage
+        /// The automatic backup loop is the app's one BackupService, started with HomePage
         /// and not again on later HomePage visits (its 15-minute wait is not run here).
         /// </summary>
         [Fact]

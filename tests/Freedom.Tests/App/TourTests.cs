@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Freedom.Tests.App
 {
-    /// <summary>Jobs 21-29: OGI camera checks, opening tours with their before-tour checks, the component list and the component page.</summary>
+    /// <summary>OGI camera checks, opening tours with their before-tour checks, the component list and the component page.</summary>
     [Collection("Android device")]
     public sealed class TourTests
     {
@@ -50,7 +50,7 @@ namespace Freedom.Tests.App
             });
         }
 
-        /// <summary>Job 23: Tour A lists its counts and units; Continue opens the component list with its three due components.</summary>
+        /// <summary>Tour A lists its counts and units; Continue opens the component list with its three due components.</summary>
         [Fact]
         public void Tours_SelectAndContinue_OpensTheComponentList()
         {
@@ -69,7 +69,7 @@ namespace Freedom.Tests.App
             Assert.Empty(app.Alerts);
         }
 
-        /// <summary>Job 24: the unit's safety notice is shown once before the tour and marked displayed today.</summary>
+        /// <summary>The unit's safety notice is shown once before the tour and marked displayed today.</summary>
         [Fact]
         public void LUnitSafetyNotice_ShownBeforeTheTour_IsMarkedDisplayed()
         {
@@ -94,7 +94,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 25: a tour with a camera stream names today's sensitivity check (its camera serial),
+        /// A tour with a camera stream names today's sensitivity check (its camera serial),
         /// or says there is none (a battery change is no sensitivity check); the negative answer
         /// keeps the user on the tour selection.
         /// </summary>
@@ -125,7 +125,7 @@ namespace Freedom.Tests.App
             Assert.IsType<TourSelectionPage>(app.CurrentPage);
         }
 
-        /// <summary>Job 26: NDE/CVS components in the tour bring up the background notice before the list.</summary>
+        /// <summary>NDE/CVS components in the tour bring up the background notice before the list.</summary>
         [Fact]
         public void NdeCvsBackground_TourWithNdeComponent_ShowsTheNotice()
         {
@@ -143,7 +143,7 @@ namespace Freedom.Tests.App
             Assert.NotNull(app.WaitFor(() => app.CurrentPage?.BindingContext as ComponentListPageViewModel));
         }
 
-        /// <summary>Job 27: a DTM component brings up the quiz; the answer, score and signature are stored as today's result.</summary>
+        /// <summary>A DTM component brings up the quiz; the answer, score and signature are stored as today's result.</summary>
         [Fact]
         public void DtmQuiz_AnsweredAndSigned_StoresTheResult()
         {
@@ -212,7 +212,7 @@ namespace Freedom.Tests.App
         private static string[] Shown(AppHarness app, ComponentListPageViewModel list) => app.Invoke(() => list.ViewedComponents.Select(c => c.Tag).ToArray());
 
         /// <summary>
-        /// Job 28: the status filter dialog adds monitored components to the unmonitored ones, the
+        /// The status filter dialog adds monitored components to the unmonitored ones, the
         /// text filter narrows by tag.
         /// </summary>
         [Fact]
@@ -239,7 +239,7 @@ namespace Freedom.Tests.App
             Assert.Equal(new[] { "V-101" }, app.WaitFor(() => list.ViewedComponents.Count == 1 ? Shown(app, list) : null));
         }
 
-        /// <summary>Job 28: the list is in route sequence, or by unit and tag when Freedom/SortToursByTag is on.</summary>
+        /// <summary>The list is in route sequence, or by unit and tag when Freedom/SortToursByTag is on.</summary>
         [Theory]
         [InlineData(null, new[] { "V-100", "V-101", "P-200" })]
         [InlineData("True", new[] { "P-200", "V-100", "V-101" })]
@@ -265,7 +265,7 @@ namespace Freedom.Tests.App
         }
 
         /// <summary>
-        /// Job 29: tapping a component opens its page ("1 of 3", its last M21); Next/Previous
+        /// Tapping a component opens its page ("1 of 3", its last M21); Next/Previous
         /// step through the tour; a GPS fix and compass heading give distance and bearing to the component;
         /// the back key shows the tour's rows again, and a tap there opens the next component.
         /// </summary>
@@ -319,7 +319,7 @@ namespace Freedom.Tests.App
         private static string Describe(AppHarness app) => app.Invoke(() =>
             string.Join(" / ", AppHarness.Descendants(app.TopDialogView).Select(e => e is Label l ? l.Text : e is Button b && b.IsVisible ? "[" + b.Text + "]" : null).Where(t => t != null)));
 
-        /// <summary>Job 21: the sensitivity check page, filled in and saved, writes an OGISensitivityCheck row and returns home.</summary>
+        /// <summary>The sensitivity check page, filled in and saved, writes an OGISensitivityCheck row and returns home.</summary>
         [Fact]
         public void SensitivityCheck_SavedFromTheMenu_WritesTheCheck()
         {
@@ -372,7 +372,7 @@ namespace Freedom.Tests.App
             Assert.Contains(AppResources.OGISensitivityCheckSaved, app.Toasts);
         }
 
-        /// <summary>Job 22: the battery-change menu entry records a check row marked "Battery change".</summary>
+        /// <summary>The battery-change menu entry records a check row marked "Battery change".</summary>
         [Fact]
         public void BatteryChange_FromTheMenu_RecordsARow()
         {
