@@ -142,7 +142,7 @@ namespace CyvoTro.Freedom.ViewModels
                 // fix any duplicate connection
                 await _databaseProvider.GetConnectionDatabase().Connections.CleanUpDuplicates();
                 // reload connections
-                await dik.ReloadConnections();
+                await ConnectionManager.ReloadConnections();
                 // refresh view model view
                 await base.OnNavigatedToAsync(null);
                 // try again

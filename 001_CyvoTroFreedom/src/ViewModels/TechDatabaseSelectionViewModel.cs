@@ -28,7 +28,6 @@ namespace CyvoTro.Freedom.ViewModels
     {
         private readonly IDatabaseProvider _databaseProvider;
         private readonly FreedomContext _freedomContext;
-        protected readonly IConnectionManager dik;
         private readonly IEventAggregator _eventAggregator;
         private List<ChateauUser> _technicians;
         private ChateauUser _selectedTech;
@@ -76,14 +75,14 @@ namespace CyvoTro.Freedom.ViewModels
 
                 var opened = _selectedDatabase;
                 SetProperty(ref _selectedDatabase, value);
-                dik.CurrentConnectionSetting.SelectedDatabase = value;
-                dik.SaveConnectionSetting(dik.CurrentConnectionSetting);
+                ConnectionManager.CurrentConnectionSetting.SelectedDatabase = value;
+                ConnectionManager.SaveConnectionSetting(ConnectionManager.CurrentConnectionSetting);
                 _eventAggregator.GetEvent<DatabaseSelectedEvent>().Publish(value);
                 // Another database than the one open is opened (its missing tables added); the same
                 // one written back, as during and after a check-out, is left as it is.
                 if (opened?.Id != value.Id)
                 {
-                    dik.SetCurrentConnection(dik.CurrentConnectionSetting).Wait();
+                    ConnectionManager.SetCurrentConnection(ConnectionManager.CurrentConnectionSetting).Wait();
                 }
                 // Technicians are reloaded from the newly selected database, so the previous tech
                 // is kept only if a technician with the same Id exists there.
@@ -102,7 +101,6 @@ namespace CyvoTro.Freedom.ViewModels
         {
             _databaseProvider = databaseProvider;
             this._freedomContext = freedomContext;
-            dik = connectionManager;
             _eventAggregator = eventAggregator;
         }
 
@@ -113,10 +111,10 @@ namespace CyvoTro.Freedom.ViewModels
             {
                 Technicians = await _databaseProvider.GetMobileDatabase().Technicians.GetAllAsync();
                 SelectedTech = Technicians.FirstOrDefault(t => t.Id == _freedomContext.CurrentTech?.Id);
-                Databases = dik.CurrentConnectionSetting?.LocalDatabases.OrderBy(d=>d.Name, new NaturalComparer()).ToList();
+                Databases = ConnectionManager.CurrentConnectionSetting?.LocalDatabases.OrderBy(d=>d.Name, new NaturalComparer()).ToList();
                 // The backing field is set directly so the setter's save, publish and reset steps
                 // do not run while the page is only being loaded.
-                _selectedDatabase = dik.CurrentConnectionSetting?.SelectedDatabase;
+                _selectedDatabase = ConnectionManager.CurrentConnectionSetting?.SelectedDatabase;
                 RaisePropertyChanged(nameof(SelectedDatabase));
             });
         }

@@ -204,7 +204,7 @@ namespace Freedom.Droid.Services
 
                 // North spans 348.75 up to 11.25 degrees, so it wraps past zero and is handled
                 // before the index arithmetic.
-                if (bearingToNorth < OneThritySecond || bearingToNorth >= 360 - OneThritySecond)
+                if (bearingToNorth < OneThirtySecond || bearingToNorth >= 360 - OneThirtySecond)
                 {
                     return "North";
                 }
@@ -213,7 +213,7 @@ namespace Freedom.Droid.Services
                     // Each point covers 22.5 degrees centred on its own direction; e.g. 100
                     // degrees gives (100 - 11.25) / 22.5 = 3.9, so 3 + 1 = 4, East. Values from
                     // 11.25 up to 348.75 give indices 1 to 15.
-                    var index = (int)((bearingToNorth - OneThritySecond) / OneSixteenth) + 1;
+                    var index = (int)((bearingToNorth - OneThirtySecond) / OneSixteenth) + 1;
                     return CompassPoints[index];
                 }
             }
@@ -411,7 +411,7 @@ namespace Freedom.Droid.Services
             }
         }
 
-        public const double OneThritySecond = 11.25;
+        public const double OneThirtySecond = 11.25;
         public const double OneSixteenth = 22.5;
         private bool compassSensorRegistered;
 

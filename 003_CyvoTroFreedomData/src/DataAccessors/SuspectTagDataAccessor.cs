@@ -103,7 +103,7 @@ namespace CyvoTro.Freedom.Data.DataAccessors
             // nullable boxes to null.
             var lat = command.CreateParameter(); lat.ParameterName = "@Latitude"; lat.Value = (object)suspectTag.Latitude ?? DBNull.Value; command.Parameters.Add(lat);
             var lon = command.CreateParameter(); lon.ParameterName = "@Longitude"; lon.Value = (object)suspectTag.Longitude ?? DBNull.Value; command.Parameters.Add(lon);
-            var az = command.CreateParameter(); az.ParameterName = "@GpsAccuracy"; az.Value = (object)suspectTag.GpsAccuracy ?? DBNull.Value; command.Parameters.Add(az);
+            var acc = command.CreateParameter(); acc.ParameterName = "@GpsAccuracy"; acc.Value = (object)suspectTag.GpsAccuracy ?? DBNull.Value; command.Parameters.Add(acc);
             var alt = command.CreateParameter(); alt.ParameterName = "@GpsAltitude"; alt.Value = (object)suspectTag.GpsAltitude ?? DBNull.Value; command.Parameters.Add(alt);
 
             await command.ExecuteNonQueryAsync();

@@ -335,48 +335,48 @@ namespace CyvoTro.Freedom.Data.Repositories
 
                 // A property row counts as current only while HistoricalEnd is null; rows with an
                 // end date are left out.
-                var selected = connection.Query<FlagBooleanProperty>("select * from FlagBooleanProperty p where p.HistoricalEnd is null");
-                foreach (var flagBooleanProperty in selected)
+                var booleanProperties = connection.Query<FlagBooleanProperty>("select * from FlagBooleanProperty p where p.HistoricalEnd is null");
+                foreach (var flagBooleanProperty in booleanProperties)
                 {
                     // The indexer throws KeyNotFoundException if a property row points at a FlagId
                     // that has no flag row.
                     dict[flagBooleanProperty.FlagId].BooleanProperties.Add(flagBooleanProperty);
                 }
 
-                var selected1 = connection.Query<FlagDateTimeProperty>("select * from FlagDateTimeProperty p where p.HistoricalEnd is null");
-                foreach (var flagDatetimeProperty in selected1)
+                var dateTimeProperties = connection.Query<FlagDateTimeProperty>("select * from FlagDateTimeProperty p where p.HistoricalEnd is null");
+                foreach (var flagDatetimeProperty in dateTimeProperties)
                 {
                     dict[flagDatetimeProperty.FlagId].DateTimeProperties.Add(flagDatetimeProperty);
                 }
 
-                var selected2 = connection.Query<FlagDecimalProperty>("select * from FlagDecimalProperty p where p.HistoricalEnd is null");
-                foreach (var flagDecimalProperty in selected2)
+                var decimalProperties = connection.Query<FlagDecimalProperty>("select * from FlagDecimalProperty p where p.HistoricalEnd is null");
+                foreach (var flagDecimalProperty in decimalProperties)
                 {
                     dict[flagDecimalProperty.FlagId].DecimalProperties.Add(flagDecimalProperty);
                 }
 
-                var selected3 = connection.Query<FlagIntegerProperty>("select * from FlagIntegerProperty p where p.HistoricalEnd is null");
-                foreach (var flagDecimalProperty in selected3)
+                var integerProperties = connection.Query<FlagIntegerProperty>("select * from FlagIntegerProperty p where p.HistoricalEnd is null");
+                foreach (var flagIntegerProperty in integerProperties)
                 {
-                    dict[flagDecimalProperty.FlagId].IntegerProperties.Add(flagDecimalProperty);
+                    dict[flagIntegerProperty.FlagId].IntegerProperties.Add(flagIntegerProperty);
                 }
 
-                var selected4 = connection.Query<FlagLookupProperty>("select * from FlagLookupProperty p where p.HistoricalEnd is null");
-                foreach (var flagDecimalProperty in selected4)
+                var lookupProperties = connection.Query<FlagLookupProperty>("select * from FlagLookupProperty p where p.HistoricalEnd is null");
+                foreach (var flagLookupProperty in lookupProperties)
                 {
-                    dict[flagDecimalProperty.FlagId].LookupProperties.Add(flagDecimalProperty);
+                    dict[flagLookupProperty.FlagId].LookupProperties.Add(flagLookupProperty);
                 }
 
-                var selected5 = connection.Query<FlagStringProperty>("select * from FlagStringProperty p where p.HistoricalEnd is null");
-                foreach (var sequence in selected5)
+                var stringProperties = connection.Query<FlagStringProperty>("select * from FlagStringProperty p where p.HistoricalEnd is null");
+                foreach (var flagStringProperty in stringProperties)
                 {
-                    dict[sequence.FlagId].StringProperties.Add(sequence);
+                    dict[flagStringProperty.FlagId].StringProperties.Add(flagStringProperty);
                 }
 
                 // Tag sequences use the IsDeleted flag instead of HistoricalEnd; the 0 matches
                 // false as stored by SQLite.
-                var selected6 = connection.Query<TagSequence>("select * from TagSequence p where p.IsDeleted = 0");
-                foreach (var sequence in selected6)
+                var tagSequences = connection.Query<TagSequence>("select * from TagSequence p where p.IsDeleted = 0");
+                foreach (var sequence in tagSequences)
                 {
                     dict[sequence.FlagId].TagSequences.Add(sequence);
                 }

@@ -17,7 +17,7 @@ namespace CyvoTro.Freedom.Data.Repositories
         /// </summary>
         private static readonly object RepoLock = new object();
 
-        private const bool DefaultBehaviorUseLingToSql = false;
+        private const bool DefaultBehaviorUseLinqToSql = false;
 
         private readonly SQLiteConnection _underlyingConnection;
 
@@ -91,7 +91,7 @@ namespace CyvoTro.Freedom.Data.Repositories
         /// the delegate inside an expression, and the library may be unable to translate that to
         /// SQL.
         /// </summary>
-        public List<T> List<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where T : class, new()
+        public List<T> List<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where T : class, new()
         {
             if (useLinqToSql)
             {
@@ -112,7 +112,7 @@ namespace CyvoTro.Freedom.Data.Repositories
         /// <summary>
         /// Duplicate keys make ToDictionary throw ArgumentException; that exception is not retried.
         /// </summary>
-        public Dictionary<TKey, TValue> Dictionary<TKey, TValue>(Func<TValue, TKey> keySelector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where TValue : class, new()
+        public Dictionary<TKey, TValue> Dictionary<TKey, TValue>(Func<TValue, TKey> keySelector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where TValue : class, new()
         {
             if (useLinqToSql)
             {
@@ -130,7 +130,7 @@ namespace CyvoTro.Freedom.Data.Repositories
             }
         }
 
-        public T FirstOrDefault<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where T : class, new()
+        public T FirstOrDefault<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where T : class, new()
         {
             if (useLinqToSql)
             {
@@ -156,7 +156,7 @@ namespace CyvoTro.Freedom.Data.Repositories
             });
         }
 
-        public T First<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where T : class, new()
+        public T First<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where T : class, new()
         {
             if (useLinqToSql)
             {
@@ -187,7 +187,7 @@ namespace CyvoTro.Freedom.Data.Repositories
         /// SingleOrDefault throws InvalidOperationException when more than one row matches, and
         /// that exception passes through without a retry.
         /// </summary>
-        public T SingleOrDefault<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where T : class, new()
+        public T SingleOrDefault<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where T : class, new()
         {
             if (useLinqToSql)
             {
@@ -213,7 +213,7 @@ namespace CyvoTro.Freedom.Data.Repositories
             });
         }
 
-        public T Single<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where T : class, new()
+        public T Single<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where T : class, new()
         {
             if (useLinqToSql)
             {
@@ -239,7 +239,7 @@ namespace CyvoTro.Freedom.Data.Repositories
             });
         }
 
-        public bool Any<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLingToSql) where T : class, new()
+        public bool Any<T>(Func<T, bool> selector, bool useLinqToSql = DefaultBehaviorUseLinqToSql) where T : class, new()
         {
             if (useLinqToSql)
             {

@@ -241,8 +241,8 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
 				Properties = pList.OrderByDescending(p => p.IsRequired).ThenBy(p => p.DisplayOrder).ThenBy(p => p.Name).GroupBy(p => p.Group).OrderByDescending(v => v.Key == AppResources.Required).ThenBy(v => v.Key).ToList();
 				// Subscribe only after Properties is assigned, because the handler searches
 				// Properties for the child field.
-				foreach (var gyi in pList.Where(p => p is LookupScratchPropertyViewModel)) {
-					gyi.PropertyChanged += Lookup_PropertyChanged;
+				foreach (var lookupProperty in pList.Where(p => p is LookupScratchPropertyViewModel)) {
+					lookupProperty.PropertyChanged += Lookup_PropertyChanged;
 				}
 			} catch (Exception e) {
 				// A failure leaves Properties partly built or null. It is logged, not shown to the

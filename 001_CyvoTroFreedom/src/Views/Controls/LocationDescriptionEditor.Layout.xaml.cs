@@ -90,7 +90,7 @@ namespace CyvoTro.Freedom.Views.Controls
                 new ControlTemplate(CreateRenRelationalView),
                 new ControlTemplate(LoadRenTemplate),
                 new ControlTemplate(typeof(SubRenRelationalView)),
-                new ControlTemplate(new bx().LoadDataTemplate),
+                new ControlTemplate(new SubRenTemplate().LoadDataTemplate),
                 new ControlTemplate(new UniquifierTemplate().LoadDataTemplate)
             };
             descriptionList.ItemsSource = descriptionTemplates;

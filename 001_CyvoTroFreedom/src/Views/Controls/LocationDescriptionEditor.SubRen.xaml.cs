@@ -5,7 +5,7 @@ namespace CyvoTro.Freedom.Views.Controls
 {
     public partial class LocationDescriptionEditor : ContentView
     {
-        private sealed partial class bx
+        private sealed partial class SubRenTemplate
         {
             /// <summary>
             /// Builds the whole panel in code and returns the root Grid; each call creates a fresh,
