@@ -863,7 +863,7 @@ namespace CyvoTro.Freedom.ViewModels {
                 if (component == null)
                     return;
 
-                await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component) component);
+                await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
 
                 // Add new component to tour
                 // Find the correct tour
@@ -1894,7 +1894,7 @@ namespace CyvoTro.Freedom.ViewModels {
                         // attempt to pickup last connected background ppm
                         if (_deviceManagerService.ConnectedDevices.Any() &&
                             _deviceManagerService.ConnectedDevices[0] is IAnalyzerDeviceService phx && phx.LastBackgroundReading != null) {
-                            Background = (phx as IAnalyzerDeviceService)?.LastBackgroundReading?.FormatPpm();
+                            Background = phx.LastBackgroundReading?.FormatPpm();
                         }
                         else if (_freedomContext.SelectedManualAnalyzer != null && _freedomContext.ManualBackgroundPpm != null) {
                             // pickup manual background from freedomContext
@@ -2176,7 +2176,7 @@ namespace CyvoTro.Freedom.ViewModels {
                 // the manual value if a manual analyzer is selected, else TapToSet.
                 if (_deviceManagerService.ConnectedDevices.Any() &&
                     _deviceManagerService.ConnectedDevices[0] is IAnalyzerDeviceService phx && phx.LastBackgroundReading != null) {
-                    Background = (phx as IAnalyzerDeviceService)?.LastBackgroundReading?.FormatPpm();
+                    Background = phx.LastBackgroundReading?.FormatPpm();
                 }
                 else if (_freedomContext.SelectedManualAnalyzer != null && _freedomContext.ManualBackgroundPpm != null) {
                     // pickup manual background from freedomContext

@@ -442,7 +442,7 @@ namespace CyvoTro.Freedom.ViewModels
                             if (component == null)
                                 return;
 
-                            await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Data.Models.Component)component);
+                            await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
 
                             var newComponentTour = await _databaseProvider.GetMobileDatabase().Tours.GetNewComponentTourAsync();
 

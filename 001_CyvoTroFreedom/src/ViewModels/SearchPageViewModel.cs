@@ -251,7 +251,7 @@ namespace CyvoTro.Freedom.ViewModels
 
 				// The component must be stored before the tour map and inspection reason are
 				// added, since both use its ComponentId.
-				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component) component);
+				await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
 
 				//here is where we want to make sure we assign the correct tour based on configurations
 
@@ -317,13 +317,11 @@ namespace CyvoTro.Freedom.ViewModels
 					IsBusy = true;
 
 					var p = new Prism.Navigation.NavigationParameters();
-					var thisSearchResult = value as SearchResultViewModel;
-
 
 					var package = new ComponentTourPackage
 					{
-						CurrentComponentId = thisSearchResult.Component.Id,
-						ComponentIds = new List<Guid> { thisSearchResult.Component.Id },
+						CurrentComponentId = value.Component.Id,
+						ComponentIds = new List<Guid> { value.Component.Id },
 						TourIds = null
 					};
 					p.Add(ComponentTourPackage.Key, package);

@@ -47,7 +47,7 @@ public class InspectionWhyDataAccessor : ICreateTables
         command.CommandText = @"INSERT INTO InspectionWhy (ComponentId, TourId, InspectionTypeId, WhyId) VALUES (@ComponentId, @TourId, @InspectionTypeId, @WhyId);";
         // The command must be bound to the open transaction, or Microsoft.Data.Sqlite refuses to
         // execute it while that transaction is pending.
-        command.Transaction = transaction as SqliteTransaction;
+        command.Transaction = transaction;
 
         // The parameters are created once and only their values change per row, so the same
         // prepared insert is reused for the whole batch.
@@ -106,7 +106,7 @@ public class InspectionWhyDataAccessor : ICreateTables
         await using var transaction = _connection.Connection.BeginTransaction();
 
         await using var command = _connection.CreateCommand();
-        command.Transaction = transaction as SqliteTransaction;
+        command.Transaction = transaction;
         command.CommandText = @"INSERT INTO InspectionWhy (ComponentId, TourId, InspectionTypeId, WhyId) VALUES (@componentId, @tourId, (SELECT Id FROM LookupItem WHERE Type = 'InspectionType' AND SysCode = 'M21'), (SELECT Id FROM LookupItem WHERE Type = 'M21Why' AND SysCode = 'New'))";
         var componentIdParam = command.AddParameter("@componentId");
         var tourIdParam =  command.AddParameter("@tourId");

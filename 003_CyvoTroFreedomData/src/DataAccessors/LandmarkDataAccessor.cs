@@ -43,7 +43,7 @@ public class LandmarkDataAccessor : ICreateTables
         await using var command = _connection.CreateCommand();
 
         command.CommandText = "INSERT INTO Landmark (Id, Parent, Name, Type, Comment) VALUES (@Id, @Parent, @Name, @Type, @Comment);";
-        command.Transaction = transaction as SqliteTransaction;
+        command.Transaction = transaction;
 
         var id = command.CreateParameter();
         id.ParameterName = "@Id";

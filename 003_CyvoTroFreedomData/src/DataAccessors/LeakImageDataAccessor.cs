@@ -44,7 +44,7 @@ public class LeakImageDataAccessor : ICreateTables
         await using var command = _connection.CreateCommand();
 
         command.CommandText = @"INSERT INTO LeakImage (Id, InspectionId, ComponentId, Image, DateAdded, IsNew) VALUES (@Id, @InspectionId, @ComponentId, @Image, @DateAdded, @IsNew);";
-        command.Transaction = transaction as SqliteTransaction;
+        command.Transaction = transaction;
 
         var id = command.CreateParameter();
         id.ParameterName = "@Id";

@@ -552,7 +552,7 @@ namespace CyvoTro.Freedom.ViewModels.Core
                 component.ComponentProperties[@"Tag"].Value = newTag;
                 component.ComponentProperties[@"Tag"].OriginalValue = newTag;
                 //Done
-                await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync((Component)component);
+                await _databaseProvider.GetMobileDatabase().Components.InsertOrUpdateAsync(component);
                 var newComponentTour = await _databaseProvider.GetMobileDatabase().Tours.GetNewComponentTourAsync();
                 var map = new ComponentTourMap
                 {
