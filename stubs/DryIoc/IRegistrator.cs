@@ -14,7 +14,7 @@ namespace DryIoc
         void RegisterInstance(Type serviceType, object instance);
 
         /// <summary>Registers an existing instance under its static type; reachable without the DryIoc
-        /// namespace's extensions (002's AndroidInitializer imports only DryIoc.Modules).</summary>
+        /// namespace's extensions (FreedomDroid's AndroidInitializer imports only DryIoc.Modules).</summary>
         void RegisterInstance<TService>(TService instance) => RegisterInstance(typeof(TService), instance);
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for the back-office web API server that ChateauApiClient (004) talks to.
+// Stands in for the back-office web API server that ChateauApiClient (CyvoTroFreedomServices) talks to.
 using System;
 using System.IO;
 using System.IO.Compression;
