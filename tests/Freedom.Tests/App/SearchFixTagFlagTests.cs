@@ -207,11 +207,14 @@ namespace Freedom.Tests.App
             Assert.True(app.WaitFor(() => fix.Components.Count == 2 && app.TopDialog == null));
         }
 
-        /// <summary>Add flag numbers it 1, a picked type and a size typed in (added to the picklist) are saved as Flag rows.</summary>
+        /// <summary>
+        /// Add flag numbers it 1, a picked type and a size typed in (added to the picklist) are saved as Flag rows;
+        /// the required yes/no DTM must be answered first.
+        /// </summary>
         [Fact]
         public void SmartFlags_AddFlagWithANewPicklistEntry()
         {
-            using var app = AppHarness.StartCheckedOut(SeedFlagProperty);
+            using var app = AppHarness.StartCheckedOut(db => { SeedFlagProperty(db); db.Execute("UPDATE ComponentDefinitionProperty SET IsFlagProperty = 1 WHERE Name = 'DTM'"); });
             TapMenu(app, AppResources.SmartFlags);
             var list = Page<FlagListPageViewModel>(app);
             app.WaitFor(() => !list.Loading);
@@ -229,6 +232,13 @@ namespace Freedom.Tests.App
             Assert.NotNull(Dialog<SimpleDialogViewModel>(app));
             Assert.True(app.TapDialogButton(AppResources.Yes));
             Assert.True(app.WaitFor(() => size.Value?.Code == "3in"));
+            app.Invoke(() => add.SaveCommand.Execute());
+            Assert.Equal(AppResources.RequiredDataMissing, Dialog<SimpleDialogViewModel>(app)?.Title);
+            Assert.True(app.TapDialogButton("Ok"));
+            app.Invoke(() => add.SelectedFlagProperty = Field("DTM"));
+            pick = Dialog<SmartFlagPropertyEditDialogViewModel>(app);
+            app.Invoke(() => pick.SelectedChoice = AppResources.No);
+            Assert.True(app.WaitFor(() => Field("DTM").Value?.Code == AppResources.No));
             app.Invoke(() => add.SaveCommand.Execute());
 
             Assert.True(app.WaitFor(() => app.CurrentPage?.BindingContext == list && list.Flags?.Count == 1));

@@ -581,17 +581,17 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                     }
                 }
             }
-            var booleanRequired = componentProperties.Where(p => p.Type.ToLower() == "boolean" && p.IsRequired).OrderBy(p => p.DisplayOrder);
-            // This loop reads the saved boolean records, not the editor rows, so choices made on
-            // this screen are not checked.
-            foreach (var flagProperty in _flag.BooleanProperties)
+            // Boolean rows are the "bool" definitions, edited as lookup rows; Yes and No both count
+            // as set.
+            var booleanRequired = componentProperties.Where(p => p.Type.ToLower() == "bool" && p.IsRequired).OrderBy(p => p.DisplayOrder);
+            foreach (var flagProperty in FlagProperties.OfType<FlagLookupPropertyViewModel>())
             {
-                if (booleanRequired.Any(rD => rD.Id == flagProperty.ComponentPropertyDefinitionId))
+                if (booleanRequired.Any(rD => rD.Id == flagProperty.Property.Id))
                 {
-                    if (!flagProperty.Value && flagProperty.Value)
+                    if (flagProperty.Value.Code == NotSetLabel)
                     {
-                        var prop = booleanRequired.Where(i => i.Id == flagProperty.ComponentPropertyDefinitionId).Select(i => i.Name);
-                        await _dialogService.ShowOkAsync(AppResources.RequiredDataMissing, prop.ToString());
+                        var prop = flagProperty.PropertyName;
+                        await _dialogService.ShowOkAsync(AppResources.RequiredDataMissing, prop);
                         return false;
                     }
                 }
