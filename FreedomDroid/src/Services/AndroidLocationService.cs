@@ -90,8 +90,8 @@ namespace Freedom.Droid.Services
 
         public DateTime? BearingSetTime { get; set; } = null;
         /// <summary>
-        /// A heading counts as current only for 5 seconds after BearingSetTime; only the GPS-course
-        /// path in OnLocationChanged sets that time.
+        /// A heading counts as current only for 5 seconds after BearingSetTime, which the compass
+        /// (OnSensorChanged) or, without one, the GPS course (OnLocationChanged) sets.
         /// </summary>
         public bool HasBearing { 
             get
@@ -379,6 +379,7 @@ namespace Freedom.Droid.Services
             // Azimuth comes back in radians from -pi to pi, so the heading here runs -180 to 180
             // degrees, not 0 to 360.
             LastBearing = orientationAngles[0] * (180.0 / Math.PI);
+            BearingSetTime = DateTime.UtcNow;
             try
             {
                 BearingChanged?.Invoke(this, LastBearing.Value);

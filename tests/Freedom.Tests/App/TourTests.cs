@@ -266,7 +266,8 @@ namespace Freedom.Tests.App
 
         /// <summary>
         /// Tapping a component opens its page ("1 of 3", its last M21); Next/Previous
-        /// step through the tour; a GPS fix and compass heading give distance and bearing to the component;
+        /// step through the tour; a GPS fix and compass heading give distance and bearing to the component,
+        /// and the heading stays current for the next one;
         /// the back key shows the tour's rows again, and a tap there opens the next component.
         /// </summary>
         [Fact]
@@ -297,6 +298,10 @@ namespace Freedom.Tests.App
             Assert.InRange(distance, 111, 111.4);
             Assert.InRange(bearing, 269, 271);
             Assert.Equal(string.Format(AppResources.BearingInX, "111.2", fromNorth), app.Invoke(() => page.DistanceString));
+            AndroidDevice.SetHeading(100);
+            app.Invoke(() => page.NextCommand.Execute());
+            Assert.True(app.WaitFor(() => page.Tag == "V-101" && !page.IsLoading));
+            Assert.True(app.Invoke(() => page.HasBearing), "the compass heading is not current for the next component");
 
             AndroidDevice.Back();
             Assert.True(app.WaitFor(() => app.CurrentPage?.BindingContext == list && rows.IsVisible && !list.IsBusy && list.ViewedComponents.Count == 3, 20));
