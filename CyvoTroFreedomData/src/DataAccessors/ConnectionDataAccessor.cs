@@ -254,8 +254,7 @@ public class ConnectionDataAccessor : ICreateTables
 
         connectionCommand.ExecuteNonQuery();
         
-        // Credentials are dereferenced here without a null check, so a connection with no
-        // credentials fails at this point and nothing is committed.
+        // A connection with no credentials keeps the credentials row it has, if any.
         this.InsertOrUpdate(connection.Credentials, transaction);
         // Local databases that were removed from the list are not deleted here. Only the rows that
         // are present get written.
@@ -266,6 +265,7 @@ public class ConnectionDataAccessor : ICreateTables
 
     private void InsertOrUpdate(ConnectionCredentials credentials, SqliteTransaction transaction)
     {
+        if (credentials == null) return;
         using var command = _connection.CreateCommand();
         // REPLACE also resolves conflicts on the unique ConnectionId, so each connection keeps a
         // single credentials row, namely the most recent one written.

@@ -69,13 +69,21 @@ namespace Freedom.Tests.Data
             Assert.Equal(second.Id, read.SelectedDatabase.Id);
         }
 
-        [Fact]
-        public void Connection_WithoutLocalDatabase_IsNotValidForStartUp()
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void Connection_WithoutLocalDatabaseOrCredentials_IsSavedButNotValidForStartUp(bool withDatabase, bool withCredentials)
         {
-            _connections.InsertOrUpdate(NewConnection("Site B", withDatabase: false));
+            var connection = NewConnection("Site B", withDatabase);
+            if (!withCredentials)
+            {
+                connection.Credentials = null;
+            }
+            _connections.InsertOrUpdate(connection);
 
             var read = Assert.Single(_connections.GetAll());
-            Assert.Empty(read.LocalDatabases);
+            Assert.Equal(withDatabase, read.LocalDatabases.Any());
+            Assert.Equal(withCredentials, read.Credentials != null);
             Assert.False(read.IsValid);
         }
 
