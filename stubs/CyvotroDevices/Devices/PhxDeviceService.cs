@@ -239,7 +239,7 @@ namespace Cyvotro.Common.Devices
             {
                 IsValid = fields[1] == "1",
                 Ppm = double.Parse(fields[2], Inv),
-                Timestamp = fields[3].Length == 0 ? "" : DateTime.Parse(fields[3], Inv).ToString("yyyy/MM/dd_HH:mm:ss", DateTimeFormatInfo.CurrentInfo)
+                Timestamp = fields[3].Length == 0 ? "" : DateTime.Parse(fields[3], Inv).ToString("yyyy/MM/dd_HH:mm:ss", Inv)
             };
         }
 

@@ -513,10 +513,10 @@ namespace CyvoTro.Freedom.ViewModels.Dialog
                 {
                 }
 
-                // Timestamps must match "yyyy/MM/dd_HH:mm:ss", for example "2000/01/31_14:05:09";
-                // ParseExact throws on anything else. Any calibration from today onward counts,
-                // pass or fail.
-                if (!cals.Any(c => DateTime.ParseExact(c.Timestamp, "yyyy/MM/dd_HH:mm:ss", DateTimeFormatInfo.CurrentInfo) >= DateTime.Today))
+                // Timestamps must match "yyyy/MM/dd_HH:mm:ss", for example "2000/01/31_14:05:09",
+                // whatever the tablet's date separator; ParseExact throws on anything else. Any
+                // calibration from today onward counts, pass or fail.
+                if (!cals.Any(c => DateTime.ParseExact(c.Timestamp, "yyyy/MM/dd_HH:mm:ss", DateTimeFormatInfo.InvariantInfo) >= DateTime.Today))
                 {
                     _freedomContext.ConnectedAnalyzerCalibrated = false;
                 }
