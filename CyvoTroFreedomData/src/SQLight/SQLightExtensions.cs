@@ -71,8 +71,8 @@ namespace CyvoTro.Freedom.Data.SQLight
 
         public static string ToSqlFormatString(this DateTime? value)
         {
-            // The date text follows the current culture's format, not an ISO form.
-            return value.HasValue ? $"'{value}'" : "NULL";
+            // The ISO text that a connection storing dates as text (not ticks) writes.
+            return value.HasValue ? $"'{value.Value.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff", CultureInfo.InvariantCulture)}'" : "NULL";
         }
     }
 }
