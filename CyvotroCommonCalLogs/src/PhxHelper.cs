@@ -38,7 +38,7 @@ namespace Cyvotro.Common.CalLogs
         /// Holds the most recent serialized bytes, shared by all callers of this static class.
         /// </summary>
         static byte[] orig = new byte[0];
-        public static void WriteActivityLogAsync(SerializableActivityLog log, IPhxDeviceService phx21, Action callback)
+        public static void WriteActivityLogAsync(SerializableActivityLog log, IPhxDeviceService phx21, Action callback, Action<Exception> errorCallback)
         {
             byte[] byteArray;
             using (var stream = new MemoryStream())
@@ -53,9 +53,8 @@ namespace Cyvotro.Common.CalLogs
             {
                 log = Serializer.Deserialize<SerializableActivityLog>(stream);
             }
-            // A write failure is rethrown inside the error callback, on whatever thread the
-            // service uses for it.
-            phx21.WriteMemoryWithLengthAsync(byteArray, callback, e => { throw e; });
+            // A write failure goes to errorCallback, on whatever thread the service uses for it.
+            phx21.WriteMemoryWithLengthAsync(byteArray, callback, errorCallback);
         }
         public static void WriteActivityLog(SerializableActivityLog log, Phx21 phx21)
         {
