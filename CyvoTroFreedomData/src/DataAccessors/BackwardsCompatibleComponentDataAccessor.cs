@@ -864,9 +864,9 @@ WHERE tag.Name = 'Tag' AND lunit.Value = @locationUnitId";
         }
 
         /// <summary>
-        /// Three modes. Pass a component id for that one component, a non-empty tour list for
-        /// components on those tours, or neither for every component. All 'LocationUnit' lookup
-        /// items are loaded in every mode, so that each header can resolve its LocationUnit.
+        /// Three modes. Pass a component id for that one component, a tour list for components on
+        /// those tours (none for an empty list), or neither for every component. All 'LocationUnit'
+        /// lookup items are loaded in every mode, so that each header can resolve its LocationUnit.
         /// </summary>
         private List<ComponentHeader> DoGetHeaders(Guid? componentId, List<Guid> tourIdsParam)
         {
@@ -905,7 +905,7 @@ WHERE tag.Name = 'Tag' AND lunit.Value = @locationUnitId";
                             "select Id, ComponentId, TourId from ComponentTourMap where ComponentId = @componentId;";
                         tourMapCommand.AddParameter("@componentId", componentId.Value);
                     }
-                    else if (tourIdsParam != null && tourIdsParam.Any())
+                    else if (tourIdsParam != null)
                     {
                         // This self-join returns every mapping of any component that sits on at
                         // least one requested tour, not only the rows for the requested tours.
@@ -951,7 +951,7 @@ WHERE tag.Name = 'Tag' AND lunit.Value = @locationUnitId";
                                     HeaderQuery + @" and tag.[Id] = @componentId";
                                 subCommand.AddParameter("@componentId", componentId.Value);
                             }
-                            else if (tourIdsParam != null && tourIdsParam.Any())
+                            else if (tourIdsParam != null)
                             {
                                 var subSql = new StringBuilder();
                                 subSql.Append(
