@@ -379,6 +379,9 @@ namespace Freedom.Tests.App
         /// <summary>Starts MainActivity, as SplashScreen does, and waits for a page.</summary>
         private void Launch()
         {
+            // Tasks of an earlier app that failed unobserved are reported now, before this app registers for them.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             MainLoop.Invoke(() => Android.App.Application.Context.StartActivity(new Intent(Android.App.Application.Context, typeof(MainActivity))));
             if (WaitFor(() => CurrentPage, 30) == null)
             {
@@ -426,8 +429,10 @@ namespace Freedom.Tests.App
             }
             finally
             {
-                // Popups still open go with the app (the popup stack outlives it here).
+                // Popups still open go with the app (the popup stack outlives it here), and so does its container,
+                // which its handler of unobserved task errors shows them through, as when the app's process ends.
                 MainLoop.Invoke(() => { _ = PopupNavigation.Instance.PopAllAsync(false); });
+                MainActivity.ContainerRegistry = null;
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(_gate, Page.AlertSignalName);
                 MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(_gate, Page.ActionSheetSignalName);
                 AndroidDevice.DialogShown -= OnDialogShown;
