@@ -209,12 +209,20 @@ namespace Freedom.Tests.App
 
         /// <summary>
         /// Add flag numbers it 1, a picked type and a size typed in (added to the picklist) are saved as Flag rows;
-        /// the required yes/no DTM must be answered first.
+        /// the required yes/no DTM and a required whole number must be given first.
         /// </summary>
         [Fact]
         public void SmartFlags_AddFlagWithANewPicklistEntry()
         {
-            using var app = AppHarness.StartCheckedOut(db => { SeedFlagProperty(db); db.Execute("UPDATE ComponentDefinitionProperty SET IsFlagProperty = 1 WHERE Name = 'DTM'"); });
+            using var app = AppHarness.StartCheckedOut(db =>
+            {
+                SeedFlagProperty(db);
+                db.Execute("UPDATE ComponentDefinitionProperty SET IsFlagProperty = 1 WHERE Name = 'DTM'");
+                db.Run(d => d.ComponentPropertyDefinitions.InsertAllAsync(new List<ComponentDefinitionProperty>
+                {
+                    new ComponentDefinitionProperty { Id = Guid.NewGuid(), Name = "LeakCount", Type = "int", Label = "Leak count", Group = "General", DisplayOrder = 51, IsRequired = true, IsFlagProperty = true }
+                }));
+            });
             TapMenu(app, AppResources.SmartFlags);
             var list = Page<FlagListPageViewModel>(app);
             app.WaitFor(() => !list.Loading);
@@ -239,6 +247,10 @@ namespace Freedom.Tests.App
             pick = Dialog<SmartFlagPropertyEditDialogViewModel>(app);
             app.Invoke(() => pick.SelectedChoice = AppResources.No);
             Assert.True(app.WaitFor(() => Field("DTM").Value?.Code == AppResources.No));
+            app.Invoke(() => add.SaveCommand.Execute());
+            Assert.Equal("Leak count", Dialog<SimpleDialogViewModel>(app)?.Message);
+            Assert.True(app.TapDialogButton("Ok"));
+            app.Invoke(() => add.FlagProperties.OfType<FlagPropertyViewModel<int?>>().Single().Value = 3);
             app.Invoke(() => add.SaveCommand.Execute());
 
             Assert.True(app.WaitFor(() => app.CurrentPage?.BindingContext == list && list.Flags?.Count == 1));

@@ -611,7 +611,7 @@ namespace CyvoTro.Freedom.ViewModels.SmartFlag
                     }
                 }
             }
-            var intRequired = componentProperties.Where(p => p.Type.ToLower() == "integer" && p.IsRequired).OrderBy(p => p.DisplayOrder);
+            var intRequired = componentProperties.Where(p => p.Type.ToLower() == "int" && p.IsRequired).OrderBy(p => p.DisplayOrder);
             foreach (var flagProperty in FlagProperties.OfType<FlagPropertyViewModel<int?>>())
             {
                 if (intRequired.Any(rD => rD.Id == flagProperty.Property.Id))
